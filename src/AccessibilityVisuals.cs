@@ -280,5 +280,5 @@ internal static class DialogLayout{
  /// Buttons start at 110x30 with the label as their accessible name. EnsureDialogSpace later raises
  /// the minimum height to 36.
  /// </summary>
- public static Button Button(string text,int left,int top,DialogResult result){return new Button{Text=text,Left=left,Top=top,Width=110,Height=30,DialogResult=result,AccessibleName=text};}
+ public static Button Button(string text,int left,int top,DialogResult result=DialogResult.None){return new Button{Text=text,Left=left,Top=top,Width=110,Height=30,DialogResult=result,AccessibleName=text};}
 }

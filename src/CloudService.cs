@@ -4,8 +4,11 @@
  * MaxBytes. Entries that do not set Kind, KeyPrefix or MaxBytes keep the field initializer
  * defaults. The order of All is the order of the service chooser, whose picked index maps back
  * into All. The entry with Id "groq" is the fallback when a saved service is unknown.
+ * UseServerFromEnvironment can point every entry at one other server.
  */
+using System;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace WriterApp
 {
@@ -40,6 +43,19 @@ namespace WriterApp
         internal static CloudService Find(string id)
         {
             return All.FirstOrDefault(delegate(CloudService s) { return s.Id == id; });
+        }
+
+        /// <summary>
+        /// When the WRITEPAD_SPEECH_SERVER environment variable holds a base address such as
+        /// http://127.0.0.1:8080, every service is pointed at that server: the scheme and host of
+        /// each Address give way to it and the path stays. Without the variable nothing changes.
+        /// </summary>
+        internal static void UseServerFromEnvironment()
+        {
+            string server = Environment.GetEnvironmentVariable("WRITEPAD_SPEECH_SERVER");
+            if (!string.IsNullOrEmpty(server))
+                foreach (CloudService service in All)
+                    service.Address = Regex.Replace(service.Address, "^[a-z]+://[^/]+", server.TrimEnd('/'));
         }
 
         /// <summary>

@@ -29,6 +29,13 @@ namespace WriterApp
                 string.CompareOrdinal(text, Start, Open, 0, Open.Length) == 0 &&
                 string.CompareOrdinal(text, CloseStart, Close, 0, Close.Length) == 0;
         }
+        /// <summary>True when the whole span, markers included, lies within start to end.</summary>
+        internal bool ContainsContent(int start, int end) { return start <= Start && End <= end; }
+        /// <summary>A copy with the opening marker moved by startDelta and the closing one by closeDelta.</summary>
+        internal InlineFormatSpan Shifted(int startDelta, int closeDelta)
+        {
+            return new InlineFormatSpan { Start = Start + startDelta, CloseStart = CloseStart + closeDelta, Open = Open, Close = Close, Style = Style };
+        }
     }
 
     internal sealed class InlineFormattingSession

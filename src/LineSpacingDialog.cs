@@ -41,7 +41,7 @@ namespace WriterApp {
 				// Only Enabled is set at start, without running change, so a preset does not
 				// overwrite the stored value.
 				kind.SelectedIndexChanged+=change; value.Enabled=idx>=3;
-				var ok=DialogLayout.Button(L.T("U redu","U redu","OK"),310,230,DialogResult.OK),cancel=DialogLayout.Button(L.T("Odustani","Otkaži","Cancel"),430,230,DialogResult.Cancel); f.Controls.AddRange(new Control[] {ok,cancel});f.AcceptButton=ok;f.CancelButton=cancel;
+				Button ok=DialogLayout.Button(L.T("U redu","U redu","OK"),310,230,DialogResult.OK),cancel=DialogLayout.Button(L.T("Odustani","Otkaži","Cancel"),430,230,DialogResult.Cancel); f.Controls.AddRange(new Control[] {ok,cancel});f.AcceptButton=ok;f.CancelButton=cancel;
 				f.Shown+=(_,__)=>kind.Focus();
 				if(f.ShowDialog(owner)!=DialogResult.OK) return false;
 				// Items 0, 1, 2 and 5 all become Multiple, using the value the presets wrote.

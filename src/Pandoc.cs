@@ -96,7 +96,9 @@ internal static class PandocEngine {
             Directory.CreateDirectory(folder);
             Stream raw = Assembly.GetExecutingAssembly().GetManifestResourceStream("Writer.Pandoc.zip");
             using (raw) {
-                if (raw == null) throw new FileNotFoundException("The bundled Pandoc distribution is missing.");
+                // Without the bundled archive, the pandoc installed on this machine is used: the
+                // one the PANDOC environment variable names, otherwise the one found on PATH.
+                if (raw == null) return Environment.GetEnvironmentVariable("PANDOC") ?? "pandoc";
                 // The hash is formatted as dash-separated uppercase hex, so the dashes are
                 // stripped and the text lowercased to match the format of ArchiveHash.
                 using (SHA256 checksum = SHA256.Create())
@@ -152,7 +154,7 @@ internal static class PandocEngine {
     /// <summary>
     /// Formats outside the fixed list are rejected before any process starts.
     /// </summary>
-    internal static PandocResult Convert(string source, string format, DocumentMeta meta, string baseDirectory, string outputPath) {
+    internal static PandocResult Convert(string source, string format, DocumentMeta meta, string baseDirectory, string outputPath = null) {
         if (!new[] { "rtf", "docx", "html5", "epub3", "odt", "latex", "pptx", "plain", "json" }.Contains(format)) throw new ArgumentException("Unsupported Pandoc output format.");
         // Pandoc runs in the document's folder when that folder exists, otherwise in the user's
         // documents folder.

@@ -33,8 +33,10 @@ namespace WriterApp
   static List<PandocCommand> Load()
   {
    // MaxJsonLength is raised so a large command list is not rejected by the serializer's default
-   // size limit.
-   using(var r=new StreamReader(Assembly.GetExecutingAssembly().GetManifestResourceStream("Writer.PandocCommands.json"),Encoding.UTF8))return new JavaScriptSerializer{MaxJsonLength=int.MaxValue}.Deserialize<List<PandocCommand>>(r.ReadToEnd());
+   // size limit. Each entry is read as name/value pairs and set on the field of that exact name:
+   // Mono's serializer binds a key to the first member matching it without case, which for
+   // "category" and "rule" is the read-only Category or Rule property, so those fields stayed empty.
+   using(var r=new StreamReader(Assembly.GetExecutingAssembly().GetManifestResourceStream("Writer.PandocCommands.json"),Encoding.UTF8))return new JavaScriptSerializer{MaxJsonLength=int.MaxValue}.Deserialize<List<Dictionary<string,string>>>(r.ReadToEnd()).Select(x=>{var c=new PandocCommand();foreach(var f in x)typeof(PandocCommand).GetField(f.Key).SetValue(c,f.Value);return c;}).ToList();
   }
   internal static string Rules
   {

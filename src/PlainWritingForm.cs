@@ -128,7 +128,7 @@ namespace WriterApp
         /// ignored.
         /// </summary>
         internal void Announce(string message) { LastAnnouncement = message; statusLabel.Text = message; statusLabel.AccessibleName = message; status.Announce(message);
-            try { AccessibilityObject.RaiseAutomationNotification(AutomationNotificationKind.ActionCompleted, AutomationNotificationProcessing.MostRecent, message); } catch { } }
+            try { ScreenReader.Notify(AccessibilityObject, message, false); } catch { } }
         protected void ShowStatus(string message) { statusLabel.Text = message; statusLabel.AccessibleName = message; }
         /// <summary>
         /// Ctrl+S and Ctrl+W are caught here, before the editor gets them.

@@ -97,7 +97,7 @@ namespace WriterApp
             // editor's state is untouched. The reopened meta must carry the same accessibilityZoom
             // within 0.01.
             string accessPath = Path.Combine(folder, "accessible.writer");
-            WriterProjectFormats.Save(editor, accessPath, meta);
+            WriterProjectFormats.Save(editor, accessPath, meta, null, null, "");
             using (var freshEditor = new WordTextBox())
             {
                 WriterProjectOpenResult accessResult = WriterProjectFormats.Open(freshEditor, accessPath);

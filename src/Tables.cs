@@ -48,7 +48,7 @@ namespace WriterApp {
     EventHandler state=(_,__)=>repeat.Enabled=hr.Enabled=heading.Checked; heading.CheckedChanged+=state; state(null,EventArgs.Empty);
     var ok=DialogLayout.Button(editing?L.T("U redu","U redu","OK"):L.T("Umetni","Umetni","Insert"),340,360,DialogResult.OK); var cancel=DialogLayout.Button(L.T("Odustani","Otkaži","Cancel"),460,360,DialogResult.Cancel); f.Controls.AddRange(new Control[] {ok,cancel});f.AcceptButton=ok;f.CancelButton=cancel;
     // A new table starts at the column count, an existing one at its name.
-    f.Shown+=(_,__)=>(editing?name:cols).Focus();
+    f.Shown+=(_,__)=>(editing?(Control)name:cols).Focus();
     if(f.ShowDialog(owner)!=DialogResult.OK) return null;
     // r holds the column count and c2 the row count.
     int r=(int)cols.Value,c2=(int)rows.Value;

@@ -237,7 +237,7 @@ namespace WriterApp
             }
 
             if (!announce) { return; }
-            try { AccessibilityObject.RaiseAutomationNotification(AutomationNotificationKind.ActionCompleted, AutomationNotificationProcessing.MostRecent, message); }
+            try { ScreenReader.Notify(AccessibilityObject, message, false); }
             catch { /* no assistive listener */ }
         }
     }

@@ -135,8 +135,8 @@ namespace WriterApp {
             foreach (var command in PandocWriting.Commands.Where(c => c.kind != "heading" && c.kind != "body" && c.kind != "bold" && c.kind != "italic")) {
                 var e = PandocWriting.Insert(command, "", 0, 0); Require(!e.Text.Contains("{{") && e.SelectionStart >= 0 && e.SelectionStart + e.SelectionLength <= e.Text.Length, "Invalid insertion: " + command.id);
                 var m = new DocumentMeta { markdown = true }; if (!string.IsNullOrEmpty(command.extension)) PandocEngine.SetExtension(m, command.extension, true);
-                var json = PandocEngine.Convert(e.Text, "json", m, directory).Text;
-                if (new[] { "pipe-table", "grid-table", "simple-table", "multiline-table" }.Contains(command.id)) Require(json.Contains("\"Table\""), "Table template did not parse as a table: " + command.id);
+                var ast = PandocEngine.Convert(e.Text, "json", m, directory).Text;
+                if (new[] { "pipe-table", "grid-table", "simple-table", "multiline-table" }.Contains(command.id)) Require(ast.Contains("\"Table\""), "Table template did not parse as a table: " + command.id);
             }
             // A backtick inside the selection needs a double-backtick delimiter, and text that
             // already holds ``` needs a four-backtick fence around it.

@@ -59,7 +59,7 @@ namespace WriterApp
         {
             if (nvdaAddonDownloading) { AnnounceFromEditor(L.T("Dodatak za NVDA se već preuzima.", "Dodatak za NVDA se već preuzima.", "The NVDA add-on is already downloading.")); return; }
             nvdaAddonDownloading = true; FocusWritingArea(); AnnounceFromEditor(L.T("Tražim dodatak za NVDA na stranici talmeno.eu…", "Tražim dodatak za NVDA na stranici talmeno.eu…", "Looking for the NVDA add-on on talmeno.eu…"));
-            System.Threading.ThreadPool.QueueUserWorkItem(delegate { string path = null; Exception error = null; try { path = BrowserSupport.DownloadNvdaAddon(); } catch (Exception e) { error = e; } try { BeginInvoke(new Action(delegate { FinishNvdaAddonInstall(path, error); })); } catch { } });
+            System.Threading.ThreadPool.QueueUserWorkItem(DownloadNvdaAddon);
         }
 
         void FinishNvdaAddonInstall(string path, Exception error)

@@ -362,7 +362,7 @@ namespace WriterApp
                 string defaultAlign = string.IsNullOrWhiteSpace(defaults.alignment) ? defaultAlignment : defaults.alignment;
                 var align = Choice(alignLabel, 18, 400, 300, new object[] { L.T("Lijevo", "Levo", "Left"), L.T("Desno", "Desno", "Right"), L.T("Sredina", "Sredina", "Center") }, defaultAlign == "right" ? 1 : defaultAlign == "center" ? 2 : 0);
                 dialog.Controls.AddRange(new Control[] { DialogLayout.Label(kindLabel, 18, 18, 300), kind, DialogLayout.Label(positionLabel, 340, 18, 300), position, DialogLayout.Label(styleLabel, 18, 93, 300), style, DialogLayout.Label(numberLabel, 340, 93, 300), number, DialogLayout.Label(customLabel, 18, 168, 622), custom, DialogLayout.Label(titleLabel, 18, 243, 622), title, DialogLayout.Label(alignLabel, 18, 373, 300), align });
-                var ok = DialogLayout.Button(L.T("Umetni", "Umetni", "Insert"), 410, 450, DialogResult.OK), cancel = DialogLayout.Button(L.T("Odustani", "Otkaži", "Cancel"), 530, 450, DialogResult.Cancel);
+                Button ok = DialogLayout.Button(L.T("Umetni", "Umetni", "Insert"), 410, 450, DialogResult.OK), cancel = DialogLayout.Button(L.T("Odustani", "Otkaži", "Cancel"), 530, 450, DialogResult.Cancel);
                 dialog.Controls.AddRange(new Control[] { ok, cancel }); dialog.AcceptButton = ok; dialog.CancelButton = cancel;
                 // Only Chapter and Part, at indexes 0 and 1, take a number, so the number controls
                 // are enabled just for them, and the custom text box only for Custom.
@@ -444,7 +444,7 @@ namespace WriterApp
                 // language variants and by nothing in the third.
                 var dateline = new TextBox { Left = 18, Top = 260, Width = 300, Text = L.T("Zagreb, ", "Zagreb, ", "") + DateTime.Now.Year, AccessibleName = datelineLabel };
                 dialog.Controls.AddRange(new Control[] { DialogLayout.Label(authorLabel, 18, 18, 560), author, DialogLayout.Label(titleLabel, 18, 93, 560), title, DialogLayout.Label(datelineLabel, 18, 233, 300), dateline });
-                var ok = DialogLayout.Button(L.T("Umetni", "Umetni", "Insert"), 350, 285, DialogResult.OK), cancel = DialogLayout.Button(L.T("Odustani", "Otkaži", "Cancel"), 470, 285, DialogResult.Cancel);
+                Button ok = DialogLayout.Button(L.T("Umetni", "Umetni", "Insert"), 350, 285, DialogResult.OK), cancel = DialogLayout.Button(L.T("Odustani", "Otkaži", "Cancel"), 470, 285, DialogResult.Cancel);
                 dialog.Controls.AddRange(new Control[] { ok, cancel }); dialog.AcceptButton = ok; dialog.CancelButton = cancel;
                 dialog.Shown += (sender, e) => author.Focus();
                 if (dialog.ShowDialog(owner) != DialogResult.OK) return null;

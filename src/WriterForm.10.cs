@@ -92,7 +92,7 @@ namespace WriterApp {
         /// because it does not open or close the surrounding dl itself. name must not be null,
         /// since Replace is called on it directly.
         /// </summary>
-        private static void HelpEntry(System.Text.StringBuilder html, string name, string description, string shortcut) {
+        private static void HelpEntry(System.Text.StringBuilder html, string name, string description, string shortcut = null) {
             // Every ampersand is removed before encoding, so Windows Forms mnemonic markers
             // disappear from menu text: "&Save" is shown as "Save". A doubled "&&" is removed too,
             // so "R&&D" becomes "RD". Removal comes first so that no ampersand is left to be

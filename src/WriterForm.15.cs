@@ -35,11 +35,10 @@ namespace WriterApp
             // The previous loading value is kept and restored in finally, even when the run
             // callback throws.
             bool oldLoading=loading; loading=true;
-            // Italic takes precedence, so a bold-italic run is recorded as Italic only. A run
-            // whose size differs from MinimumDisplayFontSize by more than 0.05, or that is
-            // underlined, throws out of the method before the text is touched, so the document
-            // stays unchanged.
-            try { RichTextRuns.ForEachUniformRun(editor,0,source.Length,(a,z,f)=>{ for(int p=a;p<z;p++) styles[p]=f.Italic?FontStyle.Italic:(f.Bold?FontStyle.Bold:FontStyle.Regular); if(Math.Abs(f.Size-MinimumDisplayFontSize)>.05f || f.Underline) throw new InvalidOperationException(); }); }
+            // Each visit gives a run's start and length. Italic takes precedence, so a bold-italic
+            // run is recorded as Italic only; Underline is recorded beside either. Font sizes are
+            // not looked at: headings are taken from meta.headings below.
+            try { RichTextRuns.ForEachUniformRun(editor,0,source.Length,(a,z,f)=>{ for(int p=a;p<a+z;p++) styles[p]=(f.Italic?FontStyle.Italic:(f.Bold?FontStyle.Bold:FontStyle.Regular))|(f.Underline?FontStyle.Underline:FontStyle.Regular); }); }
             finally { loading=oldLoading; }
             // Only headings with a non-negative start are used, and when several share a start
             // offset the first one's level wins.
@@ -48,10 +47,10 @@ namespace WriterApp
             // ". oldOffsets has one extra slot so the end of the document maps too.
             var text=new System.Text.StringBuilder(source.Length+levels.Count*7); var active=FontStyle.Regular; var oldOffsets=new int[source.Length+1];
             // The loop runs one step past the last character so that an open marker is closed at
-            // the end. Line breaks and form feeds count as Regular, so markers close before each
-            // break and reopen on the next line.
+            // the end. Line breaks, form feeds and heading text count as Regular, so markers close
+            // before each break and reopen on the next line, and a heading's own bold gets none.
             for(int i=0;i<=source.Length;i++){
-                var style=i<source.Length && source[i]!='\r' && source[i]!='\n' && source[i]!='\f' ? styles[i] : FontStyle.Regular;
+                var style=i<source.Length && !heading[i] && source[i]!='\r' && source[i]!='\n' && source[i]!='\f' ? styles[i] : FontStyle.Regular;
                 // A prefix is added only where a stored heading starts at the beginning of a line;
                 // level 2 gives "## ". It is written before any opening marker, so the marker
                 // follows the hashes.

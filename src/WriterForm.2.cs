@@ -35,6 +35,7 @@ namespace WriterApp
             // is produced in the chosen language.
             L.Set(settings.Language);
             AccessibilityVisuals.Configure(settings.darkMode, settings.dyslexiaMode);
+            CloudService.UseServerFromEnvironment();
             Text = "Writepad 3.4.1";
             Width = 1100;
             Height = 780;
@@ -98,12 +99,15 @@ namespace WriterApp
             status.Dock = DockStyle.Bottom;
             status.AccessibleName = L.T("Informacije o dokumentu", "Informacije o dokumentu", "Document information");
             Controls.Add(status);
+            BuildAudioPanel();
+            Controls.Add(audioPanel);
             InitializeDocumentSwitcher();
             ApplyWritepadTheme();
             // The tick stops the timer first, so each Start produces exactly one refresh of the
             // page map, status and web view. The IsDisposed check skips that work if the form has
             // already closed.
             documentRefreshTimer.Tick += (s, e) => { documentRefreshTimer.Stop(); if (!IsDisposed) { RefreshPageMap(); UpdateStatus(); ScheduleWebRefreshFromModel(); } };
+            annotationTimer.Tick += AnnotationTimerTick;
 
             MainMenuStrip = menu;
             editor.TextChanged += EditorTextChanged;
@@ -277,7 +281,7 @@ namespace WriterApp
         /// example, "&amp;Save" with Control+S gives the caption "&amp;Save - Ctrl+S" and the name
         /// "Save - Ctrl+S".
         /// </summary>
-        private ToolStripMenuItem Item(string text, EventHandler click, Keys shortcut)
+        private ToolStripMenuItem Item(string text, EventHandler click = null, Keys shortcut = Keys.None)
         {
             string shortcutText = shortcut == Keys.None ? "" : new KeysConverter().ConvertToString(shortcut);
             ToolStripMenuItem item = MenuItem(text + (shortcut == Keys.None ? "" : " - " + shortcutText));

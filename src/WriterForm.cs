@@ -110,29 +110,28 @@ namespace WriterApp
         internal const char CueStart = '\u0001';
         internal const char CueEnd = '\u0002';
         private const int NvdaTonesFlag = 16;
-        private readonly AppSettings settings;
-        private readonly MenuStrip menu;
-        private readonly ToolStrip writingToolbar;
-        private readonly PaperCanvas canvas;
-        private readonly AccessibleRichTextBox editor;
-        private readonly AccessibleStatusStrip status;
-        private readonly ToolStripStatusLabel countLabel;
-        private readonly ToolStripStatusLabel targetLabel;
-        private readonly ToolStripProgressBar progress;
-        private ContextMenuStrip editorContext;
-        private readonly List<Panel> pageMarkers;
-        private readonly System.Windows.Forms.Timer annotationTimer;
-        private readonly System.Windows.Forms.Timer documentRefreshTimer;
-        private readonly Panel audioPanel;
-        private readonly Label audioLabel;
-        private readonly Button audioPlayButton;
-        private readonly Button audioPauseButton;
-        private readonly Button audioVolumeUpButton;
-        private readonly Button audioVolumeDownButton;
-        private readonly Button audioEjectButton;
-        private readonly AudioPlayer audioPlayer;
-        private readonly TypingSoundPlayer typingSoundPlayer;
-        private DocumentMeta meta;
+        private readonly MenuStrip menu = new MenuStrip();
+        private readonly ToolStrip writingToolbar = new ToolStrip();
+        private readonly PaperCanvas canvas = new PaperCanvas();
+        private readonly AccessibleRichTextBox editor = new AccessibleRichTextBox();
+        private readonly AccessibleStatusStrip status = new AccessibleStatusStrip();
+        private readonly ToolStripStatusLabel countLabel = new ToolStripStatusLabel();
+        private readonly ToolStripStatusLabel targetLabel = new ToolStripStatusLabel();
+        private readonly ToolStripProgressBar progress = new ToolStripProgressBar();
+        private ContextMenuStrip editorContext = new ContextMenuStrip();
+        private readonly List<Panel> pageMarkers = new List<Panel>();
+        private readonly System.Windows.Forms.Timer annotationTimer = new System.Windows.Forms.Timer { Interval = 400 };
+        private readonly System.Windows.Forms.Timer documentRefreshTimer = new System.Windows.Forms.Timer { Interval = 500 };
+        private readonly Panel audioPanel = new Panel();
+        private readonly Label audioLabel = new Label();
+        private readonly Button audioPlayButton = new Button();
+        private readonly Button audioPauseButton = new Button();
+        private readonly Button audioVolumeUpButton = new Button();
+        private readonly Button audioVolumeDownButton = new Button();
+        private readonly Button audioEjectButton = new Button();
+        private readonly AudioPlayer audioPlayer = new AudioPlayer();
+        private readonly TypingSoundPlayer typingSoundPlayer = new TypingSoundPlayer();
+        private DocumentMeta meta = new DocumentMeta();
         private string currentPath;
         private string audioPath;
         private string audioName;
@@ -148,7 +147,7 @@ namespace WriterApp
         private bool charSpaceReached;
         private bool lineReached;
         private bool cardReached;
-        private readonly Queue<string> goalWarnings;
+        private readonly Queue<string> goalWarnings = new Queue<string>();
         private bool goalWarningShowing;
         private int activeTargetKind;
         private bool bookmarkNavigationPending;
@@ -216,10 +215,10 @@ namespace WriterApp
         /// documentNumber.
         /// </summary>
         private static int nextDocumentNumber;
-        private readonly int documentNumber;
-        private readonly ToolStrip documentBar;
-        private readonly ToolStripDropDownButton documentPicker;
-        private readonly System.Windows.Forms.Timer recoveryTimer;
+        private readonly int documentNumber = ++nextDocumentNumber;
+        private readonly ToolStrip documentBar = new ToolStrip();
+        private readonly ToolStripDropDownButton documentPicker = new ToolStripDropDownButton();
+        private readonly System.Windows.Forms.Timer recoveryTimer = new System.Windows.Forms.Timer { Interval = 30000 };
         private RecoverySession recoverySession;
         /// <summary>
         /// Two sessions are kept: the one this window writes to and the one it was restored from,
@@ -234,7 +233,7 @@ namespace WriterApp
         /// <summary>
         /// Menu items collected in a list so they can be handled together as a group.
         /// </summary>
-        private readonly List<ToolStripMenuItem> pandocOnlyMenuItems;
+        private readonly List<ToolStripMenuItem> pandocOnlyMenuItems = new List<ToolStripMenuItem>();
         private MarkdownDocument parsedMarkdown;
         private string lastHeadingContext;
         private int textVersion;
@@ -243,8 +242,8 @@ namespace WriterApp
         /// The inline style items are keyed by FontStyle, so each style maps to at most one menu
         /// item.
         /// </summary>
-        private readonly InlineFormattingSession inlineFormatting;
-        private readonly Dictionary<FontStyle, ToolStripMenuItem> inlineStyleItems;
+        private readonly InlineFormattingSession inlineFormatting = new InlineFormattingSession();
+        private readonly Dictionary<FontStyle, ToolStripMenuItem> inlineStyleItems = new Dictionary<FontStyle, ToolStripMenuItem>();
         private bool editingInlineMarkup;
         private Panel pageEditorHost;
         private RichTextBox pageRenderer;
@@ -252,7 +251,7 @@ namespace WriterApp
         /// Cached page bitmaps keyed by page number. Bitmap is disposable, so these images hold GDI
         /// resources until they are disposed.
         /// </summary>
-        private readonly Dictionary<int, Bitmap> pageImages;
+        private readonly Dictionary<int, Bitmap> pageImages = new Dictionary<int, Bitmap>();
         private bool arrangingPages;
         private int visibleEditingPage;
         private float pageScale;
@@ -261,7 +260,7 @@ namespace WriterApp
         private int paperWidth;
         private int paperHeight;
         private int screenDpi;
-        private readonly ToolStripStatusLabel pageStatus;
+        private readonly ToolStripStatusLabel pageStatus = new ToolStripStatusLabel();
         private ToolStripMenuItem trackChangesItem;
         private ToolStripMenuItem announceCommentsItem;
         private ToolStripMenuItem announceRevisionsItem;
@@ -275,7 +274,7 @@ namespace WriterApp
         private ToolStripMenuItem acceptRevisionContext;
         private ToolStripMenuItem rejectRevisionContext;
         private ToolStripSeparator annotationContextSeparator;
-        private readonly FormattingCuePlayer formattingCues;
+        private readonly FormattingCuePlayer formattingCues = new FormattingCuePlayer();
         private int lastEditStart;
         private int lastEditRemoved;
         private int lastEditAdded;
@@ -295,7 +294,7 @@ namespace WriterApp
         internal string CaretBraille;
         private bool caretHasWords;
         private CaretUnit pendingCaretUnit;
-        private int caretCommentId;
+        private int caretCommentId = -1;
         private int caretRevisionId;
         private int nvdaCaretSequence;
         private int nvdaCaretCounter;
@@ -321,13 +320,12 @@ namespace WriterApp
         private ToolStripMenuItem spaceAfterItem;
         private ToolStripMenuItem wordMenu;
         private ToolStripMenuItem keepWordStylesItem;
-        private bool transcriptMode;
         private string transcriptName;
         private string transcriptAudioPath;
         private ToolStripMenuItem transcriptMenu;
         private ToolStripMenuItem transcriptTimestampsItem;
         private ToolStripMenuItem transcriptKeyItem;
-        private readonly MicrophoneRecorder voiceRecorder;
+        private readonly MicrophoneRecorder voiceRecorder = new MicrophoneRecorder("WriterVoiceInput");
         private ToolStripMenuItem voiceMenu;
         private ToolStripMenuItem voiceRecordItem;
         /// <summary>

@@ -18,6 +18,9 @@ namespace WriterApp
     {
         public const string UpdateDirectory = "https://talmeno.eu/wp-content/uploads/2026/09/writepad/";
 
+        /// <summary>The update folder in use: the settings' updateDirectory, or else UpdateDirectory.</summary>
+        public static string Address { get { return AppSettings.Load().updateDirectory ?? UpdateDirectory; } }
+
         public static Version CurrentVersion
         {
             get
@@ -32,7 +35,7 @@ namespace WriterApp
             try
             {
                 ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
-                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(UpdateDirectory);
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(Address);
                 request.UserAgent = "Writepad/" + CurrentVersion;
                 request.Accept = "text/html";
                 request.Timeout = 15000;
@@ -77,7 +80,7 @@ namespace WriterApp
             if (latestVersion == null)
                 return new UpdateCheckResult { SourceUnavailable = true };
 
-            Uri baseUri = new Uri(UpdateDirectory);
+            Uri baseUri = new Uri(Address);
             string assetUrl = new Uri(baseUri, "writepad_setup_" + latestFileVersion + ".exe").AbsoluteUri;
             return new UpdateCheckResult
             {
@@ -107,7 +110,7 @@ namespace WriterApp
 
     internal static class NvdaAddonDownload
     {
-        private const string Prefix = "/wp-content/uploads/2026/09/writepad/";
+        private static string Prefix { get { return new Uri(UpdateChecker.Address).AbsolutePath; } }
         internal static string FindAddon(string html)
         {
             string best = null;
@@ -131,16 +134,16 @@ namespace WriterApp
                     bestVersion = version;
                 }
             }
-            return best == null ? null : new Uri(new Uri(UpdateChecker.UpdateDirectory), best).AbsoluteUri;
+            return best == null ? null : new Uri(new Uri(UpdateChecker.Address), best).AbsoluteUri;
         }
         internal static bool IsTrusted(string address)
         {
-            Uri uri;
+            Uri uri, source = new Uri(UpdateChecker.Address);
             if (string.IsNullOrWhiteSpace(address) ||
                 !Uri.TryCreate(address, UriKind.Absolute, out uri) ||
-                uri.Scheme != Uri.UriSchemeHttps) return false;
-            if (!uri.Host.Equals("talmeno.eu", StringComparison.OrdinalIgnoreCase) ||
-                !uri.IsDefaultPort || !string.IsNullOrEmpty(uri.Query) ||
+                uri.Scheme != source.Scheme) return false;
+            if (!uri.Host.Equals(source.Host, StringComparison.OrdinalIgnoreCase) ||
+                uri.Port != source.Port || !string.IsNullOrEmpty(uri.Query) ||
                 !string.IsNullOrEmpty(uri.Fragment)) return false;
             string file = Uri.UnescapeDataString(uri.AbsolutePath);
             return file.StartsWith(Prefix, StringComparison.Ordinal) &&
@@ -151,7 +154,7 @@ namespace WriterApp
         {
             ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
             string html;
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(UpdateChecker.UpdateDirectory);
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(UpdateChecker.Address);
             request.UserAgent = "Writepad/" + UpdateChecker.CurrentVersion;
             request.Accept = "text/html";
             request.Timeout = 15000;
@@ -186,14 +189,14 @@ namespace WriterApp
         public static bool TryGetTrustedUri(string address, out Uri uri)
         {
             uri = null;
-            Uri candidate;
+            Uri candidate, source = new Uri(UpdateChecker.Address);
             if (string.IsNullOrWhiteSpace(address) ||
                 !Uri.TryCreate(address, UriKind.Absolute, out candidate) ||
-                candidate.Scheme != Uri.UriSchemeHttps) return false;
-            if (!candidate.Host.Equals("talmeno.eu", StringComparison.OrdinalIgnoreCase)
-                || !candidate.IsDefaultPort || !string.IsNullOrEmpty(candidate.Query)
+                candidate.Scheme != source.Scheme) return false;
+            if (!candidate.Host.Equals(source.Host, StringComparison.OrdinalIgnoreCase)
+                || candidate.Port != source.Port || !string.IsNullOrEmpty(candidate.Query)
                 || !string.IsNullOrEmpty(candidate.Fragment)) return false;
-            const string uploadPrefix = "/wp-content/uploads/2026/09/writepad/";
+            string uploadPrefix = source.AbsolutePath;
             string file = Uri.UnescapeDataString(candidate.AbsolutePath);
             if (!file.StartsWith(uploadPrefix, StringComparison.Ordinal) ||
                 !Regex.IsMatch(

@@ -1,0 +1,131 @@
+/*
+ * Stand-in for the Windows system libraries (user32, kernel32, gdi32, winmm) under Mono: the
+ * managed side. libwin32standin.so loads this assembly and calls Bridge.Start once; every entry
+ * point of the native library then lands in Dispatch with its id and raw arguments. This file
+ * answers the window, keyboard and module calls; RichEdit.cs, Layout.cs and Sound.cs the rest.
+ * The low-level keyboard hook is fed from a message filter that sees this process's key messages.
+ */
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Windows.Forms;
+
+namespace StandIn
+{
+    public static partial class Bridge
+    {
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+        delegate IntPtr Handler(int fn, IntPtr a, IntPtr b, IntPtr c, IntPtr d, IntPtr e, IntPtr f);
+        delegate IntPtr HookProc(int code, IntPtr wParam, IntPtr lParam);
+        static readonly Handler handler = Dispatch;
+        static readonly List<KeyValuePair<IntPtr, HookProc>> hooks = new List<KeyValuePair<IntPtr, HookProc>>();
+        static readonly bool[] down = new bool[256];
+        static int lastHook;
+        static readonly Type xplat = typeof(Control).Assembly.GetType("System.Windows.Forms.XplatUI");
+
+        /// <summary>Called once by the native library; returns the dispatcher's function pointer.</summary>
+        public static IntPtr Start()
+        {
+            Application.AddMessageFilter(new KeyFilter());
+            return Marshal.GetFunctionPointerForDelegate(handler);
+        }
+
+        static IntPtr Dispatch(int fn, IntPtr a, IntPtr b, IntPtr c, IntPtr d, IntPtr e, IntPtr f)
+        {
+            try
+            {
+                switch (fn)
+                {
+                    case 1: case 2: return RichEditMessage(a, (int)b, c, d, fn == 1);
+                    case 3: // PostMessage
+                        return Bool((bool)xplat.GetMethod("PostMessage", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public, null,
+                            new[] { typeof(IntPtr), xplat.Assembly.GetType("System.Windows.Forms.Msg"), typeof(IntPtr), typeof(IntPtr) }, null)
+                            .Invoke(null, new object[] { a, Enum.ToObject(xplat.Assembly.GetType("System.Windows.Forms.Msg"), (int)b), c, d }));
+                    case 4: // SetWindowsHookEx: only WH_KEYBOARD_LL (13) has events to deliver
+                        lock (hooks) hooks.Insert(0, new KeyValuePair<IntPtr, HookProc>(new IntPtr(++lastHook), (int)a == 13
+                            ? (HookProc)Marshal.GetDelegateForFunctionPointer(b, typeof(HookProc)) : null));
+                        return new IntPtr(lastHook);
+                    case 5: lock (hooks) return Bool(hooks.RemoveAll(h => h.Key == a) > 0);
+                    case 6: return CallHook(a, (int)b, c, d);
+                    case 7: return Foreground();
+                    case 8:
+                        for (Control child = Control.FromHandle(b); child != null; child = child.Parent)
+                            if (child.Parent != null && child.Parent.Handle == a) return Bool(true);
+                        return IntPtr.Zero;
+                    case 9: return new IntPtr(KeyDown((int)a) ? unchecked((short)0x8000) : 0);
+                    case 10: case 11: return IntPtr.Zero; // LoadLibrary, GetProcAddress: no Windows modules here
+                    case 12: return new IntPtr(0x400000); // GetModuleHandle
+                    case 13: return new IntPtr(Layout.DeviceCaps(a, (int)b));
+                    case 14: return new IntPtr(1); // SetGraphicsMode: the previous mode was GM_COMPATIBLE
+                    case 15: Layout.Transform(a, b); return new IntPtr(1);
+                    case 16: return new IntPtr(Sound.Mci(a == IntPtr.Zero ? "" : Utf8(a), b, (int)c));
+                    case 17: return new IntPtr(Sound.GetVolume(b));
+                    case 18: return new IntPtr(Sound.SetVolume((uint)(long)b));
+                    case 19: return new IntPtr(Sound.Open(a, c, d, (int)f));
+                    case 20: case 21: case 22: return new IntPtr(Sound.Header(a, b, fn));
+                    case 23: case 24: case 25: return new IntPtr(Sound.Control(a, fn));
+                }
+            }
+            catch (Exception ex)
+            {
+                Console.Error.WriteLine("win32 stand-in: " + ex);
+            }
+            return IntPtr.Zero;
+        }
+
+        static IntPtr Bool(bool value) { return new IntPtr(value ? 1 : 0); }
+
+        static IntPtr Foreground()
+        {
+            var active = (IntPtr)xplat.GetMethod("GetActive", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public).Invoke(null, null);
+            Form form = Form.ActiveForm;
+            return active != IntPtr.Zero ? active : form != null ? form.Handle : IntPtr.Zero;
+        }
+
+        /// <summary>GetAsyncKeyState: keys seen going down and not yet up, and the modifiers Mono reports.</summary>
+        static bool KeyDown(int key)
+        {
+            Keys modifiers = Control.ModifierKeys;
+            return (key & 255) == key && down[key] || (key == 16 && (modifiers & Keys.Shift) != 0)
+                || (key == 17 && (modifiers & Keys.Control) != 0) || (key == 18 && (modifiers & Keys.Alt) != 0);
+        }
+
+        /// <summary>Calls the hook after the given one (or the first one for zero); 0 when the chain ends.</summary>
+        static IntPtr CallHook(IntPtr after, int code, IntPtr w, IntPtr l)
+        {
+            HookProc next = null;
+            lock (hooks)
+            {
+                int index = after == IntPtr.Zero ? 0 : hooks.FindIndex(h => h.Key == after) + 1;
+                if (index > 0 || after == IntPtr.Zero)
+                    for (; index < hooks.Count && next == null; index++) next = hooks[index].Value;
+            }
+            return next == null ? IntPtr.Zero : next(code, w, l);
+        }
+
+        /// <summary>Hands each key message to the low-level keyboard hooks as a KBDLLHOOKSTRUCT; a non-zero answer swallows the key.</summary>
+        sealed class KeyFilter : IMessageFilter
+        {
+            public bool PreFilterMessage(ref Message m)
+            {
+                if (m.Msg != 0x100 && m.Msg != 0x101 && m.Msg != 0x104 && m.Msg != 0x105) return false;
+                int key = (int)(long)m.WParam & 255;
+                bool up = m.Msg == 0x101 || m.Msg == 0x105;
+                down[key] = !up;
+                if (hooks.Count == 0) return false;
+                IntPtr data = Marshal.AllocHGlobal(24);
+                try
+                {
+                    Marshal.WriteInt32(data, key);
+                    Marshal.WriteInt32(data, 4, (int)((long)m.LParam >> 16) & 255);
+                    Marshal.WriteInt32(data, 8, (up ? 0x80 : 0) | ((Control.ModifierKeys & Keys.Alt) != 0 ? 0x20 : 0));
+                    Marshal.WriteInt32(data, 12, Environment.TickCount);
+                    Marshal.WriteInt64(data, 16, 0);
+                    return CallHook(IntPtr.Zero, 0, new IntPtr(m.Msg), data) != IntPtr.Zero;
+                }
+                finally { Marshal.FreeHGlobal(data); }
+            }
+        }
+    }
+}

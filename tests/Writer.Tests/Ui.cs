@@ -1,0 +1,120 @@
+/*
+ * Test helpers: runs a test body on its own STA thread with the settings folder in a fresh
+ * temporary folder, opens a main window the way Program does, finds menu items by their English
+ * captions and answers the modal dialogs a command opens.
+ */
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using WriterApp;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Writer.Tests
+{
+    internal static class Ui
+    {
+        /// <summary>Runs body on an STA thread with a fresh settings folder; rethrows its failure.</summary>
+        internal static void Run(Action<string> body)
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "writepad-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            Exception failure = null;
+            var thread = new Thread(() =>
+            {
+                AppSettings.TestFolder = Path.Combine(folder, "settings");
+                // The automatic update check at a window's start must never leave this machine.
+                AppSettings settings = AppSettings.Load();
+                settings.updateDirectory = "http://127.0.0.1:9/writepad/";
+                settings.Save();
+                try { body(folder); }
+                catch (Exception ex) { failure = ex; }
+                finally { foreach (Form form in Application.OpenForms.Cast<Form>().ToArray()) form.Dispose(); }
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            if (!thread.Join(TimeSpan.FromMinutes(4))) throw new TimeoutException("The test body did not finish.");
+            if (failure != null) throw new Exception("Test body failed: " + failure.Message, failure);
+        }
+
+        /// <summary>A main window in English, shown and laid out, registered as Program does it.</summary>
+        internal static WriterForm Window(string path = null, string language = "en")
+        {
+            var form = new WriterForm(path, language);
+            Program.ShowDocument(form);
+            Application.DoEvents();
+            return form;
+        }
+
+        internal static T Field<T>(object target, string name)
+        {
+            return (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(target);
+        }
+
+        internal static object Call(object target, string name, params object[] args)
+        {
+            var method = target.GetType().GetMethods(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)
+                .First(m => m.Name == name && m.GetParameters().Length == args.Length);
+            try { return method.Invoke(target, args); }
+            catch (TargetInvocationException ex) { throw ex.InnerException; }
+        }
+
+        /// <summary>Finds a menu item by the start of its English caption on each level ("&amp;" and the shortcut suffix ignored).</summary>
+        internal static ToolStripMenuItem Menu(WriterForm form, params string[] path)
+        {
+            ToolStripItemCollection items = Field<MenuStrip>(form, "menu").Items;
+            ToolStripMenuItem found = null;
+            foreach (string caption in path)
+            {
+                found = items.OfType<ToolStripMenuItem>().FirstOrDefault(i => i.Text.Replace("&", "").StartsWith(caption, StringComparison.OrdinalIgnoreCase));
+                Assert.True(found != null, "No menu item " + caption);
+                found.ShowDropDown();
+                items = found.DropDownItems;
+            }
+            return found;
+        }
+
+        /// <summary>Clicks a menu item; answer runs on the first modal dialog that opens meanwhile.</summary>
+        internal static void Click(WriterForm form, Action<Form> answer, params string[] path)
+        {
+            ToolStripMenuItem item = Menu(form, path);
+            if (answer != null) OnDialog(answer);
+            item.PerformClick();
+            Application.DoEvents();
+        }
+
+        /// <summary>Runs answer on the next form that opens on this thread (a modal dialog or a window).</summary>
+        internal static void OnDialog(Action<Form> answer)
+        {
+            var before = Application.OpenForms.Cast<Form>().ToArray();
+            var timer = new System.Windows.Forms.Timer { Interval = 100 };
+            int ticks = 0;
+            timer.Tick += (s, e) =>
+            {
+                Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => !before.Contains(f) && f.Visible);
+                if (dialog == null && ++ticks < 100) return;
+                timer.Stop();
+                timer.Dispose();
+                if (dialog != null) answer(dialog);
+            };
+            timer.Start();
+        }
+
+        /// <summary>Waits, pumping messages, until done returns true or the time runs out.</summary>
+        internal static bool Until(Func<bool> done, int milliseconds = 10000)
+        {
+            var start = DateTime.UtcNow;
+            while (!done())
+            {
+                if ((DateTime.UtcNow - start).TotalMilliseconds > milliseconds) return false;
+                Application.DoEvents();
+                Thread.Sleep(20);
+            }
+            return true;
+        }
+    }
+}
