@@ -248,16 +248,16 @@ namespace WriterApp {
 
         /// <summary>
         /// Hides any other open top menu, opens this one and points the cursor at its first
-        /// selectable entry. Closed is detached before it is attached, so reopening the same menu
-        /// never adds a second handler.
+        /// selectable entry. Each handler is detached before it is attached, so reopening the same
+        /// menu never adds a second one.
         /// </summary>
         void OpenMenuDropDown(ToolStripMenuItem item) {
             if (activeTopMenu != null && activeTopMenu != item) activeTopMenu.HideDropDown();
             item.ShowDropDown();
             activeTopMenu = item;
             activeDropDownIndex = FirstSelectable(item.DropDownItems, 0, 1);
-            item.DropDown.KeyDown -= MenuDropDownKeyDown;
-            item.DropDown.PreviewKeyDown -= MenuDropDownPreviewKeyDown;
+            item.DropDown.KeyDown -= MenuDropDownKeyDown; item.DropDown.KeyDown += MenuDropDownKeyDown;
+            item.DropDown.PreviewKeyDown -= MenuDropDownPreviewKeyDown; item.DropDown.PreviewKeyDown += MenuDropDownPreviewKeyDown;
             item.DropDown.Closed -= MenuDropDownClosed;
             item.DropDown.Closed += MenuDropDownClosed;
             item.DropDown.Focus();

@@ -37,32 +37,36 @@ namespace StandIn
             {
                 switch (fn)
                 {
-                    case 1: case 2: return RichEditMessage(a, (int)b, c, d, fn == 1);
+                    case 1: case 2: return RichEditMessage(a, I(b), c, d, fn == 1);
                     case 3: // PostMessage
                         return Bool((bool)xplat.GetMethod("PostMessage", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public, null,
                             new[] { typeof(IntPtr), xplat.Assembly.GetType("System.Windows.Forms.Msg"), typeof(IntPtr), typeof(IntPtr) }, null)
-                            .Invoke(null, new object[] { a, Enum.ToObject(xplat.Assembly.GetType("System.Windows.Forms.Msg"), (int)b), c, d }));
+                            .Invoke(null, new object[] { a, Enum.ToObject(xplat.Assembly.GetType("System.Windows.Forms.Msg"), I(b)), c, d }));
                     case 4: // SetWindowsHookEx: only WH_KEYBOARD_LL (13) has events to deliver
-                        lock (hooks) hooks.Insert(0, new KeyValuePair<IntPtr, HookProc>(new IntPtr(++lastHook), (int)a == 13
-                            ? (HookProc)Marshal.GetDelegateForFunctionPointer(b, typeof(HookProc)) : null));
+                    {
+                        // Mono hands back the caller's own delegate for a pointer made from one.
+                        Delegate proc = I(a) == 13 ? Marshal.GetDelegateForFunctionPointer(b, typeof(HookProc)) : null;
+                        lock (hooks) hooks.Insert(0, new KeyValuePair<IntPtr, HookProc>(new IntPtr(++lastHook), proc as HookProc
+                            ?? (proc == null ? null : (HookProc)((code, w, l) => (IntPtr)proc.DynamicInvoke(code, w, l)))));
                         return new IntPtr(lastHook);
+                    }
                     case 5: lock (hooks) return Bool(hooks.RemoveAll(h => h.Key == a) > 0);
-                    case 6: return CallHook(a, (int)b, c, d);
+                    case 6: return CallHook(a, I(b), c, d);
                     case 7: return Foreground();
                     case 8:
                         for (Control child = Control.FromHandle(b); child != null; child = child.Parent)
                             if (child.Parent != null && child.Parent.Handle == a) return Bool(true);
                         return IntPtr.Zero;
-                    case 9: return new IntPtr(KeyDown((int)a) ? unchecked((short)0x8000) : 0);
+                    case 9: return new IntPtr(KeyDown(I(a)) ? unchecked((short)0x8000) : 0);
                     case 10: case 11: return IntPtr.Zero; // LoadLibrary, GetProcAddress: no Windows modules here
                     case 12: return new IntPtr(0x400000); // GetModuleHandle
-                    case 13: return new IntPtr(Layout.DeviceCaps(a, (int)b));
+                    case 13: return new IntPtr(Layout.DeviceCaps(a, I(b)));
                     case 14: return new IntPtr(1); // SetGraphicsMode: the previous mode was GM_COMPATIBLE
                     case 15: Layout.Transform(a, b); return new IntPtr(1);
-                    case 16: return new IntPtr(Sound.Mci(a == IntPtr.Zero ? "" : Utf8(a), b, (int)c));
+                    case 16: return new IntPtr(Sound.Mci(a == IntPtr.Zero ? "" : Utf8(a), b, I(c)));
                     case 17: return new IntPtr(Sound.GetVolume(b));
                     case 18: return new IntPtr(Sound.SetVolume((uint)(long)b));
-                    case 19: return new IntPtr(Sound.Open(a, c, d, (int)f));
+                    case 19: return new IntPtr(Sound.Open(a, c, d, I(f)));
                     case 20: case 21: case 22: return new IntPtr(Sound.Header(a, b, fn));
                     case 23: case 24: case 25: return new IntPtr(Sound.Control(a, fn));
                 }
@@ -76,10 +80,16 @@ namespace StandIn
 
         static IntPtr Bool(bool value) { return new IntPtr(value ? 1 : 0); }
 
+        /// <summary>An int argument: only the low 32 bits of its register are defined.</summary>
+        internal static int I(IntPtr value) { return unchecked((int)(long)value); }
+
+        /// <summary>The active top-level window, or without a window manager the one holding the focus.</summary>
         static IntPtr Foreground()
         {
-            var active = (IntPtr)xplat.GetMethod("GetActive", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public).Invoke(null, null);
-            Form form = Form.ActiveForm;
+            const BindingFlags Static = BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
+            var active = (IntPtr)xplat.GetMethod("GetActive", Static).Invoke(null, null);
+            Control focused = Control.FromHandle((IntPtr)xplat.GetMethod("GetFocus", Static).Invoke(null, null));
+            Form form = Form.ActiveForm ?? (focused == null ? null : focused.TopLevelControl as Form);
             return active != IntPtr.Zero ? active : form != null ? form.Handle : IntPtr.Zero;
         }
 

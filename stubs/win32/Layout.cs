@@ -26,11 +26,12 @@ namespace StandIn
         [DllImport("gdiplus.dll")] static extern int GdipGetDC(IntPtr graphics, out IntPtr hdc);
         [DllImport("gdiplus.dll")] static extern int GdipReleaseDC(IntPtr graphics, IntPtr hdc);
         [DllImport("gdiplus.dll")] static extern int GdipGetDpiX(IntPtr graphics, out float dpi);
+        [DllImport("libcairo.so.2")] static extern IntPtr cairo_get_target(IntPtr cairo);
+        [DllImport("libcairo.so.2")] static extern int cairo_surface_get_type(IntPtr surface);
 
         static readonly Graphics measure = Graphics.FromImage(new Bitmap(1, 1));
         static readonly StringFormat format = new StringFormat(StringFormat.GenericTypographic) { FormatFlags = StringFormatFlags.MeasureTrailingSpaces | StringFormatFlags.NoWrap };
         static readonly Dictionary<Font, Dictionary<string, float>> widths = new Dictionary<Font, Dictionary<string, float>>();
-        static readonly Dictionary<Font, Font> twipFonts = new Dictionary<Font, Font>();
         static readonly Dictionary<IntPtr, float> transforms = new Dictionary<IntPtr, float>();
         static readonly ConstructorInfo wrap = typeof(Graphics).GetConstructor(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public, null, new[] { typeof(IntPtr) }, null);
 
@@ -40,12 +41,22 @@ namespace StandIn
             measure.TextRenderingHint = TextRenderingHint.AntiAlias;
         }
 
-        /// <summary>GetDeviceCaps: LOGPIXELSX and LOGPIXELSY (88, 90) give the graphics' resolution.</summary>
+        /// <summary>GetDeviceCaps: LOGPIXELSX and LOGPIXELSY (88, 90) give the device's units per inch.</summary>
         internal static int DeviceCaps(IntPtr hdc, int index)
         {
+            return index == 88 || index == 90 ? (int)Math.Round(UnitsPerInch(hdc)) : 0;
+        }
+
+        /// <summary>
+        /// Device units per inch of a libgdiplus graphics: its resolution, except on a printer's
+        /// PostScript or PDF surface, which libgdiplus addresses in points whatever it reports.
+        /// The graphics object starts with its back end and then its cairo context.
+        /// </summary>
+        static float UnitsPerInch(IntPtr hdc)
+        {
             float dpi;
-            if (index != 88 && index != 90) return 0;
-            return GdipGetDpiX(hdc, out dpi) == 0 ? (int)Math.Round(dpi) : 96;
+            int surface = cairo_surface_get_type(cairo_get_target(Marshal.ReadIntPtr(hdc, IntPtr.Size)));
+            return surface == 1 || surface == 2 ? 72 : GdipGetDpiX(hdc, out dpi) == 0 ? dpi : 96;
         }
 
         /// <summary>SetWorldTransform: the scale is kept for the next drawing on that HDC.</summary>
@@ -194,19 +205,21 @@ namespace StandIn
                 // The wrapper shares the caller's native graphics, which only the caller may delete.
                 GC.SuppressFinalize(graphics);
                 GraphicsState saved = graphics.Save();
+                // Drawn in device units with no transform and fonts sized in device units, the one
+                // way libgdiplus places and sizes text alike on every surface; scaled as
+                // SetWorldTransform asked.
                 graphics.PageUnit = GraphicsUnit.Pixel;
+                graphics.PageScale = 1;
                 graphics.ResetTransform();
-                graphics.ScaleTransform(graphics.DpiX / 1440f * scale, graphics.DpiY / 1440f * scale);
                 graphics.TextRenderingHint = TextRenderingHint.AntiAlias;
+                float perInch = UnitsPerInch(hdc), unit = perInch / 1440f * scale;
                 foreach (Line line in lines)
                     foreach (Piece piece in line.Pieces)
                     {
-                        Font font;
-                        if (!twipFonts.TryGetValue(piece.Font, out font))
-                            twipFonts[piece.Font] = font = new Font(piece.Font.FontFamily, piece.Font.SizeInPoints * 20f, piece.Font.Style, GraphicsUnit.Pixel);
+                        Font font = Bridge.MakeFont(piece.Font.Name, piece.Font.SizeInPoints * perInch / 72 * scale, piece.Font.Style, GraphicsUnit.Pixel);
                         using (var brush = new SolidBrush(piece.Color.IsSystemColor || piece.Color.IsEmpty ? box.ForeColor : piece.Color))
-                            graphics.DrawString(text.Substring(piece.Start, piece.End - piece.Start), font, brush, line.X + piece.X,
-                                line.Y + line.Ascent - Twips(piece.Font, piece.Font.FontFamily.GetCellAscent(piece.Font.Style)), format);
+                            graphics.DrawString(text.Substring(piece.Start, piece.End - piece.Start), font, brush, (line.X + piece.X) * unit,
+                                (line.Y + line.Ascent - Twips(piece.Font, piece.Font.FontFamily.GetCellAscent(piece.Font.Style))) * unit, format);
                     }
                 graphics.Restore(saved);
             }

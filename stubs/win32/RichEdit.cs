@@ -44,12 +44,13 @@ namespace StandIn
         static readonly Type lineType = docType.Assembly.GetType("System.Windows.Forms.Line");
         static readonly Type tagType = docType.Assembly.GetType("System.Windows.Forms.LineTag");
         static readonly MethodInfo toTag = docType.GetMethod("CharIndexToLineTag", All), getLine = docType.GetMethod("GetLine", All),
-            lineIndex = docType.GetMethod("LineTagToCharIndex", All);
+            lineIndex = docType.GetMethod("LineTagToCharIndex", All), suspend = docType.GetMethod("SuspendRecalc", All),
+            resume = docType.GetMethod("ResumeRecalc", All);
         static readonly PropertyInfo lineCount = docType.GetProperty("Lines", All), tagLength = tagType.GetProperty("Length", All);
         static readonly FieldInfo lineText = lineType.GetField("text", All), lineTags = lineType.GetField("tags", All),
             lineNo = lineType.GetField("line_no", All), lineAlign = lineType.GetField("alignment", All),
             tagFont = tagType.GetField("font", All), tagColor = tagType.GetField("color", All),
-            tagStart = tagType.GetField("start", All), tagNext = tagType.GetField("next", All);
+            tagStart = tagType.GetField("start", All), tagNext = tagType.GetField("next", All), charCount = docType.GetField("char_count", All);
 
         static object LineAt(object doc, int index)
         {
@@ -58,8 +59,8 @@ namespace StandIn
             return args[1];
         }
 
-        /// <summary>The formatting runs covering [start, end), adjacent identical runs merged.</summary>
-        internal static List<Run> Runs(RichTextBox box, int start, int end)
+        /// <summary>The formatting runs covering [start, end), adjacent identical runs merged; with first, only the first run.</summary>
+        internal static List<Run> Runs(RichTextBox box, int start, int end, bool first = false)
         {
             var runs = new List<Run>();
             if (start >= end) return runs;
@@ -83,6 +84,7 @@ namespace StandIn
                         merged.End = e;
                         runs[last] = merged;
                     }
+                    else if (first && runs.Count > 0) return runs;
                     else runs.Add(new Run { Start = s, End = e, Font = font, Color = color });
                 }
                 lineStart += ((StringBuilder)lineText.GetValue(line)).Length;
@@ -100,7 +102,20 @@ namespace StandIn
         /// <summary>The alignment Mono shows for the line holding index.</summary>
         internal static HorizontalAlignment Alignment(RichTextBox box, int index)
         {
-            return (HorizontalAlignment)lineAlign.GetValue(LineAt(document.GetValue(box), Math.Min(index, box.TextLength)));
+            return (HorizontalAlignment)lineAlign.GetValue(LineAt(document.GetValue(box), index));
+        }
+
+        /// <summary>Holds back Mono's relayout while several runs are formatted, then lays out once.</summary>
+        internal static void Recalc(RichTextBox box, bool hold)
+        {
+            if (hold) suspend.Invoke(document.GetValue(box), null);
+            else resume.Invoke(document.GetValue(box), new object[] { true });
+        }
+
+        /// <summary>Mono's running character count: it moves with every edit, and costs nothing to read.</summary>
+        internal static int Count(RichTextBox box)
+        {
+            return (int)charCount.GetValue(document.GetValue(box));
         }
     }
 
@@ -115,6 +130,7 @@ namespace StandIn
         static int clock;
         readonly WeakReference box;
         bool dirty = true;
+        int count = -1;
         internal string Text = "";
         internal List<string> Texts = new List<string>();
         internal List<Para> Formats = new List<Para>();
@@ -134,7 +150,7 @@ namespace StandIn
             control.TextChanged += delegate { state.dirty = true; };
             // A disposed control keeps its last table, so a control given its text later can still
             // take it over.
-            control.Disposed += delegate { try { state.Sync(); } catch { } };
+            control.Disposed += delegate { try { state.Sync(control); } catch { } };
             recent.Add(state);
             if (recent.Count > 24) recent.RemoveAt(0);
             return state;
@@ -147,11 +163,12 @@ namespace StandIn
         /// and after the edit keep their formats, paragraphs made by the edit take the format of the
         /// paragraph they came from (as Enter does on Windows).
         /// </summary>
-        internal void Sync()
+        internal void Sync(RichTextBox control = null)
         {
-            RichTextBox control = Control;
-            if (control == null || (!dirty && control.TextLength == Text.Length)) return;
+            control = control ?? Control;
+            if (control == null || (!dirty && MonoText.Count(control) == count)) return;
             dirty = false;
+            count = MonoText.Count(control);
             Text = control.Text;
             string[] now = Text.Split('\n');
             int old = Texts.Count, prefix = 0, suffix = 0;
@@ -184,6 +201,9 @@ namespace StandIn
             for (int i = 0; i < Formats.Count && i < source.Formats.Count; i++) Formats[i] = source.Formats[i];
             Stamp = ++clock;
         }
+
+        /// <summary>The control's text length, without Mono's walk over every line.</summary>
+        internal int Length { get { Sync(); return Text.Length; } }
 
         /// <summary>Index of the paragraph holding position.</summary>
         internal int ParagraphAt(int position)
@@ -232,7 +252,7 @@ namespace StandIn
             {
                 case EM_EXSETSEL:
                 {
-                    int min = Marshal.ReadInt32(l), max = Marshal.ReadInt32(l, 4), length = box.TextLength;
+                    int min = Marshal.ReadInt32(l), max = Marshal.ReadInt32(l, 4), length = state.Length;
                     if (min < 0) min = max = box.SelectionStart + box.SelectionLength;
                     if (max < 0 || max > length) max = length;
                     min = Math.Min(min, max);
@@ -245,11 +265,11 @@ namespace StandIn
                 case EM_SETEVENTMASK:
                 {
                     int old = state.EventMask;
-                    state.EventMask = (int)l;
+                    state.EventMask = I(l);
                     return new IntPtr(old);
                 }
-                case EM_GETCHARFORMAT: GetCharFormat(box, (int)w, l); return IntPtr.Zero;
-                case EM_SETCHARFORMAT: return new IntPtr(SetCharFormat(box, (int)w, l) ? 1 : 0);
+                case EM_GETCHARFORMAT: GetCharFormat(box, I(w), l); return IntPtr.Zero;
+                case EM_SETCHARFORMAT: return new IntPtr(SetCharFormat(box, I(w), l) ? 1 : 0);
                 case EM_GETPARAFORMAT: GetParaFormat(box, state, l); return IntPtr.Zero;
                 case EM_SETPARAFORMAT: return new IntPtr(SetParaFormat(box, state, l) ? 1 : 0);
                 case EM_FORMATRANGE: return new IntPtr(Layout.FormatRange(box, state, w != IntPtr.Zero, l));
@@ -280,11 +300,11 @@ namespace StandIn
             return Encoding.UTF8.GetString(bytes);
         }
 
-        internal static Font MakeFont(string face, float size, FontStyle style)
+        internal static Font MakeFont(string face, float size, FontStyle style, GraphicsUnit unit = GraphicsUnit.Point)
         {
-            string key = face + "|" + size + "|" + (int)style;
+            string key = face + "|" + size + "|" + (int)style + "|" + unit;
             Font font;
-            if (!fonts.TryGetValue(key, out font)) fonts[key] = font = new Font(face, size, style);
+            if (!fonts.TryGetValue(key, out font)) fonts[key] = font = new Font(face, size, style, unit);
             return font;
         }
 
@@ -341,7 +361,10 @@ namespace StandIn
             string face = Marshal.PtrToStringUni(l + 26);
             int start = box.SelectionStart, length = box.SelectionLength;
             if (scope == 0) return true;
-            if ((scope & 4) != 0) box.Select(0, box.TextLength);
+            if ((scope & 4) != 0) box.Select(0, BoxState.Of(box).Length);
+            MonoText.Recalc(box, true);
+            try
+            {
             foreach (Run run in SelectionRuns(box, true))
             {
                 FontStyle style = run.Font.Style;
@@ -355,6 +378,8 @@ namespace StandIn
                 if ((mask & CFM_COLOR) != 0)
                     box.SelectionColor = (effects & CFE_AUTOCOLOR) != 0 ? box.ForeColor : ColorTranslator.FromWin32(Marshal.ReadInt32(l, 20));
             }
+            }
+            finally { MonoText.Recalc(box, false); }
             box.Select(start, length);
             return true;
         }

@@ -21,7 +21,7 @@ namespace StandIn
 
         public TomRange Range(int start, int end)
         {
-            int length = box.TextLength;
+            int length = state.Length;
             start = Math.Max(0, Math.Min(start, length));
             return new TomRange(box, state, start, Math.Max(start, Math.Min(end, length)));
         }
@@ -41,17 +41,15 @@ namespace StandIn
         public int Start { get; set; }
         public int End { get; set; }
 
-        /// <summary>For tomCharFormat, grows the range over the runs of identical formatting it touches.</summary>
+        /// <summary>For tomCharFormat, grows the range over the runs of identical formatting it touches (within its paragraph at the start).</summary>
         public int Expand(int unit)
         {
             if (unit != CharFormat) throw new NotSupportedException();
-            int before = End - Start;
-            List<Run> runs = MonoText.Runs(box, 0, box.TextLength);
-            foreach (Run run in runs)
-            {
-                if (run.Start <= Start && Start < run.End) Start = run.Start;
-                if (run.Start < End && End <= run.End) End = run.End;
-            }
+            int before = End - Start, length = state.Length;
+            List<Run> back = MonoText.Runs(box, state.Starts[state.ParagraphAt(Start)], Math.Min(Start + 1, length));
+            if (back.Count > 0) Start = back[back.Count - 1].Start;
+            List<Run> ahead = MonoText.Runs(box, Math.Max(Start, End - 1), length, true);
+            if (ahead.Count > 0) End = Math.Max(End, ahead[0].End);
             return End - Start - before;
         }
 
@@ -59,7 +57,7 @@ namespace StandIn
         {
             get
             {
-                List<Run> runs = MonoText.Runs(box, Start, Math.Max(End, Math.Min(Start + 1, box.TextLength)));
+                List<Run> runs = MonoText.Runs(box, Start, Math.Max(End, Math.Min(Start + 1, state.Length)));
                 return runs.Count == 0 ? new TomFont(box.Font, false, false) : new TomFont(runs[0].Font,
                     runs.Exists(r => r.Font.Name != runs[0].Font.Name), runs.Exists(r => r.Font.SizeInPoints != runs[0].Font.SizeInPoints),
                     runs.ConvertAll(r => r.Font.Style));

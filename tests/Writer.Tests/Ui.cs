@@ -4,6 +4,7 @@
  * captions and answers the modal dialogs a command opens.
  */
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -18,13 +19,32 @@ namespace Writer.Tests
 {
     internal static class Ui
     {
-        /// <summary>Runs body on an STA thread with a fresh settings folder; rethrows its failure.</summary>
+        /// <summary>
+        /// Every test body runs on this one STA thread: under Mono, WindowsFormsSynchronizationContext
+        /// posts (BackgroundWorker and WebClient completions) to the first thread that made a control.
+        /// </summary>
+        private static readonly BlockingCollection<Action> bodies = StartUiThread();
+
+        /// <summary>Dialog answers still waiting; a test's leftovers are dropped when it ends.</summary>
+        private static readonly System.Collections.Generic.List<System.Windows.Forms.Timer> pending = new System.Collections.Generic.List<System.Windows.Forms.Timer>();
+
+        private static BlockingCollection<Action> StartUiThread()
+        {
+            var queue = new BlockingCollection<Action>();
+            var thread = new Thread(() => { foreach (Action next in queue.GetConsumingEnumerable()) next(); }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            return queue;
+        }
+
+        /// <summary>Runs body on the STA test thread with a fresh settings folder; rethrows its failure.</summary>
         internal static void Run(Action<string> body)
         {
             string folder = Path.Combine(Path.GetTempPath(), "writepad-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             Exception failure = null;
-            var thread = new Thread(() =>
+            var done = new ManualResetEventSlim();
+            bodies.Add(() =>
             {
                 AppSettings.TestFolder = Path.Combine(folder, "settings");
                 // The automatic update check at a window's start must never leave this machine.
@@ -33,12 +53,20 @@ namespace Writer.Tests
                 settings.Save();
                 try { body(folder); }
                 catch (Exception ex) { failure = ex; }
-                finally { foreach (Form form in Application.OpenForms.Cast<Form>().ToArray()) form.Dispose(); }
+                finally { foreach (var timer in pending.ToArray()) timer.Dispose(); pending.Clear(); foreach (Form form in Application.OpenForms.Cast<Form>().ToArray()) { if (form.MainMenuStrip != null) CloseMenus(form.MainMenuStrip.Items); form.Dispose(); } Application.DoEvents(); done.Set(); }
             });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            if (!thread.Join(TimeSpan.FromMinutes(4))) throw new TimeoutException("The test body did not finish.");
+            if (!done.Wait(TimeSpan.FromMinutes(4))) throw new TimeoutException("The test body did not finish.");
             if (failure != null) throw new Exception("Test body failed: " + failure.Message, failure);
+        }
+
+        /// <summary>Closes the drop-downs a test left open, so that none paints into the next test.</summary>
+        private static void CloseMenus(ToolStripItemCollection items)
+        {
+            foreach (ToolStripMenuItem item in items.OfType<ToolStripMenuItem>().Where(i => i.HasDropDownItems))
+            {
+                CloseMenus(item.DropDownItems);
+                item.HideDropDown();
+            }
         }
 
         /// <summary>A main window in English, shown and laid out, registered as Program does it.</summary>
@@ -92,6 +120,7 @@ namespace Writer.Tests
         {
             var before = Application.OpenForms.Cast<Form>().ToArray();
             var timer = new System.Windows.Forms.Timer { Interval = 100 };
+            pending.Add(timer);
             int ticks = 0;
             timer.Tick += (s, e) =>
             {
@@ -99,6 +128,7 @@ namespace Writer.Tests
                 if (dialog == null && ++ticks < 100) return;
                 timer.Stop();
                 timer.Dispose();
+                pending.Remove(timer);
                 if (dialog != null) answer(dialog);
             };
             timer.Start();

@@ -1,0 +1,139 @@
+/*
+ * The jobs that rest on the Windows system libraries, run from the main window under the stand-in
+ * in stubs/win32: bold and reading it back (rich-edit character formats and the text object
+ * model), a heading and line spacing through a DOCX save and reopen (paragraph formats), Go to
+ * page (page layout by EM_FORMATRANGE), and voice input when the stand-in has no microphone (waveIn).
+ */
+using System;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using WriterApp;
+using Xunit;
+
+namespace Writer.Tests
+{
+    public class WindowsStandInTests
+    {
+        static string Spoken(WriterForm form) { return Ui.Field<ToolStripItem>(form, "targetLabel").Text; }
+
+        static void Key(WriterForm form, Keys keys) { Ui.Call(form, "ProcessCmdKey", new Message(), keys); }
+
+        static System.Collections.Generic.IEnumerable<Control> All(Control parent)
+        {
+            return parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
+        }
+
+        static void SaveAs(Form dialog, string path)
+        {
+            dialog.Controls.OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
+            dialog.Controls.OfType<Button>().First(b => b.Text.Replace("&", "") == "Save").PerformClick();
+        }
+
+        [Fact]
+        public void CtrlShift1MakesTheSelectionBoldAndShiftF3ReadsItBack()
+        {
+            Ui.Run(folder =>
+            {
+                HistoryRecoveryTests.KeepUpdateCheckLocal();
+                WriterForm form = Ui.Window();
+                RichTextBox editor = Ui.Field<RichTextBox>(form, "editor");
+                editor.Text = "Plain words and more plain words";
+                editor.Select(6, 5);
+                Key(form, Keys.Control | Keys.Shift | Keys.D1);
+                editor.Select(8, 0);
+                Ui.Click(form, null, "File", "Accessibility", "Read formatting at cursor");
+                Assert.Contains("Bold.", Spoken(form));
+                editor.Select(2, 0);
+                Ui.Click(form, null, "File", "Accessibility", "Read formatting at cursor");
+                Assert.Contains("Regular letter.", Spoken(form));
+            });
+        }
+
+        [Fact]
+        public void AHeadingAndOneAndAHalfLineSpacingSurviveADocxSaveAndReopen()
+        {
+            Ui.Run(folder =>
+            {
+                HistoryRecoveryTests.KeepUpdateCheckLocal();
+                string path = Path.Combine(folder, "chapter.docx");
+                WriterForm form = Ui.Window();
+                RichTextBox editor = Ui.Field<RichTextBox>(form, "editor");
+                editor.Text = "Chapter one\nThe body of the chapter.\nA closing line.";
+                editor.SelectAll();
+                Ui.Click(form, null, "Text tools", "Line spacing", "2.0");
+                editor.Select(15, 0);
+                Ui.Click(form, null, "Text tools", "Line spacing", "1.5");
+                editor.Select(0, 0);
+                Key(form, Keys.Control | Keys.D1);
+                Ui.Click(form, dialog => SaveAs(dialog, path), "File", "Save document as");
+                Assert.True(Ui.Until(() => File.Exists(path)), "The document was not saved.");
+
+                WriterForm reopened = Ui.Window(path);
+                RichTextBox text = Ui.Field<RichTextBox>(reopened, "editor");
+                Assert.StartsWith("Chapter one\nThe body", text.Text);
+                text.Select(3, 0);
+                Ui.Click(reopened, null, "File", "Accessibility", "Read formatting at cursor");
+                Assert.Contains("Heading", Spoken(reopened));
+                text.Select(15, 0);
+                Ui.Click(reopened, null, "Text tools", "Line spacing", "Read line spacing");
+                Assert.StartsWith("Line spacing 1.5.", Spoken(reopened));
+                text.Select(40, 0);
+                Ui.Click(reopened, null, "Text tools", "Line spacing", "Read line spacing");
+                Assert.StartsWith("Line spacing 2.0.", Spoken(reopened));
+            });
+        }
+
+        [Fact]
+        public void GoToPageReachesTheSecondPageOfATwoPageText()
+        {
+            Ui.Run(folder =>
+            {
+                HistoryRecoveryTests.KeepUpdateCheckLocal();
+                WriterForm form = Ui.Window();
+                RichTextBox editor = Ui.Field<RichTextBox>(form, "editor");
+                editor.Text = string.Join("\n", Enumerable.Range(1, 40).Select(n => "Paragraph " + n + " is long enough to need a second line on an A4 page at the usual size of body text."));
+                editor.Select(0, 0);
+                int offered = 0;
+                Ui.OnDialog(dialog =>
+                {
+                    var number = All(dialog).OfType<NumericUpDown>().Single();
+                    offered = (int)number.Maximum;
+                    number.Value = 2;
+                    All(dialog).OfType<Button>().First(b => b.DialogResult == DialogResult.OK).PerformClick();
+                });
+                Key(form, Keys.Control | Keys.Shift | Keys.G);
+                Assert.Equal(2, offered);
+                int start = editor.SelectionStart;
+                Assert.InRange(start, 1, editor.TextLength - 1);
+                Assert.True(editor.Text[start - 1] == ' ' || editor.Text[start - 1] == '\n', "Page 2 starts inside a word.");
+                Assert.Equal("Page 2 of 2", Ui.Field<ToolStripItem>(form, "pageStatus").Text);
+            });
+        }
+
+        /// <summary>
+        /// Without a stand-in microphone file there is no input device: voice input says so and
+        /// the window carries on (recording from the file is covered by TranscriptionTests).
+        /// </summary>
+        [Fact]
+        public void VoiceInputWithoutAMicrophoneSaysSoAndTheWindowCarriesOn()
+        {
+            Ui.Run(folder =>
+            {
+                HistoryRecoveryTests.KeepUpdateCheckLocal();
+                Environment.SetEnvironmentVariable("WRITEPAD_STANDIN_MICROPHONE", null);
+                WriterForm form = Ui.Window();
+                AppSettings settings = Ui.Field<AppSettings>(form, "settings");
+                settings.transcriptionService = "groq";
+                settings.cloudConsent.Add("groq");
+                CloudKeys.Set(settings, "groq", "gsk_test");
+                string said = "";
+                Ui.OnDialog(dialog => { said = string.Join(" ", All(dialog).Select(c => c.Text)); dialog.Close(); });
+                Key(form, Keys.Alt | Keys.Shift | Keys.G);
+                Assert.Contains("The microphone is not available", said);
+                Assert.False(Ui.Field<MicrophoneRecorder>(form, "voiceRecorder").IsRecording);
+                Assert.False(Ui.Field<ToolStripMenuItem>(form, "voiceRecordItem").Checked);
+            });
+        }
+    }
+}
