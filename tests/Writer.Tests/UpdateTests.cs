@@ -100,7 +100,7 @@ namespace Writer.Tests
                     CheckForUpdates(form, dialog => dialog.CancelButton);
                     Ui.Click(form, dialog => dialog.AcceptButton.PerformClick(), "Help", "Download and install update 3.5");
                     string arguments = Path.Combine(folder, "data", "Writepad", "Updates", "writepad_setup_3.5.exe.args");
-                    Assert.True(Ui.Until(() => File.Exists(arguments), 30000), "The installer was not started.");
+                    Assert.True(Ui.Until(() => File.Exists(arguments) && new FileInfo(arguments).Length > 0, 30000), "The installer was not started.");
                     Assert.StartsWith("--auto-update " + Process.GetCurrentProcess().Id + " ", File.ReadAllText(arguments));
                     Assert.True(form.IsDisposed, "The window stayed open for the installer.");
                 }
