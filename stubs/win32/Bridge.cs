@@ -3,6 +3,9 @@
  * managed side. libwin32standin.so loads this assembly and calls Bridge.Start once; every entry
  * point of the native library then lands in Dispatch with its id and raw arguments. This file
  * answers the window, keyboard and module calls; RichEdit.cs, Layout.cs and Sound.cs the rest.
+ * Start also patches Mono's RichTextBox where it behaves otherwise than the rich-edit control
+ * (MonoFixes.cs); the program's first rich-edit window loads the bridge (LoadLibrary of
+ * msftedit.dll), so that happens before any RTF passes through a box.
  * The low-level keyboard hook is fed from a message filter that sees this process's key messages.
  */
 using System;
@@ -28,6 +31,8 @@ namespace StandIn
         public static IntPtr Start()
         {
             Application.AddMessageFilter(new KeyFilter());
+            try { MonoFixes.Apply(); }
+            catch (Exception ex) { Console.Error.WriteLine("win32 stand-in: rich-edit fixes not applied: " + ex); }
             return Marshal.GetFunctionPointerForDelegate(handler);
         }
 
@@ -83,13 +88,19 @@ namespace StandIn
         /// <summary>An int argument: only the low 32 bits of its register are defined.</summary>
         internal static int I(IntPtr value) { return unchecked((int)(long)value); }
 
-        /// <summary>The active top-level window, or without a window manager the one holding the focus.</summary>
+        /// <summary>
+        /// The active top-level window, or without a window manager the one holding the focus; a
+        /// menu drop-down counts as the window whose menu it belongs to, as on Windows.
+        /// </summary>
         static IntPtr Foreground()
         {
             const BindingFlags Static = BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
             var active = (IntPtr)xplat.GetMethod("GetActive", Static).Invoke(null, null);
             Control focused = Control.FromHandle((IntPtr)xplat.GetMethod("GetFocus", Static).Invoke(null, null));
-            Form form = Form.ActiveForm ?? (focused == null ? null : focused.TopLevelControl as Form);
+            Control top = focused == null ? null : focused.TopLevelControl ?? focused;
+            for (var dropDown = top as ToolStripDropDown; dropDown != null && dropDown.OwnerItem != null; dropDown = top as ToolStripDropDown)
+                top = dropDown.OwnerItem.Owner;
+            Form form = Form.ActiveForm ?? (top == null ? null : top.FindForm());
             return active != IntPtr.Zero ? active : form != null ? form.Handle : IntPtr.Zero;
         }
 

@@ -5,7 +5,8 @@
  * Mono's RichTextBox lacks (line spacing, space before and after, justify) is kept in a side table
  * per control and paragraph; the table follows edits, and a control whose whole text came from
  * another one (an RTF copy, a document loaded in a hidden box) takes over that control's table.
- * EM_GETOLEINTERFACE hands out a small text object model (Tom.cs) over the same data.
+ * EM_GETOLEINTERFACE hands out a small text object model (Tom.cs) over the same data; EM_SETRECT
+ * and EM_SETTARGETDEVICE set the text margins and the wrapping width (MonoFixes.cs).
  */
 using System;
 using System.Collections.Generic;
@@ -234,9 +235,9 @@ namespace StandIn
 
     public static partial class Bridge
     {
-        const int EM_REPLACESEL = 0x00C2, EM_EXSETSEL = 0x0437, EM_GETCHARFORMAT = 0x043A, EM_GETOLEINTERFACE = 0x043C,
-            EM_GETPARAFORMAT = 0x043D, EM_FORMATRANGE = 0x0439, EM_SETCHARFORMAT = 0x0444, EM_SETEVENTMASK = 0x0445,
-            EM_SETPARAFORMAT = 0x0447, EM_GETTEXTEX = 0x045E;
+        const int EM_SETRECT = 0x00B3, EM_REPLACESEL = 0x00C2, EM_EXSETSEL = 0x0437, EM_GETCHARFORMAT = 0x043A,
+            EM_GETOLEINTERFACE = 0x043C, EM_GETPARAFORMAT = 0x043D, EM_FORMATRANGE = 0x0439, EM_SETCHARFORMAT = 0x0444,
+            EM_SETEVENTMASK = 0x0445, EM_SETPARAFORMAT = 0x0447, EM_SETTARGETDEVICE = 0x0448, EM_GETTEXTEX = 0x045E;
         const int CFM_BOLD = 1, CFM_ITALIC = 2, CFM_UNDERLINE = 4, CFM_STRIKEOUT = 8, CFM_CHARSET = 0x08000000,
             CFM_FACE = 0x20000000, CFM_COLOR = 0x40000000, CFM_SIZE = unchecked((int)0x80000000), CFE_AUTOCOLOR = 0x40000000;
         const int PFM_SPACEBEFORE = 0x40, PFM_SPACEAFTER = 0x80, PFM_LINESPACING = 0x100, PFM_ALIGNMENT = 8;
@@ -259,6 +260,8 @@ namespace StandIn
                     box.Select(min, max - min);
                     return new IntPtr(max);
                 }
+                case EM_SETRECT: MonoFixes.SetRect(box, l); return IntPtr.Zero;
+                case EM_SETTARGETDEVICE: MonoFixes.SetLineWidth(box, w, I(l)); return new IntPtr(1);
                 case EM_REPLACESEL:
                     box.SelectedText = l == IntPtr.Zero ? "" : unicode ? Marshal.PtrToStringUni(l) : Utf8(l);
                     return IntPtr.Zero;

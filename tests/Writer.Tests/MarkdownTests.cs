@@ -192,7 +192,7 @@ namespace Writer.Tests
             });
         }
 
-        [Fact(Skip = "Mono's RichTextBox writes letters past Latin-1 wrongly into RTF; the Windows stand-in is being taught to write them")]
+        [Fact]
         public void MarkdownFileOpensInMarkdownModeWithItsHeadingsAndSavesAsMarkdown()
         {
             Ui.Run(folder =>

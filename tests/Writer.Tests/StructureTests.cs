@@ -220,7 +220,7 @@ namespace Writer.Tests
             });
         }
 
-        [Fact(Skip = "Mono's RichTextBox reads the final \\par of RTF as one more empty line, so DocumentMemory.Restore never finds the saved text again and a reopened document comes back without its bookmarks")]
+        [Fact]
         public void F5AfterReopeningGoesBackToTheBookmark()
         {
             Ui.Run(folder =>
@@ -242,6 +242,7 @@ namespace Writer.Tests
                 Key(reopened, Keys.F5);
                 Assert.Equal(11, Editor(reopened).SelectionStart);
                 Assert.StartsWith("Bookmark: ", Status(reopened));
+                Editor(reopened).Select(0, 0);
                 Key(reopened, Keys.F5);
                 Assert.Equal(2, Meta(reopened).bookmarks.Count);
             });

@@ -23,7 +23,7 @@ namespace Writer.Tests
         /// Every test body runs on this one STA thread: under Mono, WindowsFormsSynchronizationContext
         /// posts (BackgroundWorker and WebClient completions) to the first thread that made a control.
         /// </summary>
-        private static readonly BlockingCollection<Action> bodies = StartUiThread();
+        private static BlockingCollection<Action> bodies = StartUiThread();
 
         /// <summary>Dialog answers still waiting; a test's leftovers are dropped when it ends.</summary>
         private static readonly System.Collections.Generic.List<System.Windows.Forms.Timer> pending = new System.Collections.Generic.List<System.Windows.Forms.Timer>();
@@ -55,7 +55,12 @@ namespace Writer.Tests
                 catch (Exception ex) { failure = ex; }
                 finally { foreach (var timer in pending.ToArray()) timer.Dispose(); pending.Clear(); foreach (Form form in Application.OpenForms.Cast<Form>().ToArray()) { if (form.MainMenuStrip != null) CloseMenus(form.MainMenuStrip.Items); form.Dispose(); } Application.DoEvents(); done.Set(); }
             });
-            if (!done.Wait(TimeSpan.FromMinutes(4))) throw new TimeoutException("The test body did not finish.");
+            if (!done.Wait(TimeSpan.FromMinutes(4)))
+            {
+                // The stuck thread is left behind; the tests after this one get a thread of their own.
+                bodies = StartUiThread();
+                throw new TimeoutException("The test body did not finish.");
+            }
             if (failure != null) throw new Exception("Test body failed: " + failure.Message, failure);
         }
 

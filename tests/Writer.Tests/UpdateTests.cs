@@ -34,22 +34,22 @@ namespace Writer.Tests
         public UpdateTests(UpdateFiles files) { this.files = files; }
 
         /// <summary>
-        /// Starts the stand-in server on a free loopback port over an empty site folder, points the
-        /// settings at it and opens a window; once the window's own start-up check has ended, the
-        /// update files are put in the site.
+        /// Opens a window and lets its own start-up check end against the closed loopback port that
+        /// Ui.Run sets; then starts the stand-in server on a free loopback port over a site folder
+        /// holding the update files and points the settings at it.
         /// </summary>
         private WriterForm WindowWithServer(string folder, out Process server)
         {
+            WriterForm form = Ui.Window();
+            Ui.Until(() => false, 1500);
+            Ui.Until(() => { var worker = Ui.Field<BackgroundWorker>(form, "updateWorker"); return worker == null || !worker.IsBusy; });
             string site = Path.Combine(folder, "site");
             Directory.CreateDirectory(site);
+            foreach (string file in Directory.GetFiles(files.Folder)) File.Copy(file, Path.Combine(site, Path.GetFileName(file)));
             server = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(files.Stubs, "server.py") + "\" \"" + site + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
             AppSettings settings = AppSettings.Load();
             settings.updateDirectory = "http://127.0.0.1:" + server.StandardOutput.ReadLine().Trim() + "/";
             settings.Save();
-            WriterForm form = Ui.Window();
-            Ui.Until(() => false, 1000);
-            Ui.Until(() => { var worker = Ui.Field<BackgroundWorker>(form, "updateWorker"); return worker == null || !worker.IsBusy; });
-            foreach (string file in Directory.GetFiles(files.Folder)) File.Copy(file, Path.Combine(site, Path.GetFileName(file)));
             return form;
         }
 

@@ -2,7 +2,10 @@
  * The jobs that rest on the Windows system libraries, run from the main window under the stand-in
  * in stubs/win32: bold and reading it back (rich-edit character formats and the text object
  * model), a heading and line spacing through a DOCX save and reopen (paragraph formats), Go to
- * page (page layout by EM_FORMATRANGE), and voice input when the stand-in has no microphone (waveIn).
+ * page (page layout by EM_FORMATRANGE), voice input when the stand-in has no microphone (waveIn),
+ * and where the rich-edit control must behave otherwise than Mono's RichTextBox: letters past
+ * Latin-1 through the RTF every opened document passes, selections across line breaks, undo,
+ * page breaks ending a display line, the text margins, and the menu keys while a menu is open.
  */
 using System;
 using System.IO;
@@ -28,6 +31,20 @@ namespace Writer.Tests
         {
             dialog.Controls.OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
             dialog.Controls.OfType<Button>().First(b => b.Text.Replace("&", "") == "Save").PerformClick();
+        }
+
+        static void OpenFile(Form dialog, string path)
+        {
+            All(dialog).OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
+            All(dialog).OfType<Button>().First(b => b.Text.Replace("&", "") == "Open").PerformClick();
+        }
+
+        /// <summary>A key going down (or up) as the window's message loop hands it on.</summary>
+        static void Press(Keys key, bool up = false)
+        {
+            bool system = (Control.ModifierKeys & Keys.Alt) != 0 || key == Keys.Menu;
+            Message message = Message.Create(IntPtr.Zero, (up ? 0x101 : 0x100) + (system ? 4 : 0), new IntPtr((int)key), IntPtr.Zero);
+            Application.FilterMessage(ref message);
         }
 
         [Fact]
@@ -133,6 +150,124 @@ namespace Writer.Tests
                 Assert.Contains("The microphone is not available", said);
                 Assert.False(Ui.Field<MicrophoneRecorder>(form, "voiceRecorder").IsRecording);
                 Assert.False(Ui.Field<ToolStripMenuItem>(form, "voiceRecordItem").Checked);
+            });
+        }
+
+        [Fact]
+        public void AnOpenedTextFileKeepsItsCroatianAndSerbianLetters()
+        {
+            Ui.Run(folder =>
+            {
+                HistoryRecoveryTests.KeepUpdateCheckLocal();
+                string path = Path.Combine(folder, "pismo.txt");
+                File.WriteAllText(path, "Važno: čćšđž ČĆŠĐŽ\nĐurđevdan – „citat“ € {x} \\ kraj");
+                WriterForm form = Ui.Window();
+                Ui.Click(form, dialog => OpenFile(dialog, path), "File", "Open document");
+                Assert.Equal(File.ReadAllText(path), Ui.Field<RichTextBox>(form, "editor").Text);
+            });
+        }
+
+        [Fact]
+        public void CtrlShift1OnASelectionAcrossLineBreaksBoldsOnlyTheSelection()
+        {
+            Ui.Run(folder =>
+            {
+                HistoryRecoveryTests.KeepUpdateCheckLocal();
+                WriterForm form = Ui.Window();
+                RichTextBox editor = Ui.Field<RichTextBox>(form, "editor");
+                editor.Text = "ab\ncd\nefg";
+                editor.Select(1, 6);
+                Key(form, Keys.Control | Keys.Shift | Keys.D1);
+                editor.Select(4, 0);
+                Ui.Click(form, null, "File", "Accessibility", "Read formatting at cursor");
+                Assert.Contains("Bold.", Spoken(form));
+                editor.Select(8, 0);
+                Ui.Click(form, null, "File", "Accessibility", "Read formatting at cursor");
+                Assert.Contains("Regular letter.", Spoken(form));
+            });
+        }
+
+        [Fact]
+        public void UndoGivesTheTextBackAfterANewPageAtTheStartAndAfterCuttingAWord()
+        {
+            Ui.Run(folder =>
+            {
+                HistoryRecoveryTests.KeepUpdateCheckLocal();
+                WriterForm form = Ui.Window();
+                RichTextBox editor = Ui.Field<RichTextBox>(form, "editor");
+                editor.Text = "Plain words\nSecond line";
+                editor.Select(0, 0);
+                Key(form, Keys.Control | Keys.Enter);
+                Assert.Equal("\fPlain words\nSecond line", editor.Text);
+                Ui.Click(form, null, "Edit", "Undo");
+                Assert.Equal("Plain words\nSecond line", editor.Text);
+                editor.Select(6, 5);
+                Ui.Click(form, null, "Edit", "Cut");
+                Assert.Equal("Plain \nSecond line", editor.Text);
+                Ui.Click(form, null, "Edit", "Undo");
+                Assert.Equal("Plain words\nSecond line", editor.Text);
+            });
+        }
+
+        [Fact]
+        public void CtrlEnterTwiceShowsPageThreeOfThree()
+        {
+            Ui.Run(folder =>
+            {
+                HistoryRecoveryTests.KeepUpdateCheckLocal();
+                WriterForm form = Ui.Window();
+                RichTextBox editor = Ui.Field<RichTextBox>(form, "editor");
+                editor.Text = "First page";
+                editor.Select(editor.TextLength, 0);
+                Key(form, Keys.Control | Keys.Enter);
+                Key(form, Keys.Control | Keys.Enter);
+                ToolStripItem status = Ui.Field<ToolStripItem>(form, "pageStatus");
+                Assert.True(Ui.Until(() => status.Text == "Page 3 of 3"), status.Text);
+            });
+        }
+
+        [Fact]
+        public void ContinuousViewKeepsAMarginOnBothSidesOfTheText()
+        {
+            Ui.Run(folder =>
+            {
+                HistoryRecoveryTests.KeepUpdateCheckLocal();
+                WriterForm form = Ui.Window();
+                RichTextBox editor = Ui.Field<RichTextBox>(form, "editor");
+                editor.Text = string.Join(" ", Enumerable.Repeat("A long paragraph that runs across the window.", 20));
+                Ui.Click(form, null, "Review", "Word wrap");
+                int quarterInch;
+                using (var graphics = editor.CreateGraphics()) quarterInch = (int)graphics.DpiX / 4;
+                int top = editor.GetPositionFromCharIndex(0).Y, offset = 0;
+                Assert.InRange(editor.GetPositionFromCharIndex(0).X, quarterInch - 2, editor.ClientSize.Width);
+                for (; editor.GetPositionFromCharIndex(offset).Y == top; offset++)
+                    Assert.True(editor.GetPositionFromCharIndex(offset).X < editor.ClientSize.Width - quarterInch + 2, "The text reaches the right edge.");
+                Assert.InRange(offset, 10, editor.TextLength - 1);
+            });
+        }
+
+        [Fact]
+        public void AltAndALetterOpenAnotherMenuWhileOneIsOpen()
+        {
+            Ui.Run(folder =>
+            {
+                HistoryRecoveryTests.KeepUpdateCheckLocal();
+                WriterForm form = Ui.Window();
+                MenuStrip menu = Ui.Field<MenuStrip>(form, "menu");
+                var file = (ToolStripMenuItem)menu.Items[0];
+                var edit = (ToolStripMenuItem)menu.Items[1];
+                Press(Keys.Menu);
+                Press(Keys.F);
+                Press(Keys.F, true);
+                Press(Keys.Menu, true);
+                Assert.True(Ui.Until(() => file.DropDown.Visible), "Alt+F did not open the File menu.");
+                file.DropDown.Focus();
+                Application.DoEvents();
+                Press(Keys.Menu);
+                Press(Keys.E);
+                Press(Keys.E, true);
+                Press(Keys.Menu, true);
+                Assert.True(Ui.Until(() => edit.DropDown.Visible && !file.DropDown.Visible), "Alt+E did not move from the File menu to the Edit menu.");
             });
         }
     }

@@ -1,0 +1,259 @@
+/*
+ * Stand-in for the Windows rich-edit control (RICHEDIT50W in msftedit.dll) where Mono's managed
+ * RichTextBox, which the program gets in its place, behaves otherwise: patched at run time with
+ * Harmony as soon as the bridge loads (the main editor and every hidden box load it when their
+ * window is made, before any RTF passes through them).
+ * - RTF written: letters past Latin-1 as \uN with an ANSI fallback, not Mono's invalid \'17E;
+ *   characters of code page 1252 as \'hh of that code page; a form feed as \page.
+ * - RTF read: \page gives a form feed, and the last \par of a whole document closes the final
+ *   paragraph instead of adding an empty one, so a document keeps its text through Rtf.
+ * - SelectionLength counts a line break inside the selection once, as SelectedText does.
+ * - Undo of an insertion removes the inserted text and nothing more, and replacing the selection
+ *   leaves the caret after the new text also where the new text made its line wrap.
+ * - Lines wrap after a form feed, at the right edge of the formatting rectangle (EM_SETRECT) and
+ *   at the line width of the target device (EM_SETTARGETDEVICE).
+ */
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Reflection;
+using System.Reflection.Emit;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Windows.Forms;
+using HarmonyLib;
+
+namespace StandIn
+{
+    internal static class MonoFixes
+    {
+        const BindingFlags All = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
+        const int MinorPage = 0x7a;
+        static readonly Type docType = typeof(TextBoxBase).Assembly.GetType("System.Windows.Forms.Document");
+        static readonly Type lineType = docType.Assembly.GetType("System.Windows.Forms.Line");
+        static readonly FieldInfo document = typeof(TextBoxBase).GetField("document", All);
+        static readonly FieldInfo viewport = docType.GetField("viewport_width", All), wraps = docType.GetField("wrap", All),
+            leftMargin = docType.GetField("left_margin", All), topMargin = docType.GetField("top_margin", All),
+            rightMargin = docType.GetField("right_margin", All), lineText = lineType.GetField("text", All), lineNo = lineType.GetField("line_no", All),
+            lineEnding = lineType.GetField("ending", All);
+        static readonly FieldInfo selectionStart = docType.GetField("selection_start", All), selectionEnd = docType.GetField("selection_end", All),
+            owner = docType.GetField("owner", All);
+        static readonly Type markerType = selectionStart.FieldType;
+        static readonly FieldInfo markerLine = markerType.GetField("line", All), markerPos = markerType.GetField("pos", All);
+        static readonly MethodInfo getLine = docType.GetMethod("GetLine", All, null, new[] { typeof(int) }, null),
+            combine = docType.GetMethod("Combine", All, null, new[] { typeof(int), typeof(int) }, null),
+            positionCaret = docType.GetMethod("PositionCaret", All, null, new[] { lineType, typeof(int) }, null),
+            toCaret = docType.GetMethod("SetSelectionToCaret", All), charIndex = docType.GetMethod("LineTagToCharIndex", All),
+            updateMargins = docType.GetMethod("UpdateMargins", All), calculate = typeof(TextBoxBase).GetMethod("CalculateDocument", All);
+        static readonly PropertyInfo lineCount = docType.GetProperty("Lines", All);
+        static PropertyInfo minor;
+        static readonly Encoding ansi = Encoding.GetEncoding(1252, EncoderFallback.ExceptionFallback, DecoderFallback.ExceptionFallback);
+
+        /// <summary>The format rectangle and target line width a box was given; Line 0 wraps to the window.</summary>
+        sealed class Wrap { public int Left, Right, Line; }
+        static readonly ConditionalWeakTable<object, Wrap> wrapping = new ConditionalWeakTable<object, Wrap>();
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal static void Apply()
+        {
+            var harmony = new Harmony("writepad.standin.richedit");
+            Func<string, HarmonyMethod> own = name => new HarmonyMethod(typeof(MonoFixes).GetMethod(name, All));
+            harmony.Patch(AccessTools.Method(typeof(RichTextBox), "EmitRTFText"), own("WriteText"));
+            harmony.Patch(AccessTools.Method(typeof(RichTextBox), "SpecialChar"), own("ReadSpecial"));
+            harmony.Patch(AccessTools.PropertySetter(typeof(RichTextBox), "Rtf"), postfix: own("CloseLastParagraph"));
+            harmony.Patch(AccessTools.Method(docType, "SelectionLength"), own("SelectionLength"));
+            harmony.Patch(AccessTools.Method(docType, "ReplaceSelection"), own("StartBefore"), own("CaretAfter"));
+            Type undo = docType.Assembly.GetType("System.Windows.Forms.UndoManager");
+            harmony.Patch(AccessTools.Method(undo, "Undo"), transpiler: own("UndoInsertion"));
+            harmony.Patch(AccessTools.Method(undo, "Insert", new[] { lineType, typeof(int), lineType, typeof(bool) }), transpiler: own("UndoDeletion"));
+            harmony.Patch(AccessTools.Method(lineType, "RecalculateLine", new[] { typeof(Graphics), docType, typeof(bool) }), transpiler: own("WrapWidth"));
+        }
+
+        /// <summary>Writes a run of text into RTF as the rich-edit control does.</summary>
+        static bool WriteText(StringBuilder rtf, string text)
+        {
+            foreach (char c in text)
+            {
+                if (c == '\\' || c == '{' || c == '}') rtf.Append('\\').Append(c);
+                else if (c == '\f') rtf.Append("\\page ");
+                else if (c < 0x80) rtf.Append(c);
+                else
+                {
+                    byte[] code = null;
+                    try { code = ansi.GetBytes(c.ToString()); if (ansi.GetString(code) != c.ToString()) code = null; }
+                    catch (ArgumentException) { }
+                    if (code != null && code.Length == 1) rtf.Append("\\'").Append(code[0].ToString("x2"));
+                    else rtf.Append("\\u").Append((short)c).Append(Fallback(c));
+                }
+            }
+            return false;
+        }
+
+        /// <summary>The plain letter a reader without Unicode shows instead: č gives c, others '?'.</summary>
+        static char Fallback(char c)
+        {
+            char first = char.IsSurrogate(c) ? '?' : c.ToString().Normalize(NormalizationForm.FormD)[0];
+            return first < 0x80 && char.IsLetter(first) ? first : '?';
+        }
+
+        /// <summary>\page becomes a form feed in the text (Mono starts a paragraph).</summary>
+        static bool ReadSpecial(object rtf, StringBuilder ___rtf_line)
+        {
+            if (minor == null) minor = rtf.GetType().GetProperty("Minor", All);
+            if ((int)minor.GetValue(rtf, null) != MinorPage) return true;
+            ___rtf_line.Append('\f');
+            return false;
+        }
+
+        /// <summary>
+        /// A whole document read from RTF: Mono turns its last \par into an empty line of its own,
+        /// where the control merges it into the document's final paragraph mark.
+        /// </summary>
+        static void CloseLastParagraph(RichTextBox __instance)
+        {
+            object doc = document.GetValue(__instance);
+            int lines = (int)lineCount.GetValue(doc, null);
+            if (lines < 2 || Text(getLine.Invoke(doc, new object[] { lines })).Length > 0) return;
+            combine.Invoke(doc, new object[] { lines - 1, lines });
+            positionCaret.Invoke(doc, new[] { getLine.Invoke(doc, new object[] { 1 }), 0 });
+            toCaret.Invoke(doc, new object[] { true });
+            if (__instance.IsHandleCreated) calculate.Invoke(__instance, null);
+        }
+
+        /// <summary>Mono adds every line end inside the selection twice; each line's text already holds its end.</summary>
+        static bool SelectionLength(object __instance, ref int __result)
+        {
+            object start = selectionStart.GetValue(__instance), end = selectionEnd.GetValue(__instance);
+            object first = markerLine.GetValue(start), last = markerLine.GetValue(end);
+            int length = (int)markerPos.GetValue(end) - (int)markerPos.GetValue(start);
+            for (int n = (int)lineNo.GetValue(first); n < (int)lineNo.GetValue(last); n++) length += Text(getLine.Invoke(__instance, new object[] { n })).Length;
+            __result = length;
+            return false;
+        }
+
+        /// <summary>Where the selection starts before it is replaced.</summary>
+        static void StartBefore(object __instance, out int __state)
+        {
+            object start = selectionStart.GetValue(__instance);
+            __state = (int)charIndex.Invoke(__instance, new[] { markerLine.GetValue(start), markerPos.GetValue(start) });
+        }
+
+        /// <summary>
+        /// Replacing the selection leaves the caret after the new text (or the new text selected),
+        /// also when the new text made its line wrap: Mono places it before the wrap and leaves it
+        /// a character short.
+        /// </summary>
+        static void CaretAfter(object __instance, string s, bool select_new, int __state)
+        {
+            var box = (TextBoxBase)owner.GetValue(__instance);
+            int start = __state + (select_new ? 0 : s.Length), length = select_new ? s.Length : 0;
+            if (box.SelectionStart != start || box.SelectionLength != length) box.Select(start, length);
+        }
+
+        static StringBuilder Text(object line) { return (StringBuilder)lineText.GetValue(line); }
+
+        /// <summary>Undoing an inserted string deletes its length, not one character more.</summary>
+        static IEnumerable<CodeInstruction> UndoInsertion(IEnumerable<CodeInstruction> instructions)
+        {
+            var code = new List<CodeInstruction>(instructions);
+            for (int i = 0; i + 3 < code.Count; i++)
+                if (code[i].Calls(AccessTools.PropertyGetter(typeof(string), "Length")) && code[i + 1].opcode == OpCodes.Ldc_I4_1
+                    && code[i + 2].opcode == OpCodes.Add && code[i + 3].operand is MethodInfo && ((MethodInfo)code[i + 3].operand).Name == "DeleteMultiline")
+                {
+                    code[i + 1].opcode = OpCodes.Nop;
+                    code[i + 2].opcode = OpCodes.Nop;
+                }
+            return code;
+        }
+
+        /// <summary>Undoing a deletion within one line joins the line it split, as Rejoin does.</summary>
+        static IEnumerable<CodeInstruction> UndoDeletion(IEnumerable<CodeInstruction> instructions)
+        {
+            var code = new List<CodeInstruction>(instructions);
+            int join = code.FindIndex(c => c.Calls(combine));
+            if (join >= 0) code[join] = new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(MonoFixes), "Rejoin")).MoveLabelsFrom(code[join]);
+            return code;
+        }
+
+        /// <summary>
+        /// Joins a line split for an undone deletion: the first half kept its line-end kind but
+        /// not the line-end character, which Mono's Combine would cut off as a letter.
+        /// </summary>
+        static void Rejoin(object doc, int first, int second)
+        {
+            lineEnding.SetValue(getLine.Invoke(doc, new object[] { first }), Enum.ToObject(lineEnding.FieldType, 1));
+            combine.Invoke(doc, new object[] { first, second });
+        }
+
+        /// <summary>Line wrapping asks WrapAt for the width it compares each line against.</summary>
+        static IEnumerable<CodeInstruction> WrapWidth(IEnumerable<CodeInstruction> instructions)
+        {
+            var code = new List<CodeInstruction>(instructions);
+            int measure = code.FindIndex(c => c.operand is MethodInfo && ((MethodInfo)c.operand).Name == "SizeOfPosition");
+            if (measure < 1) return code;
+            CodeInstruction position = code[measure - 1];
+            var result = new List<CodeInstruction>();
+            foreach (CodeInstruction c in code)
+            {
+                result.Add(c);
+                if (!c.LoadsField(viewport)) continue;
+                // The window width is on the stack; the document's wrap flag and the line follow.
+                result.Add(new CodeInstruction(OpCodes.Ldarg_2));
+                result.Add(new CodeInstruction(OpCodes.Ldfld, wraps));
+                result.Add(new CodeInstruction(OpCodes.Ldarg_2));
+                result.Add(new CodeInstruction(OpCodes.Ldarg_0));
+                result.Add(new CodeInstruction(OpCodes.Ldfld, lineText));
+                result.Add(new CodeInstruction(position.opcode, position.operand));
+                result.Add(new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(MonoFixes), "WrapAt")));
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// The width a line of a document may reach before it wraps at pos: none right after a
+        /// form feed that does not end the paragraph, else the target line width after the left
+        /// margin, the formatting rectangle's right edge, or the window's width.
+        /// </summary>
+        static int WrapAt(int window, bool wrapped, object doc, StringBuilder text, int pos)
+        {
+            // Checked at the character after the form feed: the line is then split before it.
+            if (wrapped && pos > 0 && text[pos - 1] == '\f' && text[pos] != '\n' && text[pos] != '\r') return int.MinValue / 2;
+            Wrap wrap;
+            if (!wrapping.TryGetValue(doc, out wrap)) return window;
+            return wrap.Line > 0 ? wrap.Left + wrap.Line : window - wrap.Right;
+        }
+
+        /// <summary>EM_SETRECT: the text keeps rect's left, top and right edges from the client area; no rect restores the default.</summary>
+        internal static void SetRect(RichTextBox box, IntPtr rect)
+        {
+            object doc = document.GetValue(box);
+            Wrap wrap = wrapping.GetOrCreateValue(doc);
+            if (rect == IntPtr.Zero) updateMargins.Invoke(doc, null);
+            else
+            {
+                leftMargin.SetValue(doc, Marshal.ReadInt32(rect));
+                topMargin.SetValue(doc, Marshal.ReadInt32(rect, 4));
+                rightMargin.SetValue(doc, Math.Max(0, box.ClientSize.Width - Marshal.ReadInt32(rect, 8)));
+            }
+            wrap.Left = (int)leftMargin.GetValue(doc);
+            wrap.Right = rect == IntPtr.Zero ? 0 : (int)rightMargin.GetValue(doc);
+            if (box.IsHandleCreated) calculate.Invoke(box, null);
+        }
+
+        /// <summary>
+        /// EM_SETTARGETDEVICE: a line width in twips wraps every line there, measured on the
+        /// device; 0 wraps to the window and 1 not at all.
+        /// </summary>
+        internal static void SetLineWidth(RichTextBox box, IntPtr hdc, int twips)
+        {
+            object doc = document.GetValue(box);
+            Wrap wrap = wrapping.GetOrCreateValue(doc);
+            float perInch = hdc == IntPtr.Zero ? 96 : Layout.DeviceCaps(hdc, 88);
+            wrap.Left = (int)leftMargin.GetValue(doc);
+            wrap.Line = twips > 1 ? Math.Max(1, (int)Math.Round(twips * perInch / 1440)) : 0;
+            wraps.SetValue(doc, twips != 1 || hdc != IntPtr.Zero);
+            if (box.IsHandleCreated) calculate.Invoke(box, null);
+        }
+    }
+}
