@@ -6,7 +6,9 @@
  * Start also patches Mono's RichTextBox where it behaves otherwise than the rich-edit control
  * (MonoFixes.cs); the program's first rich-edit window loads the bridge (LoadLibrary of
  * msftedit.dll), so that happens before any RTF passes through a box.
- * The low-level keyboard hook is fed from a message filter that sees this process's key messages.
+ * The low-level keyboard hook is fed from a message filter that sees this process's key messages;
+ * the same filter turns the Menu key (on release) and Shift+F10 into WM_CONTEXTMENU for the focused
+ * control, as Windows does.
  */
 using System;
 using System.Collections.Generic;
@@ -43,10 +45,7 @@ namespace StandIn
                 switch (fn)
                 {
                     case 1: case 2: return RichEditMessage(a, I(b), c, d, fn == 1);
-                    case 3: // PostMessage
-                        return Bool((bool)xplat.GetMethod("PostMessage", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public, null,
-                            new[] { typeof(IntPtr), xplat.Assembly.GetType("System.Windows.Forms.Msg"), typeof(IntPtr), typeof(IntPtr) }, null)
-                            .Invoke(null, new object[] { a, Enum.ToObject(xplat.Assembly.GetType("System.Windows.Forms.Msg"), I(b)), c, d }));
+                    case 3: return Bool(Post(a, I(b), c, d));
                     case 4: // SetWindowsHookEx: only WH_KEYBOARD_LL (13) has events to deliver
                     {
                         // Mono hands back the caller's own delegate for a pointer made from one.
@@ -81,6 +80,13 @@ namespace StandIn
                 Console.Error.WriteLine("win32 stand-in: " + ex);
             }
             return IntPtr.Zero;
+        }
+
+        static bool Post(IntPtr hwnd, int msg, IntPtr w, IntPtr l)
+        {
+            Type kind = xplat.Assembly.GetType("System.Windows.Forms.Msg");
+            return (bool)xplat.GetMethod("PostMessage", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public, null,
+                new[] { typeof(IntPtr), kind, typeof(IntPtr), typeof(IntPtr) }, null).Invoke(null, new object[] { hwnd, Enum.ToObject(kind, msg), w, l });
         }
 
         static IntPtr Bool(bool value) { return new IntPtr(value ? 1 : 0); }
@@ -125,7 +131,10 @@ namespace StandIn
             return next == null ? IntPtr.Zero : next(code, w, l);
         }
 
-        /// <summary>Hands each key message to the low-level keyboard hooks as a KBDLLHOOKSTRUCT; a non-zero answer swallows the key.</summary>
+        /// <summary>
+        /// Hands each key message to the low-level keyboard hooks as a KBDLLHOOKSTRUCT (a non-zero
+        /// answer swallows the key), then posts WM_CONTEXTMENU for the Menu key and Shift+F10.
+        /// </summary>
         sealed class KeyFilter : IMessageFilter
         {
             public bool PreFilterMessage(ref Message m)
@@ -134,7 +143,18 @@ namespace StandIn
                 int key = (int)(long)m.WParam & 255;
                 bool up = m.Msg == 0x101 || m.Msg == 0x105;
                 down[key] = !up;
-                if (hooks.Count == 0) return false;
+                if (hooks.Count > 0 && Hook(m, key, up)) return true;
+                if (up && key == 0x5D || !up && key == 0x79 && KeyDown(16))
+                {
+                    const BindingFlags Static = BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
+                    var focus = (IntPtr)xplat.GetMethod("GetFocus", Static).Invoke(null, null);
+                    if (focus != IntPtr.Zero) Post(focus, 0x7B, focus, new IntPtr(-1));
+                }
+                return false;
+            }
+
+            static bool Hook(Message m, int key, bool up)
+            {
                 IntPtr data = Marshal.AllocHGlobal(24);
                 try
                 {

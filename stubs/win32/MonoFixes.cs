@@ -8,6 +8,8 @@
  * - RTF read: \page gives a form feed, and the last \par of a whole document closes the final
  *   paragraph instead of adding an empty one, so a document keeps its text through Rtf.
  * - SelectionLength counts a line break inside the selection once, as SelectedText does.
+ * - SelectionFont answers from the selection's runs also while the selection changes (Mono
+ *   throws on an empty last line or loops past the selection's end).
  * - Undo of an insertion removes the inserted text and nothing more, and replacing the selection
  *   leaves the caret after the new text also where the new text made its line wrap.
  * - Lines wrap after a form feed, at the right edge of the formatting rectangle (EM_SETRECT) and
@@ -47,6 +49,10 @@ namespace StandIn
             toCaret = docType.GetMethod("SetSelectionToCaret", All), charIndex = docType.GetMethod("LineTagToCharIndex", All),
             updateMargins = docType.GetMethod("UpdateMargins", All), calculate = typeof(TextBoxBase).GetMethod("CalculateDocument", All);
         static readonly PropertyInfo lineCount = docType.GetProperty("Lines", All);
+        static readonly Type tagType = docType.Assembly.GetType("System.Windows.Forms.LineTag");
+        static readonly FieldInfo lineTags = lineType.GetField("tags", All), tagLine = tagType.GetField("line", All);
+        static readonly PropertyInfo tagFont = tagType.GetProperty("Font", All);
+        static readonly MethodInfo findTag = lineType.GetMethod("FindTag", All, null, new[] { typeof(int) }, null), nextTag = docType.GetMethod("NextTag", All);
         static PropertyInfo minor;
         static readonly Encoding ansi = Encoding.GetEncoding(1252, EncoderFallback.ExceptionFallback, DecoderFallback.ExceptionFallback);
 
@@ -63,6 +69,7 @@ namespace StandIn
             harmony.Patch(AccessTools.Method(typeof(RichTextBox), "SpecialChar"), own("ReadSpecial"));
             harmony.Patch(AccessTools.PropertySetter(typeof(RichTextBox), "Rtf"), postfix: own("CloseLastParagraph"));
             harmony.Patch(AccessTools.Method(docType, "SelectionLength"), own("SelectionLength"));
+            harmony.Patch(AccessTools.PropertyGetter(typeof(RichTextBox), "SelectionFont"), own("SelectionFont"));
             harmony.Patch(AccessTools.Method(docType, "ReplaceSelection"), own("StartBefore"), own("CaretAfter"));
             Type undo = docType.Assembly.GetType("System.Windows.Forms.UndoManager");
             harmony.Patch(AccessTools.Method(undo, "Undo"), transpiler: own("UndoInsertion"));
@@ -130,6 +137,32 @@ namespace StandIn
             for (int n = (int)lineNo.GetValue(first); n < (int)lineNo.GetValue(last); n++) length += Text(getLine.Invoke(__instance, new object[] { n })).Length;
             __result = length;
             return false;
+        }
+
+        /// <summary>
+        /// The font of the selection when all its runs share one (else null), or at a caret the
+        /// font of the run before it; read from the document's selection markers only.
+        /// </summary>
+        static bool SelectionFont(RichTextBox __instance, ref Font __result)
+        {
+            object doc = document.GetValue(__instance);
+            object start = selectionStart.GetValue(doc), end = selectionEnd.GetValue(doc);
+            object first = markerLine.GetValue(start), last = markerLine.GetValue(end);
+            int from = (int)markerPos.GetValue(start), to = (int)markerPos.GetValue(end), lastNo = (int)lineNo.GetValue(last);
+            bool caret = lastNo < (int)lineNo.GetValue(first) || first == last && to <= from;
+            object tag = TagAt(first, caret ? from : from + 1), stop = caret ? tag : TagAt(last, to);
+            __result = tag == null ? __instance.Font : (Font)tagFont.GetValue(tag, null);
+            for (; !caret && tag != null && tag != stop && __result != null; tag = nextTag.Invoke(doc, new[] { tag }))
+                if ((int)lineNo.GetValue(tagLine.GetValue(tag)) > lastNo) break;
+                else if (!__result.Equals(tagFont.GetValue(tag, null))) __result = null;
+            if (stop != null && __result != null && !__result.Equals(tagFont.GetValue(stop, null))) __result = null;
+            return false;
+        }
+
+        /// <summary>The run holding the character before pos on a line (its first run at 0 or past its end).</summary>
+        static object TagAt(object line, int pos)
+        {
+            return findTag.Invoke(line, new object[] { pos }) ?? lineTags.GetValue(line);
         }
 
         /// <summary>Where the selection starts before it is replaced.</summary>

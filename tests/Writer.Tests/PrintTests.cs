@@ -33,10 +33,11 @@ namespace Writer.Tests
                 editor.Text = "First page of the printed test.\fSecond page of the printed test.";
                 Ui.Click(form, dialog => dialog.AcceptButton.PerformClick(), "File", "Print");
             });
-            string pdf = null;
-            Assert.True(Ui.Until(() => (pdf = Directory.GetFiles(spool, "*.pdf").FirstOrDefault(p => File.GetLastWriteTime(p) > before && new FileInfo(p).Length > 0)) != null, 60000), "No PDF reached the printer.");
-            Ui.Until(() => false, 1000);
-            Assert.Contains("Pages:           2", Run("pdfinfo", "\"" + pdf + "\""));
+            string pdf = null, info = "";
+            // The printer writes its PDF while the job runs; pdfinfo reads it only once it is whole.
+            Assert.True(Ui.Until(() => (pdf = Directory.GetFiles(spool, "*.pdf").FirstOrDefault(p => File.GetLastWriteTime(p) > before)) != null
+                && (info = Run("pdfinfo", "\"" + pdf + "\"")).Contains("Pages:"), 60000), "No PDF reached the printer.");
+            Assert.Contains("Pages:           2", info);
             string[] pages = Run("pdftotext", "-layout \"" + pdf + "\" -").Split('\f');
             Assert.Contains("First page of the printed test.", pages[0]);
             Assert.Contains("Second page of the printed test.", pages[1]);

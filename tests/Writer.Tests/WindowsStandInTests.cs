@@ -5,7 +5,9 @@
  * page (page layout by EM_FORMATRANGE), voice input when the stand-in has no microphone (waveIn),
  * and where the rich-edit control must behave otherwise than Mono's RichTextBox: letters past
  * Latin-1 through the RTF every opened document passes, selections across line breaks, undo,
- * page breaks ending a display line, the text margins, and the menu keys while a menu is open.
+ * page breaks ending a display line, the text margins, the menu keys while a menu is open, the
+ * selection's font read while the selection changes (File > New document, text inserted at the
+ * end), and the Menu key and Shift+F10 opening the editor's context menu.
  */
 using System;
 using System.IO;
@@ -268,6 +270,75 @@ namespace Writer.Tests
                 Press(Keys.E, true);
                 Press(Keys.Menu, true);
                 Assert.True(Ui.Until(() => edit.DropDown.Visible && !file.DropDown.Visible), "Alt+E did not move from the File menu to the Edit menu.");
+            });
+        }
+
+        static void Answer(Form dialog, string caption)
+        {
+            All(dialog).OfType<Button>().First(b => b.Text.Replace("&", "") == caption).PerformClick();
+        }
+
+        [Fact]
+        public void NewDocumentAnsweredNoWithASelectionGivesABlankDocument()
+        {
+            Ui.Run(folder =>
+            {
+                HistoryRecoveryTests.KeepUpdateCheckLocal();
+                WriterForm form = Ui.Window();
+                RichTextBox editor = Ui.Field<RichTextBox>(form, "editor");
+                editor.Text = "First line\nSecond line\n";
+                editor.Select(15, 4);
+                Ui.Click(form, dialog => Answer(dialog, "No"), "File", "New document");
+                Assert.Equal("", editor.Text);
+            });
+        }
+
+        [Fact]
+        public void TextFromFileInsertedAtTheEndOfTheTextEndsTheDocument()
+        {
+            Ui.Run(folder =>
+            {
+                HistoryRecoveryTests.KeepUpdateCheckLocal();
+                string path = Path.Combine(folder, "quote.txt");
+                File.WriteAllText(path, "Quoted line");
+                WriterForm form = Ui.Window();
+                RichTextBox editor = Ui.Field<RichTextBox>(form, "editor");
+                editor.Text = "Existing paragraph.\n";
+                editor.Select(editor.TextLength, 0);
+                ToolStripMenuItem insert = Ui.Field<ContextMenuStrip>(form, "editorContext").Items.OfType<ToolStripMenuItem>().First(i => i.Text == "Insert");
+                Ui.OnDialog(dialog =>
+                {
+                    Ui.OnDialog(body => Answer(body, "Add text"));
+                    OpenFile(dialog, path);
+                });
+                insert.DropDownItems.OfType<ToolStripMenuItem>().First(i => i.Text.StartsWith("Text from file")).PerformClick();
+                Assert.Equal("Existing paragraph.\nQuoted line\n", editor.Text);
+                Assert.Equal(editor.TextLength, editor.SelectionStart);
+            });
+        }
+
+        [Fact]
+        public void TheMenuKeyAndShiftF10OpenTheEditorContextMenu()
+        {
+            Ui.Run(folder =>
+            {
+                HistoryRecoveryTests.KeepUpdateCheckLocal();
+                WriterForm form = Ui.Window();
+                RichTextBox editor = Ui.Field<RichTextBox>(form, "editor");
+                ContextMenuStrip context = Ui.Field<ContextMenuStrip>(form, "editorContext");
+                editor.Focus();
+                Press(Keys.Apps);
+                Press(Keys.Apps, true);
+                Assert.True(Ui.Until(() => context.Visible), "The Menu key did not open the context menu.");
+                context.Close();
+                editor.Focus();
+                Application.DoEvents();
+                Press(Keys.ShiftKey);
+                Press(Keys.F10);
+                Press(Keys.F10, true);
+                Press(Keys.ShiftKey, true);
+                Assert.True(Ui.Until(() => context.Visible), "Shift+F10 did not open the context menu.");
+                context.Close();
             });
         }
     }
