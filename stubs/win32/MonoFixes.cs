@@ -6,7 +6,8 @@
  * - RTF written: letters past Latin-1 as \uN with an ANSI fallback, not Mono's invalid \'17E;
  *   characters of code page 1252 as \'hh of that code page; a form feed as \page.
  * - RTF read: \page gives a form feed, and the last \par of a whole document closes the final
- *   paragraph instead of adding an empty one, so a document keeps its text through Rtf.
+ *   paragraph instead of adding an empty one, so a document keeps its text through Rtf; RTF
+ *   inserted at the end leaves an empty last line after its final paragraph mark.
  * - SelectionLength counts a line break inside the selection once, as SelectedText does.
  * - SelectionFont answers from the selection's runs also while the selection changes (Mono
  *   throws on an empty last line or loops past the selection's end).
@@ -46,6 +47,7 @@ namespace StandIn
         static readonly MethodInfo getLine = docType.GetMethod("GetLine", All, null, new[] { typeof(int) }, null),
             combine = docType.GetMethod("Combine", All, null, new[] { typeof(int), typeof(int) }, null),
             positionCaret = docType.GetMethod("PositionCaret", All, null, new[] { lineType, typeof(int) }, null),
+            addLine = docType.GetMethod("Add", All, null, new[] { typeof(int), typeof(string), typeof(Font), typeof(Color), lineEnding.FieldType }, null),
             toCaret = docType.GetMethod("SetSelectionToCaret", All), charIndex = docType.GetMethod("LineTagToCharIndex", All),
             updateMargins = docType.GetMethod("UpdateMargins", All), calculate = typeof(TextBoxBase).GetMethod("CalculateDocument", All);
         static readonly PropertyInfo lineCount = docType.GetProperty("Lines", All);
@@ -68,6 +70,7 @@ namespace StandIn
             harmony.Patch(AccessTools.Method(typeof(RichTextBox), "EmitRTFText"), own("WriteText"));
             harmony.Patch(AccessTools.Method(typeof(RichTextBox), "SpecialChar"), own("ReadSpecial"));
             harmony.Patch(AccessTools.PropertySetter(typeof(RichTextBox), "Rtf"), postfix: own("CloseLastParagraph"));
+            harmony.Patch(AccessTools.PropertySetter(typeof(RichTextBox), "SelectedRtf"), postfix: own("EndWithEmptyLine"));
             harmony.Patch(AccessTools.Method(docType, "SelectionLength"), own("SelectionLength"));
             harmony.Patch(AccessTools.PropertyGetter(typeof(RichTextBox), "SelectionFont"), own("SelectionFont"));
             harmony.Patch(AccessTools.Method(docType, "ReplaceSelection"), own("StartBefore"), own("CaretAfter"));
@@ -126,6 +129,21 @@ namespace StandIn
             positionCaret.Invoke(doc, new[] { getLine.Invoke(doc, new object[] { 1 }), 0 });
             toCaret.Invoke(doc, new object[] { true });
             if (__instance.IsHandleCreated) calculate.Invoke(__instance, null);
+        }
+
+        /// <summary>
+        /// RTF inserted at the end whose last paragraph ends in a line break: Mono keeps the break
+        /// in the last line, where the control has an empty line after it for the caret.
+        /// </summary>
+        static void EndWithEmptyLine(RichTextBox __instance)
+        {
+            object doc = document.GetValue(__instance);
+            int lines = (int)lineCount.GetValue(doc, null);
+            StringBuilder last = Text(getLine.Invoke(doc, new object[] { lines }));
+            if (last.Length == 0 || last[last.Length - 1] != '\n' && last[last.Length - 1] != '\r') return;
+            addLine.Invoke(doc, new object[] { lines + 1, "", __instance.Font, __instance.ForeColor, Enum.ToObject(lineEnding.FieldType, 1) });
+            if (__instance.IsHandleCreated) calculate.Invoke(__instance, null);
+            __instance.Select(__instance.TextLength, 0);
         }
 
         /// <summary>Mono adds every line end inside the selection twice; each line's text already holds its end.</summary>

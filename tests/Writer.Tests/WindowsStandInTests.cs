@@ -7,7 +7,8 @@
  * Latin-1 through the RTF every opened document passes, selections across line breaks, undo,
  * page breaks ending a display line, the text margins, the menu keys while a menu is open, the
  * selection's font read while the selection changes (File > New document, text inserted at the
- * end), and the Menu key and Shift+F10 opening the editor's context menu.
+ * end), a DOCX ending in a table opened, and the Menu key and Shift+F10 opening the editor's
+ * context menu.
  */
 using System;
 using System.IO;
@@ -314,6 +315,29 @@ namespace Writer.Tests
                 insert.DropDownItems.OfType<ToolStripMenuItem>().First(i => i.Text.StartsWith("Text from file")).PerformClick();
                 Assert.Equal("Existing paragraph.\nQuoted line\n", editor.Text);
                 Assert.Equal(editor.TextLength, editor.SelectionStart);
+            });
+        }
+
+        [Fact]
+        public void ADocxEndingInATableOpensAndTheWindowCarriesOn()
+        {
+            Ui.Run(folder =>
+            {
+                HistoryRecoveryTests.KeepUpdateCheckLocal();
+                string path = Path.Combine(folder, "table.docx");
+                var meta = new DocumentMeta();
+                meta.tables.Add(new TableInfo { start = 7, length = 4, rows = 1, columns = 2 });
+                using (var box = new RichTextBox { Text = "Before\na\tb\n" })
+                    DocumentFormats.Save(box, path, meta);
+                WriterForm form = Ui.Window();
+                RichTextBox editor = Ui.Field<RichTextBox>(form, "editor");
+                Ui.Click(form, dialog => OpenFile(dialog, path), "File", "Open document");
+                Assert.True(Ui.Until(() => Ui.Field<string>(form, "currentPath") == path), "The document did not open.");
+                Assert.StartsWith("Before\na", editor.Text);
+                Assert.Contains("b", editor.Text.Substring(8));
+                editor.Select(editor.TextLength, 0);
+                editor.SelectedText = "After";
+                Assert.EndsWith("After", editor.Text);
             });
         }
 
