@@ -98,7 +98,6 @@ namespace Writer.Tests
 
         static WriterForm Open(string text)
         {
-            HistoryRecoveryTests.KeepUpdateCheckLocal();
             WriterForm form = Ui.Window();
             RichTextBox editor = Editor(form);
             editor.Text = text;

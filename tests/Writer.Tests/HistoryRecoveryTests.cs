@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Windows.Forms;
 using WriterApp;
 using Xunit;
@@ -11,18 +9,6 @@ namespace Writer.Tests
 {
     public class HistoryRecoveryTests
     {
-        /// <summary>Points the update check that every window starts at a closed loopback port.</summary>
-        internal static void KeepUpdateCheckLocal()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            AppSettings settings = AppSettings.Load();
-            settings.updateDirectory = "http://127.0.0.1:" + port + "/";
-            settings.Save();
-        }
-
         /// <summary>Answers Mono's save dialog with a full path.</summary>
         private static void SaveAs(Form dialog, string path)
         {

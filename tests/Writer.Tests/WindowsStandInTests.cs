@@ -55,7 +55,6 @@ namespace Writer.Tests
         {
             Ui.Run(folder =>
             {
-                HistoryRecoveryTests.KeepUpdateCheckLocal();
                 WriterForm form = Ui.Window();
                 RichTextBox editor = Ui.Field<RichTextBox>(form, "editor");
                 editor.Text = "Plain words and more plain words";
@@ -75,7 +74,6 @@ namespace Writer.Tests
         {
             Ui.Run(folder =>
             {
-                HistoryRecoveryTests.KeepUpdateCheckLocal();
                 string path = Path.Combine(folder, "chapter.docx");
                 WriterForm form = Ui.Window();
                 RichTextBox editor = Ui.Field<RichTextBox>(form, "editor");
@@ -109,7 +107,6 @@ namespace Writer.Tests
         {
             Ui.Run(folder =>
             {
-                HistoryRecoveryTests.KeepUpdateCheckLocal();
                 WriterForm form = Ui.Window();
                 RichTextBox editor = Ui.Field<RichTextBox>(form, "editor");
                 editor.Text = string.Join("\n", Enumerable.Range(1, 40).Select(n => "Paragraph " + n + " is long enough to need a second line on an A4 page at the usual size of body text."));
@@ -140,7 +137,6 @@ namespace Writer.Tests
         {
             Ui.Run(folder =>
             {
-                HistoryRecoveryTests.KeepUpdateCheckLocal();
                 Environment.SetEnvironmentVariable("WRITEPAD_STANDIN_MICROPHONE", null);
                 WriterForm form = Ui.Window();
                 AppSettings settings = Ui.Field<AppSettings>(form, "settings");
@@ -161,7 +157,6 @@ namespace Writer.Tests
         {
             Ui.Run(folder =>
             {
-                HistoryRecoveryTests.KeepUpdateCheckLocal();
                 string path = Path.Combine(folder, "pismo.txt");
                 File.WriteAllText(path, "Važno: čćšđž ČĆŠĐŽ\nĐurđevdan – „citat“ € {x} \\ kraj");
                 WriterForm form = Ui.Window();
@@ -175,7 +170,6 @@ namespace Writer.Tests
         {
             Ui.Run(folder =>
             {
-                HistoryRecoveryTests.KeepUpdateCheckLocal();
                 WriterForm form = Ui.Window();
                 RichTextBox editor = Ui.Field<RichTextBox>(form, "editor");
                 editor.Text = "ab\ncd\nefg";
@@ -195,7 +189,6 @@ namespace Writer.Tests
         {
             Ui.Run(folder =>
             {
-                HistoryRecoveryTests.KeepUpdateCheckLocal();
                 WriterForm form = Ui.Window();
                 RichTextBox editor = Ui.Field<RichTextBox>(form, "editor");
                 editor.Text = "Plain words\nSecond line";
@@ -217,7 +210,6 @@ namespace Writer.Tests
         {
             Ui.Run(folder =>
             {
-                HistoryRecoveryTests.KeepUpdateCheckLocal();
                 WriterForm form = Ui.Window();
                 RichTextBox editor = Ui.Field<RichTextBox>(form, "editor");
                 editor.Text = "First page";
@@ -234,7 +226,6 @@ namespace Writer.Tests
         {
             Ui.Run(folder =>
             {
-                HistoryRecoveryTests.KeepUpdateCheckLocal();
                 WriterForm form = Ui.Window();
                 RichTextBox editor = Ui.Field<RichTextBox>(form, "editor");
                 editor.Text = string.Join(" ", Enumerable.Repeat("A long paragraph that runs across the window.", 20));
@@ -254,7 +245,6 @@ namespace Writer.Tests
         {
             Ui.Run(folder =>
             {
-                HistoryRecoveryTests.KeepUpdateCheckLocal();
                 WriterForm form = Ui.Window();
                 MenuStrip menu = Ui.Field<MenuStrip>(form, "menu");
                 var file = (ToolStripMenuItem)menu.Items[0];
@@ -284,7 +274,6 @@ namespace Writer.Tests
         {
             Ui.Run(folder =>
             {
-                HistoryRecoveryTests.KeepUpdateCheckLocal();
                 WriterForm form = Ui.Window();
                 RichTextBox editor = Ui.Field<RichTextBox>(form, "editor");
                 editor.Text = "First line\nSecond line\n";
@@ -299,7 +288,6 @@ namespace Writer.Tests
         {
             Ui.Run(folder =>
             {
-                HistoryRecoveryTests.KeepUpdateCheckLocal();
                 string path = Path.Combine(folder, "quote.txt");
                 File.WriteAllText(path, "Quoted line");
                 WriterForm form = Ui.Window();
@@ -323,7 +311,6 @@ namespace Writer.Tests
         {
             Ui.Run(folder =>
             {
-                HistoryRecoveryTests.KeepUpdateCheckLocal();
                 string path = Path.Combine(folder, "table.docx");
                 var meta = new DocumentMeta();
                 meta.tables.Add(new TableInfo { start = 7, length = 4, rows = 1, columns = 2 });
@@ -346,7 +333,6 @@ namespace Writer.Tests
         {
             Ui.Run(folder =>
             {
-                HistoryRecoveryTests.KeepUpdateCheckLocal();
                 WriterForm form = Ui.Window();
                 RichTextBox editor = Ui.Field<RichTextBox>(form, "editor");
                 ContextMenuStrip context = Ui.Field<ContextMenuStrip>(form, "editorContext");
