@@ -59,7 +59,8 @@ namespace Writer.Tests
             {
                 // The stuck thread is left behind; the tests after this one get a thread of their own.
                 bodies = StartUiThread();
-                throw new TimeoutException("The test body did not finish.");
+                string open = string.Join("; ", Application.OpenForms.Cast<Form>().Select(f => f.GetType().Name + " \"" + f.Text + "\" " + f.AccessibleDescription));
+                throw new TimeoutException("The test body did not finish. Open: " + open);
             }
             if (failure != null) throw new Exception("Test body failed: " + failure.Message, failure);
         }

@@ -85,7 +85,7 @@ namespace Writer.Tests
             });
         }
 
-        [Fact(Skip = "Hangs now and then under Mono in the full run (the download and start of the installer pass alone); being looked into")]
+        [Fact]
         public void DownloadAvailableUpdateStartsTheVerifiedInstallerWithAutoUpdate()
         {
             string data = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
