@@ -8,6 +8,8 @@
  * - RTF read: \page gives a form feed, and the last \par of a whole document closes the final
  *   paragraph instead of adding an empty one, so a document keeps its text through Rtf; RTF
  *   inserted at the end leaves an empty last line after its final paragraph mark.
+ * - A line break set, inserted or appended as "\r\n" or "\r" is kept as one "\n", so that
+ *   positions count it once, as the rich-edit control does (Mono keeps "\r\n" as two).
  * - SelectionLength counts a line break inside the selection once, as SelectedText does.
  * - SelectionFont answers from the selection's runs also while the selection changes (Mono
  *   throws on an empty last line or loops past the selection's end).
@@ -15,6 +17,8 @@
  *   leaves the caret after the new text also where the new text made its line wrap.
  * - Lines wrap after a form feed, at the right edge of the formatting rectangle (EM_SETRECT) and
  *   at the line width of the target device (EM_SETTARGETDEVICE).
+ * - A TextBox (the Windows edit control) numbers its lines from 0 in GetLineFromCharIndex, as the
+ *   RichTextBox does (Mono's counts from 1).
  */
 using System;
 using System.Collections.Generic;
@@ -71,6 +75,9 @@ namespace StandIn
             harmony.Patch(AccessTools.Method(typeof(RichTextBox), "SpecialChar"), own("ReadSpecial"));
             harmony.Patch(AccessTools.PropertySetter(typeof(RichTextBox), "Rtf"), postfix: own("CloseLastParagraph"));
             harmony.Patch(AccessTools.PropertySetter(typeof(RichTextBox), "SelectedRtf"), postfix: own("EndWithEmptyLine"));
+            harmony.Patch(AccessTools.PropertySetter(typeof(RichTextBox), "Text"), own("OneBreak"));
+            harmony.Patch(AccessTools.PropertySetter(typeof(RichTextBox), "SelectedText"), own("OneBreak"));
+            harmony.Patch(AccessTools.Method(typeof(TextBoxBase), "AppendText"), own("OneBreak"));
             harmony.Patch(AccessTools.Method(docType, "SelectionLength"), own("SelectionLength"));
             harmony.Patch(AccessTools.PropertyGetter(typeof(RichTextBox), "SelectionFont"), own("SelectionFont"));
             harmony.Patch(AccessTools.Method(docType, "ReplaceSelection"), own("StartBefore"), own("CaretAfter"));
@@ -78,6 +85,19 @@ namespace StandIn
             harmony.Patch(AccessTools.Method(undo, "Undo"), transpiler: own("UndoInsertion"));
             harmony.Patch(AccessTools.Method(undo, "Insert", new[] { lineType, typeof(int), lineType, typeof(bool) }), transpiler: own("UndoDeletion"));
             harmony.Patch(AccessTools.Method(lineType, "RecalculateLine", new[] { typeof(Graphics), docType, typeof(bool) }), transpiler: own("WrapWidth"));
+            harmony.Patch(AccessTools.Method(typeof(TextBoxBase), "GetLineFromCharIndex"), postfix: own("LineFromZero"));
+        }
+
+        /// <summary>Text given to a RichTextBox keeps each line break as one "\n".</summary>
+        static void OneBreak(object __instance, ref string __0)
+        {
+            if (__instance is RichTextBox && __0 != null) __0 = __0.Replace("\r\n", "\n").Replace('\r', '\n');
+        }
+
+        /// <summary>TextBoxBase answers Line.LineNo, which starts at 1; RichTextBox overrides it with LineNo - 1.</summary>
+        static void LineFromZero(ref int __result)
+        {
+            __result--;
         }
 
         /// <summary>Writes a run of text into RTF as the rich-edit control does.</summary>

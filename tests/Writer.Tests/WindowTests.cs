@@ -171,22 +171,18 @@ namespace Writer.Tests
                 Ui.Click(form, dialog => { All<TextBox>(dialog).Single().Text = "Say more."; ((Button)dialog.AcceptButton).PerformClick(); }, "Text tools", "Comments", "New comment");
 
                 string[] lines = null;
-                int chosen = -1;
                 editor.Select(0, 0);
                 Ui.Click(form, dialog =>
                 {
                     TextBox entries = All<TextBox>(dialog).Single();
                     lines = entries.Lines;
-                    // Enter takes the entry on the caret's line as the text box numbers it (Mono's
-                    // TextBox counts lines from 1, Windows from 0).
                     entries.Select(entries.GetFirstCharIndexFromLine(0), 0);
-                    chosen = entries.GetLineFromCharIndex(entries.SelectionStart);
                     Key(dialog, Keys.Enter);
                 }, "File", "Accessibility", "Formatted text window");
                 Assert.Equal(2, lines.Length);
                 Assert.StartsWith("msg b: bold words (bold, page 1", lines[0]);
                 Assert.StartsWith("msg cmn: remark (comment: Say more.", lines[1]);
-                Assert.Equal(new[] { 20, 37 }[chosen], editor.SelectionStart);
+                Assert.Equal(20, editor.SelectionStart);
             });
         }
 
