@@ -5,9 +5,11 @@
  * window is made, before any RTF passes through them).
  * - RTF written: letters past Latin-1 as \uN with an ANSI fallback, not Mono's invalid \'17E;
  *   characters of code page 1252 as \'hh of that code page; a form feed as \page.
- * - RTF read: \page gives a form feed, and the last \par of a whole document closes the final
- *   paragraph instead of adding an empty one, so a document keeps its text through Rtf; RTF
- *   inserted at the end leaves an empty last line after its final paragraph mark.
+ * - RTF read: \page gives a form feed and \cell a tab, and the last \par of a whole document
+ *   closes the final paragraph instead of adding an empty one, so a document keeps its text
+ *   through Rtf; RTF inserted at the end leaves an empty last line after its final paragraph
+ *   mark; RTF inserted inside a line ends the line at its first paragraph mark, so the rest of
+ *   the line follows the inserted text, and the caret ends after it.
  * - A line break set, inserted or appended as "\r\n" or "\r" is kept as one "\n", so that
  *   positions count it once, as the rich-edit control does (Mono keeps "\r\n" as two).
  * - SelectionLength counts a line break inside the selection once, as SelectedText does.
@@ -36,7 +38,7 @@ namespace StandIn
     internal static class MonoFixes
     {
         const BindingFlags All = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
-        const int MinorPage = 0x7a;
+        const int MinorPage = 0x7a, MinorCell = 0x76;
         static readonly Type docType = typeof(TextBoxBase).Assembly.GetType("System.Windows.Forms.Document");
         static readonly Type lineType = docType.Assembly.GetType("System.Windows.Forms.Line");
         static readonly FieldInfo document = typeof(TextBoxBase).GetField("document", All);
@@ -50,6 +52,7 @@ namespace StandIn
         static readonly FieldInfo markerLine = markerType.GetField("line", All), markerPos = markerType.GetField("pos", All);
         static readonly MethodInfo getLine = docType.GetMethod("GetLine", All, null, new[] { typeof(int) }, null),
             combine = docType.GetMethod("Combine", All, null, new[] { typeof(int), typeof(int) }, null),
+            split = docType.GetMethod("Split", All, null, new[] { lineType, typeof(int) }, null),
             positionCaret = docType.GetMethod("PositionCaret", All, null, new[] { lineType, typeof(int) }, null),
             addLine = docType.GetMethod("Add", All, null, new[] { typeof(int), typeof(string), typeof(Font), typeof(Color), lineEnding.FieldType }, null),
             toCaret = docType.GetMethod("SetSelectionToCaret", All), charIndex = docType.GetMethod("LineTagToCharIndex", All),
@@ -73,8 +76,10 @@ namespace StandIn
             Func<string, HarmonyMethod> own = name => new HarmonyMethod(typeof(MonoFixes).GetMethod(name, All));
             harmony.Patch(AccessTools.Method(typeof(RichTextBox), "EmitRTFText"), own("WriteText"));
             harmony.Patch(AccessTools.Method(typeof(RichTextBox), "SpecialChar"), own("ReadSpecial"));
+            harmony.Patch(AccessTools.Method(typeof(RichTextBox), "FlushText"), own("BreakInsideLine"));
             harmony.Patch(AccessTools.PropertySetter(typeof(RichTextBox), "Rtf"), postfix: own("CloseLastParagraph"));
-            harmony.Patch(AccessTools.PropertySetter(typeof(RichTextBox), "SelectedRtf"), postfix: own("EndWithEmptyLine"));
+            harmony.Patch(AccessTools.PropertySetter(typeof(RichTextBox), "SelectedRtf"), own("InsertionStart"), own("EndWithEmptyLine"));
+            harmony.Patch(AccessTools.PropertySetter(typeof(RichTextBox), "SelectedRtf"), postfix: own("CaretAfterInsertion"));
             harmony.Patch(AccessTools.PropertySetter(typeof(RichTextBox), "Text"), own("OneBreak"));
             harmony.Patch(AccessTools.PropertySetter(typeof(RichTextBox), "SelectedText"), own("OneBreak"));
             harmony.Patch(AccessTools.Method(typeof(TextBoxBase), "AppendText"), own("OneBreak"));
@@ -127,13 +132,25 @@ namespace StandIn
             return first < 0x80 && char.IsLetter(first) ? first : '?';
         }
 
-        /// <summary>\page becomes a form feed in the text (Mono starts a paragraph).</summary>
+        /// <summary>\page becomes a form feed in the text (Mono starts a paragraph), \cell a tab (Mono drops it).</summary>
         static bool ReadSpecial(object rtf, StringBuilder ___rtf_line)
         {
             if (minor == null) minor = rtf.GetType().GetProperty("Minor", All);
-            if ((int)minor.GetValue(rtf, null) != MinorPage) return true;
-            ___rtf_line.Append('\f');
+            int code = (int)minor.GetValue(rtf, null);
+            if (code != MinorPage && code != MinorCell) return true;
+            ___rtf_line.Append(code == MinorPage ? '\f' : '\t');
             return false;
+        }
+
+        /// <summary>
+        /// A paragraph mark of RTF inserted inside a line ends the line there, so the rest of the
+        /// line follows the inserted paragraphs (Mono leaves it at the end of the first one).
+        /// </summary>
+        static void BreakInsideLine(RichTextBox __instance, bool newline, int ___rtf_cursor_x, int ___rtf_cursor_y, bool ___reuse_line)
+        {
+            if (!newline || ___rtf_cursor_x == 0 && !___reuse_line) return;
+            object doc = document.GetValue(__instance), line = getLine.Invoke(doc, new object[] { ___rtf_cursor_y });
+            if (Text(line).Length > ___rtf_cursor_x) split.Invoke(doc, new[] { line, ___rtf_cursor_x });
         }
 
         /// <summary>
@@ -164,6 +181,17 @@ namespace StandIn
             addLine.Invoke(doc, new object[] { lines + 1, "", __instance.Font, __instance.ForeColor, Enum.ToObject(lineEnding.FieldType, 1) });
             if (__instance.IsHandleCreated) calculate.Invoke(__instance, null);
             __instance.Select(__instance.TextLength, 0);
+        }
+
+        /// <summary>Where RTF replaces the selection, the caret ends after the inserted text.</summary>
+        static void InsertionStart(RichTextBox __instance, out int[] __state)
+        {
+            __state = new[] { __instance.SelectionStart, __instance.TextLength - __instance.SelectionLength };
+        }
+
+        static void CaretAfterInsertion(RichTextBox __instance, int[] __state)
+        {
+            __instance.Select(__state[0] + __instance.TextLength - __state[1], 0);
         }
 
         /// <summary>Mono adds every line end inside the selection twice; each line's text already holds its end.</summary>

@@ -434,9 +434,7 @@ namespace Writer.Tests
         {
             Ui.Run(folder =>
             {
-                // Under Mono a table goes at the end of the text: its rich text box puts the rows of
-                // table RTF inserted mid-text after the following line.
-                WriterForm form = Window("Uvod\n");
+                WriterForm form = Window("Uvod\nKraj");
                 RichTextBox editor = Editor(form);
                 editor.Select(5, 0);
                 Ui.Click(form, dialog =>
@@ -449,9 +447,7 @@ namespace Writer.Tests
                 Assert.Equal("2x3 5", table.rows + "x" + table.columns + " " + table.start);
                 Assert.Equal("Table inserted. Rows: 2, columns: 3. Table, row 1 of 2, column 1 of 3, heading row, blank cell", Status(form));
                 Assert.Equal(5, editor.SelectionStart);
-                // Mono's rich text box keeps only a line break of the table RTF, so the rows as the
-                // Windows control shows them, cell ends as tabs, are typed into the table here.
-                editor.SelectedText = "Ime\t\t\n\t\t";
+                editor.SelectedText = "Ime";
                 editor.Select(5, 0);
                 form.Activate();
                 editor.Focus();
@@ -469,8 +465,6 @@ namespace Writer.Tests
                 Ui.Click(form, null, "Text tools", "Tables", "Read cell");
                 Assert.Equal("Table, row 2 of 2, column 1 of 3, Ime, Ana", Status(form));
 
-                // Mono's box loses the tabs again when a table is rebuilt from RTF, so rows are
-                // checked with text in the first column and columns by their count only.
                 editor.Select(5, 0);
                 Ui.Click(form, null, "Text tools", "Tables", "Insert row above");
                 Assert.Equal("Table, row 1 of 3, column 1 of 3, heading row, blank cell", Status(form));
@@ -492,12 +486,13 @@ namespace Writer.Tests
 
                 Ui.Click(form, null, "Text tools", "Tables", "Insert column right");
                 Assert.Equal("Table Ocjene, row 1 of 4, column 2 of 4, heading row, blank cell", Status(form));
-                editor.Select(5, 0);
                 Ui.Click(form, null, "Text tools", "Tables", "Delete column");
                 Assert.Equal(3, table.columns);
+                Assert.Equal("Ime Ana", Ui.Call(form, "TableCellText", table, 0, 0) + " " + Ui.Call(form, "TableCellText", table, 1, 0));
                 Ui.Click(form, dialog => Press(dialog, "Yes"), "Text tools", "Tables", "Delete table");
                 Assert.Empty(Meta(form).tables);
                 Assert.Equal("The table was deleted.", Status(form));
+                Assert.Equal("Uvod\nKraj", editor.Text);
             });
         }
 

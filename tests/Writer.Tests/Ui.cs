@@ -53,7 +53,7 @@ namespace Writer.Tests
                 settings.Save();
                 try { body(folder); }
                 catch (Exception ex) { failure = ex; }
-                finally { foreach (var timer in pending.ToArray()) timer.Dispose(); pending.Clear(); foreach (Form form in Application.OpenForms.Cast<Form>().ToArray()) { if (form.MainMenuStrip != null) CloseMenus(form.MainMenuStrip.Items); form.Dispose(); } Application.DoEvents(); done.Set(); }
+                finally { foreach (var timer in pending.ToArray()) timer.Dispose(); pending.Clear(); foreach (Form form in Application.OpenForms.Cast<Form>().ToArray()) { if (form.MainMenuStrip != null) CloseMenus(form.MainMenuStrip.Items); Close(form); } Application.DoEvents(); done.Set(); }
             });
             if (!done.Wait(TimeSpan.FromMinutes(4)))
             {
@@ -63,6 +63,24 @@ namespace Writer.Tests
                 throw new TimeoutException("The test body did not finish. Open: " + open);
             }
             if (failure != null) throw new Exception("Test body failed: " + failure.Message, failure);
+        }
+
+        /// <summary>
+        /// Closes a window the test left open without the unsaved-changes prompt, the way an update
+        /// closes it, so that its timers, keyboard hook and players stop, then disposes it.
+        /// </summary>
+        private static void Close(Form form)
+        {
+            try
+            {
+                if (form is WriterForm && !form.IsDisposed)
+                {
+                    form.GetType().GetField("closingForUpdate", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, true);
+                    form.Close();
+                }
+            }
+            catch (Exception) { }
+            form.Dispose();
         }
 
         /// <summary>Closes the drop-downs a test left open, so that none paints into the next test.</summary>
@@ -131,7 +149,7 @@ namespace Writer.Tests
             timer.Tick += (s, e) =>
             {
                 Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => !before.Contains(f) && f.Visible);
-                if (dialog == null && ++ticks < 100) return;
+                if (dialog == null && ++ticks < 300) return;
                 timer.Stop();
                 timer.Dispose();
                 pending.Remove(timer);
