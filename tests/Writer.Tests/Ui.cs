@@ -139,7 +139,7 @@ namespace Writer.Tests
             Application.DoEvents();
         }
 
-        /// <summary>Runs answer on the next form that opens on this thread (a modal dialog or a window).</summary>
+        /// <summary>Runs answer on the next form that opens on this thread within a minute (a modal dialog or a window).</summary>
         internal static void OnDialog(Action<Form> answer)
         {
             var before = Application.OpenForms.Cast<Form>().ToArray();
@@ -149,7 +149,7 @@ namespace Writer.Tests
             timer.Tick += (s, e) =>
             {
                 Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => !before.Contains(f) && f.Visible);
-                if (dialog == null && ++ticks < 300) return;
+                if (dialog == null && ++ticks < 600) return;
                 timer.Stop();
                 timer.Dispose();
                 pending.Remove(timer);

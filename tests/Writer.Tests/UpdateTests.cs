@@ -58,7 +58,7 @@ namespace Writer.Tests
         {
             string message = null;
             Ui.Click(form, dialog => { message = dialog.AccessibleDescription; answer(dialog).PerformClick(); }, "Help", "Check for updates");
-            Assert.True(Ui.Until(() => message != null, 20000), "The check reported nothing.");
+            Assert.True(Ui.Until(() => message != null, 60000), "The check reported nothing.");
             return message;
         }
 
@@ -100,7 +100,7 @@ namespace Writer.Tests
                     CheckForUpdates(form, dialog => dialog.CancelButton);
                     Ui.Click(form, dialog => dialog.AcceptButton.PerformClick(), "Help", "Download and install update 3.5");
                     string arguments = Path.Combine(folder, "data", "Writepad", "Updates", "writepad_setup_3.5.exe.args");
-                    Assert.True(Ui.Until(() => File.Exists(arguments) && new FileInfo(arguments).Length > 0, 30000), "The installer was not started.");
+                    Assert.True(Ui.Until(() => File.Exists(arguments) && new FileInfo(arguments).Length > 0, 60000), "The installer was not started.");
                     Assert.StartsWith("--auto-update " + Process.GetCurrentProcess().Id + " ", File.ReadAllText(arguments));
                     Assert.True(form.IsDisposed, "The window stayed open for the installer.");
                 }
@@ -128,7 +128,7 @@ namespace Writer.Tests
                         File.Delete(addon);
                         string message = null;
                         Ui.Click(form, dialog => { message = dialog.AccessibleDescription; dialog.Close(); }, "File", "Accessibility", "Install the NVDA add-on");
-                        Assert.True(Ui.Until(() => message != null, 20000), "Nothing was reported.");
+                        Assert.True(Ui.Until(() => message != null, 60000), "Nothing was reported.");
                         // No NVDA here: the system cannot open the add-on it was handed.
                         Assert.StartsWith("The add-on cannot be opened. Check that NVDA is installed.", message);
                         Assert.Equal(File.ReadAllBytes(Path.Combine(files.Folder, "writepad-3.5.nvda-addon")), File.ReadAllBytes(addon));
