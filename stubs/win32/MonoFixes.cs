@@ -7,7 +7,7 @@
  *   characters of code page 1252 as \'hh of that code page; a form feed as \page.
  * - RTF read: \page gives a form feed and \cell a tab, and the last \par of a whole document
  *   closes the final paragraph instead of adding an empty one, so a document keeps its text
- *   through Rtf; RTF inserted at the end leaves an empty last line after its final paragraph
+ *   through Rtf and an RTF file through LoadFile; RTF inserted at the end leaves an empty last line after its final paragraph
  *   mark; RTF inserted inside a line ends the line at its first paragraph mark, so the rest of
  *   the line follows the inserted text, and the caret ends after it.
  * - A line break set, inserted or appended as "\r\n" or "\r" is kept as one "\n", so that
@@ -78,6 +78,7 @@ namespace StandIn
             harmony.Patch(AccessTools.Method(typeof(RichTextBox), "SpecialChar"), own("ReadSpecial"));
             harmony.Patch(AccessTools.Method(typeof(RichTextBox), "FlushText"), own("BreakInsideLine"));
             harmony.Patch(AccessTools.PropertySetter(typeof(RichTextBox), "Rtf"), postfix: own("CloseLastParagraph"));
+            harmony.Patch(AccessTools.Method(typeof(RichTextBox), "LoadFile", new[] { typeof(System.IO.Stream), typeof(RichTextBoxStreamType) }), postfix: own("LoadedRtf"));
             harmony.Patch(AccessTools.PropertySetter(typeof(RichTextBox), "SelectedRtf"), own("InsertionStart"), own("EndWithEmptyLine"));
             harmony.Patch(AccessTools.PropertySetter(typeof(RichTextBox), "SelectedRtf"), postfix: own("CaretAfterInsertion"));
             harmony.Patch(AccessTools.PropertySetter(typeof(RichTextBox), "Text"), own("OneBreak"));
@@ -166,6 +167,12 @@ namespace StandIn
             positionCaret.Invoke(doc, new[] { getLine.Invoke(doc, new object[] { 1 }), 0 });
             toCaret.Invoke(doc, new object[] { true });
             if (__instance.IsHandleCreated) calculate.Invoke(__instance, null);
+        }
+
+        /// <summary>An RTF file loaded whole is read as a whole document set through Rtf.</summary>
+        static void LoadedRtf(RichTextBox __instance, RichTextBoxStreamType fileType)
+        {
+            if (fileType == RichTextBoxStreamType.RichText) CloseLastParagraph(__instance);
         }
 
         /// <summary>

@@ -2,8 +2,6 @@
  * Document jobs of the main window, each run the way a user reaches it: File menu items, the
  * Review menu's document commands, the editor context menu and the command line. Mono shows the
  * open and save dialogs as forms; they are answered by typing full paths in the file name box.
- * Under Mono a document loaded through RTF ends in an extra "\n", so loaded text is compared
- * without trailing line breaks.
  */
 using System;
 using System.Drawing;
@@ -90,7 +88,7 @@ namespace Writer.Tests
                     Ui.Click(form, null, "File", "New document");
                     Assert.Equal("", editor.Text);
                     Ui.Click(form, dialog => Choose(dialog, Path.Combine(folder, "plan" + extension)), "File", "Open document");
-                    Assert.Equal(text, editor.Text.TrimEnd('\n'));
+                    Assert.Equal(text, editor.Text);
                     Assert.Equal(Path.Combine(folder, "plan" + extension), Ui.Field<string>(form, "currentPath"));
                     Assert.Equal(extension == ".md", Ui.Field<DocumentMeta>(form, "meta").markdown);
                     if (extension == ".rtf" || extension == ".docx")
@@ -113,7 +111,7 @@ namespace Writer.Tests
                     WriterProjectFormats.Save(box, path, new DocumentMeta(), null, null, "");
                 WriterForm form = Ui.Window();
                 Ui.Click(form, dialog => Choose(dialog, path), "File", "Open document");
-                Assert.Equal("Chapter one", Editor(form).Text.TrimEnd('\n'));
+                Assert.Equal("Chapter one", Editor(form).Text);
                 Assert.Equal(path, Ui.Field<string>(form, "currentPath"));
             });
         }
@@ -170,7 +168,7 @@ namespace Writer.Tests
                 WriterForm form = Ui.Window();
                 Ui.Click(form, dialog => Choose(dialog, a, b, c), "File", "Merge files");
                 Assert.True(Ui.Until(() => Editor(form).TextLength > 0), "Nothing was merged.");
-                Assert.Equal("Alpha\nBeta\nGamma", Editor(form).Text.TrimEnd('\n'));
+                Assert.Equal("Alpha\nBeta\nGamma", Editor(form).Text);
                 Assert.True(Ui.Field<bool>(form, "modified"));
                 Assert.Null(Ui.Field<string>(form, "currentPath"));
                 Assert.False(Ui.Field<DocumentMeta>(form, "meta").markdown);
@@ -242,7 +240,7 @@ namespace Writer.Tests
                 WriterForm first = Ui.Window();
                 Ui.Click(first, dialog => Choose(dialog, path), "Review", "Add document");
                 WriterForm second = Application.OpenForms.OfType<WriterForm>().Single(f => f != first && !f.IsDisposed);
-                Assert.Equal("Second", Editor(second).Text.TrimEnd('\n'));
+                Assert.Equal("Second", Editor(second).Text);
 
                 var picker = Ui.Field<ToolStripDropDownButton>(second, "documentPicker");
                 Assert.Equal("Document: second.txt", picker.Text);
@@ -291,14 +289,14 @@ namespace Writer.Tests
                 string alert = null;
                 Ui.Click(form, dialog => { OnAlert(title => alert = title); Choose(dialog, broken); }, "File", "Open document");
                 Assert.Equal("Open error", alert);
-                Assert.Equal("Kept text", Editor(form).Text.TrimEnd('\n'));
+                Assert.Equal("Kept text", Editor(form).Text);
                 Assert.Equal(kept, Ui.Field<string>(form, "currentPath"));
 
                 alert = null;
                 Ui.Click(form, dialog => { OnAlert(title => alert = title); Choose(dialog, kept, broken); }, "File", "Merge files");
                 Assert.True(Ui.Until(() => alert != null), "No merge error was shown.");
                 Assert.Equal("Merge error", alert);
-                Assert.Equal("Kept text", Editor(form).Text.TrimEnd('\n'));
+                Assert.Equal("Kept text", Editor(form).Text);
                 Assert.Equal(kept, Ui.Field<string>(form, "currentPath"));
             });
         }
@@ -313,7 +311,7 @@ namespace Writer.Tests
                 string shown = null;
                 Ui.OnDialog(window =>
                 {
-                    shown = Editor((WriterForm)window).Text.TrimEnd('\n');
+                    shown = Editor((WriterForm)window).Text;
                     window.Close();
                 });
                 MethodInfo main = typeof(Program).GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic);
