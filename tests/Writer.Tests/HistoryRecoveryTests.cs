@@ -78,7 +78,7 @@ namespace Writer.Tests
                     ask.AcceptButton.PerformClick();
                 });
                 RichTextBox restored = Ui.Field<RichTextBox>(second, "editor");
-                Assert.True(Ui.Until(() => restored.Text.TrimEnd() == "Unsaved work survives."), "The recovery copy was not restored.");
+                Assert.True(Ui.Until(() => restored.Text == "Unsaved work survives."), "The recovery copy was not restored.");
                 Assert.Equal("Recovery copy found", offer);
                 Assert.Equal(7, restored.SelectionStart);
             });

@@ -71,10 +71,10 @@ namespace Writer.Tests
                 Ui.Click(form, null, "Writing", "Writing (Pandoc Markdown)");
                 Assert.True(Meta(form).markdown);
                 const string markers = "# Naslov\n**Važno** i [crta]{.underline}";
-                Assert.Equal(markers, editor.Text.Replace("\r", ""));
+                Assert.Equal(markers, editor.Text);
                 Ui.Click(form, null, "Writing", "Writing (plain text)");
                 Assert.False(Meta(form).markdown);
-                Assert.Equal(markers, editor.Text.Replace("\r", ""));
+                Assert.Equal(markers, editor.Text);
                 Assert.False(Ui.Menu(form, "Writing", "Tables").Enabled);
             });
         }
@@ -88,11 +88,11 @@ namespace Writer.Tests
                 RichTextBox editor = Editor(form);
                 editor.Select(1, 0);
                 Key(form, Keys.Control | Keys.D2);
-                Assert.Equal("## Uvod\n\nTekst", editor.Text.Replace("\r", ""));
+                Assert.Equal("## Uvod\n\nTekst", editor.Text);
                 Key(form, Keys.Control | Keys.D6);
-                Assert.Equal("###### Uvod\n\nTekst", editor.Text.Replace("\r", ""));
+                Assert.Equal("###### Uvod\n\nTekst", editor.Text);
                 Key(form, Keys.Control | Keys.D7);
-                Assert.Equal("Uvod\n\nTekst", editor.Text.Replace("\r", ""));
+                Assert.Equal("Uvod\n\nTekst", editor.Text);
             });
         }
 
@@ -105,12 +105,12 @@ namespace Writer.Tests
                 RichTextBox editor = Editor(form);
                 editor.Select(0, 5);
                 Ui.Click(form, null, "Writing", "Blocks", "Block quote");
-                Assert.Equal("> Citat\n\n", editor.Text.Replace("\r", ""));
+                Assert.Equal("> Citat\n\n", editor.Text);
                 editor.Select(2, 5);
                 Ui.Click(form, null, "Writing", "Notes and citations", "Footnote");
                 editor.Select(editor.TextLength, 0);
                 Ui.Click(form, null, "Writing", "Tables", "Pipe table");
-                string text = editor.Text.Replace("\r", "");
+                string text = editor.Text;
                 Assert.StartsWith("> Citat[^biljeska1]", text);
                 Assert.Contains("[^biljeska1]: Footnote text", text);
                 Assert.Contains("|:--|--:|", text);

@@ -170,7 +170,7 @@ namespace Writer.Tests
 
         static RichTextBox Editor(WriterForm form) => Ui.Field<RichTextBox>(form, "editor");
 
-        static string Text(WriterForm form) => Editor(form).Text.Replace("\r", "");
+        static string Text(WriterForm form) => Editor(form).Text;
 
         /// <summary>
         /// A 16 kHz mono WAV of 4.6 s: a tone from 0.3 to 1.3 s and another from 3.5 to 4.3 s,
