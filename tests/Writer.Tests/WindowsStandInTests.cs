@@ -21,7 +21,7 @@ namespace Writer.Tests
 {
     public class WindowsStandInTests
     {
-        static string Spoken(WriterForm form) { return Ui.Field<ToolStripItem>(form, "targetLabel").Text; }
+        static string Spoken(WriterForm form) { return Ui.Field<Control>(form, "status").AccessibleName; }
 
         static void Key(WriterForm form, Keys keys) { Ui.Call(form, "ProcessCmdKey", new Message(), keys); }
 
