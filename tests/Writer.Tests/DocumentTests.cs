@@ -10,16 +10,13 @@ using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using WriterApp;
+using static Writer.Tests.Ui;
 using Xunit;
 
 namespace Writer.Tests
 {
     public class DocumentTests
     {
-        private static RichTextBox Editor(WriterForm form)
-        {
-            return Ui.Field<RichTextBox>(form, "editor");
-        }
 
         /// <summary>Answers Mono's open or save dialog with one or more full paths.</summary>
         private static void Choose(Form dialog, params string[] paths)

@@ -13,6 +13,7 @@ using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using WriterApp;
+using static Writer.Tests.Ui;
 using Xunit;
 
 namespace Writer.Tests
@@ -21,9 +22,7 @@ namespace Writer.Tests
     {
         const int WmKeyDown = 0x100, WmChar = 0x102, WmSysKeyDown = 0x104, WmSysKeyUp = 0x105;
 
-        static RichTextBox Editor(WriterForm form) { return Ui.Field<RichTextBox>(form, "editor"); }
 
-        static string Spoken(WriterForm form) { return Ui.Field<Control>(form, "status").AccessibleName; }
 
         /// <summary>A key pressed in the writing area, as the form's key preprocessing receives it.</summary>
         static void Key(WriterForm form, Keys keys)

@@ -11,6 +11,7 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using WriterApp;
+using static Writer.Tests.Ui;
 using Xunit;
 
 namespace Writer.Tests
@@ -19,8 +20,6 @@ namespace Writer.Tests
     {
         const string Sample = "# Uvod\n\nOvo je **važno**.\n\n## Podaci\n\n| Naziv | Broj |\n|:------|-----:|\n| Život | 42 |\n";
 
-        static RichTextBox Editor(WriterForm form) { return Ui.Field<RichTextBox>(form, "editor"); }
-        static DocumentMeta Meta(WriterForm form) { return Ui.Field<DocumentMeta>(form, "meta"); }
 
         /// <summary>A window in Markdown mode (chosen from the Writing menu) holding text.</summary>
         static WriterForm MarkdownWindow(string text)

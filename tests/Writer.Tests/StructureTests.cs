@@ -11,15 +11,13 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using WriterApp;
+using static Writer.Tests.Ui;
 using Xunit;
 
 namespace Writer.Tests
 {
     public class StructureTests
     {
-        static RichTextBox Editor(WriterForm form) { return Ui.Field<RichTextBox>(form, "editor"); }
-        static DocumentMeta Meta(WriterForm form) { return Ui.Field<DocumentMeta>(form, "meta"); }
-        static string Status(WriterForm form) { return Ui.Field<AccessibleStatusStrip>(form, "status").AccessibleName; }
         /// <summary>Presses a key in the writing area; menu shortcuts look at the window the key came from.</summary>
         static void Key(WriterForm form, Keys keys)
         {
@@ -90,7 +88,7 @@ namespace Writer.Tests
                 Key(form, Keys.Control | Keys.D2);
                 HeadingInfo heading = Meta(form).headings.Single();
                 Assert.Equal(new[] { 0, 4, 2 }, new[] { heading.start, heading.length, heading.level });
-                Assert.Equal("Heading 2.", Status(form));
+                Assert.Equal("Heading 2.", Spoken(form));
                 Assert.Equal(2, editor.SelectionStart);
                 editor.Select(0, 4);
                 Assert.True(editor.SelectionFont.Bold && Math.Abs(editor.SelectionFont.Size - WriterFormatting.HeadingSize(2)) < .1f, editor.SelectionFont.ToString());
@@ -100,7 +98,7 @@ namespace Writer.Tests
                 editor.Select(1, 0);
                 Key(form, Keys.Control | Keys.D7);
                 Assert.Equal(5, Meta(form).headings.Single().level);
-                Assert.Equal("Body paragraph.", Status(form));
+                Assert.Equal("Body paragraph.", Spoken(form));
                 editor.Select(0, 4);
                 Assert.False(editor.SelectionFont.Bold);
             });
@@ -125,13 +123,13 @@ namespace Writer.Tests
                 editor.Select(word + 1, 0);
                 Ui.Click(form, Answer("Slažem se."), "Text tools", "Comments", "Reply to comment");
                 Assert.Equal(new[] { "Slažem se." }, comment.replies);
-                Assert.Equal("Reply saved. Number of replies: 1.", Status(form));
+                Assert.Equal("Reply saved. Number of replies: 1.", Spoken(form));
 
                 editor.Select(0, 0);
                 Ui.Click(form, null, "Text tools", "Comments", "Next comment");
                 Assert.Equal(word, editor.SelectionStart);
-                Assert.StartsWith("Comment 1 of 1.", Status(form));
-                Assert.EndsWith("The comment text is: Provjeri. The comment has been answered. Replies: 1. The latest reply is: Slažem se.", Status(form));
+                Assert.StartsWith("Comment 1 of 1.", Spoken(form));
+                Assert.EndsWith("The comment text is: Provjeri. The comment has been answered. Replies: 1. The latest reply is: Slažem se.", Spoken(form));
 
                 string detail = null;
                 Ui.Click(form, dialog => { detail = dialog.Controls.OfType<TextBox>().First().Text; ((Button)dialog.AcceptButton).PerformClick(); }, "Text tools", "Comments", "Review comment");
@@ -140,7 +138,7 @@ namespace Writer.Tests
 
                 Ui.Click(form, dialog => Press(dialog, "Yes"), "Text tools", "Comments", "Delete comment");
                 Assert.Empty(Meta(form).comments);
-                Assert.Equal("Comment deleted.", Status(form));
+                Assert.Equal("Comment deleted.", Spoken(form));
                 editor.Select(word, 5);
                 Assert.NotEqual(Color.LightYellow.ToArgb(), editor.SelectionBackColor.ToArgb());
             });
@@ -163,7 +161,7 @@ namespace Writer.Tests
                 Assert.True(Ui.Until(() => editor.SelectionStart == 10), "The comment list did not go to the second comment: " + editor.SelectionStart);
                 Ui.Click(form, dialog => Press(dialog, "Yes"), "Text tools", "Comments", "Delete all comments");
                 Assert.Empty(Meta(form).comments);
-                Assert.Equal("Comments deleted: 2.", Status(form));
+                Assert.Equal("Comments deleted: 2.", Spoken(form));
             });
         }
 
@@ -179,7 +177,7 @@ namespace Writer.Tests
                 Assert.Equal("Ovo je rečenica.1", editor.Text);
                 NoteInfo note = Meta(form).footnotes.Single();
                 Assert.Equal(new[] { 16, 1, 1 }, new[] { note.start, note.length, note.id });
-                Assert.Equal("Footnote saved.", Status(form));
+                Assert.Equal("Footnote saved.", Spoken(form));
 
                 editor.Select(16, 0);
                 string detail = null;
@@ -201,17 +199,17 @@ namespace Writer.Tests
                 int second = editor.Text.IndexOf("Drugi"), third = editor.Text.IndexOf("Treći");
                 editor.Select(second, 0);
                 Ui.Click(form, null, "Text tools", "Bookmarks", "Add bookmark at cursor");
-                Assert.StartsWith("Bookmark added at the cursor position: ", Status(form));
-                Assert.EndsWith(", line 2 — Drugi redak", Status(form));
+                Assert.StartsWith("Bookmark added at the cursor position: ", Spoken(form));
+                Assert.EndsWith(", line 2 — Drugi redak", Spoken(form));
                 editor.Select(third, 0);
                 Ui.Click(form, null, "Text tools", "Bookmarks", "Bookmark / resume writing");
-                Assert.Equal("Bookmark added at the writing position.", Status(form));
+                Assert.Equal("Bookmark added at the writing position.", Spoken(form));
                 Assert.Equal(new[] { second, third }, Meta(form).bookmarks.Select(b => b.position));
 
                 editor.Select(0, 0);
                 Ui.Click(form, Pick(1), "Text tools", "Bookmarks", "Go to bookmark");
                 Assert.Equal(third, editor.SelectionStart);
-                Assert.StartsWith("Bookmark: ", Status(form));
+                Assert.StartsWith("Bookmark: ", Spoken(form));
                 Ui.Click(form, Pick(0), "Text tools", "Bookmarks", "Delete bookmark");
                 Assert.Equal(new[] { third }, Meta(form).bookmarks.Select(b => b.position));
                 editor.Select(0, 0);
@@ -241,7 +239,7 @@ namespace Writer.Tests
                 WriterForm reopened = Ui.Window(path);
                 Key(reopened, Keys.F5);
                 Assert.Equal(11, Editor(reopened).SelectionStart);
-                Assert.StartsWith("Bookmark: ", Status(reopened));
+                Assert.StartsWith("Bookmark: ", Spoken(reopened));
                 Editor(reopened).Select(0, 0);
                 Key(reopened, Keys.F5);
                 Assert.Equal(2, Meta(reopened).bookmarks.Count);
@@ -256,7 +254,7 @@ namespace Writer.Tests
                 WriterForm form = Window("Jedan dva tri.");
                 RichTextBox editor = Editor(form);
                 Ui.Click(form, Answer("Ana"), "Text tools", "Revisions", "Author name for changes");
-                Assert.Equal("Author of changes: Ana.", Status(form));
+                Assert.Equal("Author of changes: Ana.", Spoken(form));
                 Ui.Click(form, null, "Text tools", "Revisions", "Track changes");
                 Assert.True(Meta(form).trackChanges);
                 Assert.True(Ui.Menu(form, "Text tools", "Revisions", "Track changes").Checked);
@@ -273,19 +271,19 @@ namespace Writer.Tests
                 editor.Select(0, 0);
                 Ui.Click(form, null, "Text tools", "Revisions", "Next change");
                 Assert.Equal(6, editor.SelectionStart);
-                Assert.StartsWith("Change 1 of 2.", Status(form));
+                Assert.StartsWith("Change 1 of 2.", Spoken(form));
                 Key(form, Keys.F9);
                 Assert.Equal(tri, editor.SelectionStart);
                 Key(form, Keys.Shift | Keys.F9);
                 Assert.Equal(6, editor.SelectionStart);
                 Ui.Click(form, null, "Text tools", "Revisions", "Read change at cursor");
-                Assert.Contains("novi", Status(form));
-                Assert.Contains("Ana", Status(form));
+                Assert.Contains("novi", Spoken(form));
+                Assert.Contains("Ana", Spoken(form));
 
                 string summary = null;
                 Ui.Click(form, dialog => { summary = string.Join(" ", dialog.Controls.Cast<Control>().Select(c => c.Text)); ((Button)dialog.AcceptButton).PerformClick(); }, "Text tools", "Revisions", "Summary of changes");
-                Assert.Equal("Total changes: 2. Insertions: 1. Deletions: 1. Formatting changes: 0. Authors: Ana. Track changes is on.", Status(form));
-                Assert.Contains(Status(form), summary);
+                Assert.Equal("Total changes: 2. Insertions: 1. Deletions: 1. Formatting changes: 0. Authors: Ana. Track changes is on.", Spoken(form));
+                Assert.Contains(Spoken(form), summary);
 
                 int rows = 0;
                 Ui.Click(form, dialog =>
@@ -305,7 +303,7 @@ namespace Writer.Tests
                 Ui.Click(form, dialog => Press(dialog, "Yes"), "Text tools", "Revisions", "Reject all changes");
                 Assert.Equal("Jedan novi dva tri.", editor.Text);
                 Assert.Empty(Meta(form).revisions);
-                Assert.Equal("Changes rejected: 1.", Status(form));
+                Assert.Equal("Changes rejected: 1.", Spoken(form));
             });
         }
 
@@ -324,7 +322,7 @@ namespace Writer.Tests
                 editor.Select(7, 0);
                 Ui.Click(form, null, "Text tools", "Revisions", "Reject change");
                 Assert.Equal("Jedan dva četiri.", editor.Text);
-                Assert.StartsWith("Change rejected. ", Status(form));
+                Assert.StartsWith("Change rejected. ", Spoken(form));
                 Ui.Click(form, dialog => Press(dialog, "Yes"), "Text tools", "Revisions", "Accept all changes");
                 Assert.Equal("Jedan dva četiri.", editor.Text);
                 Assert.Empty(Meta(form).revisions);
@@ -351,7 +349,7 @@ namespace Writer.Tests
             {
                 WriterForm form = Window("Tekst prve stranice.");
                 Ui.Click(form, null, "Text tools", "Page numbers", "Top of page", "Right");
-                Assert.Equal("Page numbers are at the top of the page. Page number 1, right.", Status(form));
+                Assert.Equal("Page numbers are at the top of the page. Page number 1, right.", Spoken(form));
                 Assert.True(Ui.Menu(form, "Text tools", "Page numbers", "Top of page", "Right").Checked);
                 Ui.Click(form, dialog =>
                 {
@@ -361,13 +359,13 @@ namespace Writer.Tests
                 }, "Text tools", "Page numbers", "Format page numbers");
                 PageNumberSettings numbers = Meta(form).pageNumbers;
                 Assert.Equal("roman-upper bottom right", numbers.format + " " + numbers.vertical + " " + numbers.horizontal);
-                Assert.Equal("Page numbering is enabled. Page number I, right.", Status(form));
+                Assert.Equal("Page numbering is enabled. Page number I, right.", Spoken(form));
                 Assert.True(Ui.Menu(form, "Text tools", "Page numbers", "Bottom of page", "Right").Checked);
                 Ui.Click(form, null, "Text tools", "Page numbers", "Read page number");
-                Assert.Equal("Page 1 of 1. Page number I, right, at the bottom of the page.", Status(form));
+                Assert.Equal("Page 1 of 1. Page number I, right, at the bottom of the page.", Spoken(form));
                 Ui.Click(form, null, "Text tools", "Page numbers", "Remove page numbers");
                 Assert.False(Meta(form).pageNumbers.enabled);
-                Assert.Equal("Page numbers were removed.", Status(form));
+                Assert.Equal("Page numbers were removed.", Spoken(form));
             });
         }
 
@@ -382,7 +380,7 @@ namespace Writer.Tests
                     dialog.Controls.OfType<TextBox>().First().Text = "Moja knjiga";
                     ((Button)dialog.AcceptButton).PerformClick();
                 }, "Text tools", "Header", "Insert or edit header");
-                Assert.Equal("The header was inserted. Header, left, Moja knjiga.", Status(form));
+                Assert.Equal("The header was inserted. Header, left, Moja knjiga.", Spoken(form));
                 Ui.Click(form, dialog =>
                 {
                     TextBox right = dialog.Controls.OfType<TextBox>().ElementAt(2);
@@ -390,13 +388,13 @@ namespace Writer.Tests
                     Press(dialog, "Insert field");
                     ((Button)dialog.AcceptButton).PerformClick();
                 }, "Text tools", "Footer", "Insert or edit footer");
-                Assert.Equal("The footer was inserted. Footer, right, 1.", Status(form));
+                Assert.Equal("The footer was inserted. Footer, right, 1.", Spoken(form));
                 Key(form, Keys.Shift | Keys.F2);
-                Assert.Equal("Footer, right, 1.", Status(form));
+                Assert.Equal("Footer, right, 1.", Spoken(form));
                 Ui.Click(form, null, "Text tools", "Header", "Remove header");
-                Assert.Equal("The header was removed.", Status(form));
+                Assert.Equal("The header was removed.", Spoken(form));
                 Ui.Click(form, null, "Text tools", "Header", "Read header");
-                Assert.Equal("This page has no header.", Status(form));
+                Assert.Equal("This page has no header.", Spoken(form));
             });
         }
 
@@ -410,7 +408,7 @@ namespace Writer.Tests
                 Func<LineSpacingInfo> read = () => { string alignment; LineSpacingInfo spacing; RichTextFormatting.ReadParagraph(editor, 0, out alignment, out spacing); return spacing; };
                 Ui.Click(form, null, "Text tools", "Line spacing", "2.0");
                 Assert.Equal("5:2", read().Key);
-                Assert.Equal("Line spacing 2.0.", Status(form));
+                Assert.Equal("Line spacing 2.0.", Spoken(form));
                 Assert.True(Ui.Menu(form, "Text tools", "Line spacing", "2.0").Checked);
                 Ui.Click(form, null, "Text tools", "Line spacing", "Add space before paragraph");
                 Assert.Equal(12f, read().Before);
@@ -425,7 +423,7 @@ namespace Writer.Tests
                 LineSpacingInfo spacing2 = read();
                 Assert.Equal("4:18 12 6", spacing2.Key + " " + spacing2.Before + " " + spacing2.After);
                 Ui.Click(form, null, "Text tools", "Line spacing", "Read line spacing");
-                Assert.Equal("Line spacing exactly 18 points. Space before the paragraph 12 points, after it 6 points.", Status(form));
+                Assert.Equal("Line spacing exactly 18 points. Space before the paragraph 12 points, after it 6 points.", Spoken(form));
             });
         }
 
@@ -445,7 +443,7 @@ namespace Writer.Tests
                 }, "Text tools", "Tables", "Insert table");
                 TableInfo table = Meta(form).tables.Single();
                 Assert.Equal("2x3 5", table.rows + "x" + table.columns + " " + table.start);
-                Assert.Equal("Table inserted. Rows: 2, columns: 3. Table, row 1 of 2, column 1 of 3, heading row, blank cell", Status(form));
+                Assert.Equal("Table inserted. Rows: 2, columns: 3. Table, row 1 of 2, column 1 of 3, heading row, blank cell", Spoken(form));
                 Assert.Equal(5, editor.SelectionStart);
                 editor.SelectedText = "Ime";
                 editor.Select(5, 0);
@@ -453,21 +451,21 @@ namespace Writer.Tests
                 editor.Focus();
                 Assert.True(Ui.Until(() => editor.Focused), "The editor did not take the focus.");
                 Ui.Call(editor, "OnKeyDown", new KeyEventArgs(Keys.Tab));
-                Assert.Equal("Table, row 1 of 2, column 2 of 3, heading row, blank cell", Status(form));
+                Assert.Equal("Table, row 1 of 2, column 2 of 3, heading row, blank cell", Spoken(form));
                 Ui.Call(editor, "OnKeyDown", new KeyEventArgs(Keys.Shift | Keys.Tab));
-                Assert.Equal("Table, row 1 of 2, column 1 of 3, heading row, Ime", Status(form));
+                Assert.Equal("Table, row 1 of 2, column 1 of 3, heading row, Ime", Spoken(form));
                 Key(form, Keys.Control | Keys.Alt | Keys.Down);
-                Assert.Equal("Table, row 2 of 2, column 1 of 3, Ime, blank cell", Status(form));
+                Assert.Equal("Table, row 2 of 2, column 1 of 3, Ime, blank cell", Spoken(form));
                 Key(form, Keys.Control | Keys.Alt | Keys.Right);
-                Assert.Equal("Table, row 2 of 2, column 2 of 3, blank cell", Status(form));
+                Assert.Equal("Table, row 2 of 2, column 2 of 3, blank cell", Spoken(form));
                 Key(form, Keys.Control | Keys.Alt | Keys.Left);
                 editor.SelectedText = "Ana";
                 Ui.Click(form, null, "Text tools", "Tables", "Read cell");
-                Assert.Equal("Table, row 2 of 2, column 1 of 3, Ime, Ana", Status(form));
+                Assert.Equal("Table, row 2 of 2, column 1 of 3, Ime, Ana", Spoken(form));
 
                 editor.Select(5, 0);
                 Ui.Click(form, null, "Text tools", "Tables", "Insert row above");
-                Assert.Equal("Table, row 1 of 3, column 1 of 3, heading row, blank cell", Status(form));
+                Assert.Equal("Table, row 1 of 3, column 1 of 3, heading row, blank cell", Spoken(form));
                 Assert.Equal(2, table.headerRows);
                 Ui.Click(form, null, "Text tools", "Tables", "Delete row");
                 Assert.Equal("2x3 1", table.rows + "x" + table.columns + " " + table.headerRows);
@@ -482,16 +480,16 @@ namespace Writer.Tests
                 Assert.Equal("Ana", Ui.Call(form, "TableCellText", table, 1, 0));
                 editor.Select(0, 0);
                 Ui.Click(form, Pick(0), "Text tools", "Tables", "List of tables");
-                Assert.Equal("Table Ocjene, row 1 of 4, column 1 of 3, heading row, Ime", Status(form));
+                Assert.Equal("Table Ocjene, row 1 of 4, column 1 of 3, heading row, Ime", Spoken(form));
 
                 Ui.Click(form, null, "Text tools", "Tables", "Insert column right");
-                Assert.Equal("Table Ocjene, row 1 of 4, column 2 of 4, heading row, blank cell", Status(form));
+                Assert.Equal("Table Ocjene, row 1 of 4, column 2 of 4, heading row, blank cell", Spoken(form));
                 Ui.Click(form, null, "Text tools", "Tables", "Delete column");
                 Assert.Equal(3, table.columns);
                 Assert.Equal("Ime Ana", Ui.Call(form, "TableCellText", table, 0, 0) + " " + Ui.Call(form, "TableCellText", table, 1, 0));
                 Ui.Click(form, dialog => Press(dialog, "Yes"), "Text tools", "Tables", "Delete table");
                 Assert.Empty(Meta(form).tables);
-                Assert.Equal("The table was deleted.", Status(form));
+                Assert.Equal("The table was deleted.", Spoken(form));
                 Assert.Equal("Uvod\nKraj", editor.Text);
             });
         }
@@ -514,9 +512,9 @@ namespace Writer.Tests
                 editor.Select(second + 1, 0);
                 Ui.Click(form, null, "Word", "Styles and headings", "Heading 2");
                 Assert.Contains(Meta(form).headings, h => h.start == second && h.level == 2);
-                Assert.StartsWith("Style ", Status(form));
+                Assert.StartsWith("Style ", Spoken(form));
                 Ui.Click(form, null, "Word", "Styles and headings", "Read style at cursor");
-                Assert.Contains("heading level 2", Status(form));
+                Assert.Contains("heading level 2", Spoken(form));
                 Key(form, Keys.Control | Keys.D7);
                 Assert.DoesNotContain(Meta(form).headings, h => h.start == second);
                 editor.Select(second, 5);
@@ -539,7 +537,7 @@ namespace Writer.Tests
                 Assert.True(Ui.Menu(form, "Word", "Keep Word styles when saving").Checked);
                 Ui.Click(form, null, "Word", "Keep Word styles when saving");
                 Assert.False(Meta(form).word.keepStyles);
-                Assert.Equal("Writepad's styles are written when saving.", Status(form));
+                Assert.Equal("Writepad's styles are written when saving.", Spoken(form));
                 Ui.Click(form, null, "Writing", "Writing (Pandoc Markdown)");
                 Assert.False(Ui.Field<ToolStripMenuItem>(form, "wordMenu").Visible);
             });

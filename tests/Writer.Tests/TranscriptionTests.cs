@@ -12,6 +12,7 @@ using System.Linq;
 using System.Windows.Forms;
 using Timer = System.Windows.Forms.Timer;
 using WriterApp;
+using static Writer.Tests.Ui;
 using Xunit;
 
 namespace Writer.Tests
@@ -168,7 +169,6 @@ namespace Writer.Tests
             }
         }
 
-        static RichTextBox Editor(WriterForm form) => Ui.Field<RichTextBox>(form, "editor");
 
         static string Text(WriterForm form) => Editor(form).Text;
 

@@ -102,6 +102,13 @@ namespace Writer.Tests
             return form;
         }
 
+        internal static AccessibleRichTextBox Editor(WriterForm form) { return Field<AccessibleRichTextBox>(form, "editor"); }
+
+        internal static DocumentMeta Meta(WriterForm form) { return Field<DocumentMeta>(form, "meta"); }
+
+        /// <summary>The window's last spoken announcement, as its status strip holds it.</summary>
+        internal static string Spoken(WriterForm form) { return Field<Control>(form, "status").AccessibleName; }
+
         internal static T Field<T>(object target, string name)
         {
             return (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(target);

@@ -11,15 +11,14 @@ using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using WriterApp;
+using static Writer.Tests.Ui;
 using Xunit;
 
 namespace Writer.Tests
 {
     public class WindowTests
     {
-        static AccessibleRichTextBox Editor(WriterForm form) { return Ui.Field<AccessibleRichTextBox>(form, "editor"); }
 
-        static string Spoken(WriterForm form) { return Ui.Field<Control>(form, "status").AccessibleName; }
 
         static string[] Rows(Form dialog) { return All<ListBox>(dialog).Single().Items.Cast<object>().Select(o => o.ToString()).ToArray(); }
 

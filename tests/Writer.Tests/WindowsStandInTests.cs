@@ -15,13 +15,13 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using WriterApp;
+using static Writer.Tests.Ui;
 using Xunit;
 
 namespace Writer.Tests
 {
     public class WindowsStandInTests
     {
-        static string Spoken(WriterForm form) { return Ui.Field<Control>(form, "status").AccessibleName; }
 
         static void Key(WriterForm form, Keys keys) { Ui.Call(form, "ProcessCmdKey", new Message(), keys); }
 
