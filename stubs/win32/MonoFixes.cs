@@ -80,7 +80,6 @@ namespace StandIn
             harmony.Patch(AccessTools.PropertySetter(typeof(RichTextBox), "Rtf"), postfix: own("CloseLastParagraph"));
             harmony.Patch(AccessTools.Method(typeof(RichTextBox), "LoadFile", new[] { typeof(System.IO.Stream), typeof(RichTextBoxStreamType) }), postfix: own("LoadedRtf"));
             harmony.Patch(AccessTools.PropertySetter(typeof(RichTextBox), "SelectedRtf"), own("InsertionStart"), own("EndWithEmptyLine"));
-            harmony.Patch(AccessTools.PropertySetter(typeof(RichTextBox), "SelectedRtf"), postfix: own("CaretAfterInsertion"));
             harmony.Patch(AccessTools.PropertySetter(typeof(RichTextBox), "Text"), own("OneBreak"));
             harmony.Patch(AccessTools.PropertySetter(typeof(RichTextBox), "SelectedText"), own("OneBreak"));
             harmony.Patch(AccessTools.Method(typeof(TextBoxBase), "AppendText"), own("OneBreak"));
@@ -177,28 +176,26 @@ namespace StandIn
 
         /// <summary>
         /// RTF inserted at the end whose last paragraph ends in a line break: Mono keeps the break
-        /// in the last line, where the control has an empty line after it for the caret.
+        /// in the last line, where the control has an empty line after it for the caret. Wherever RTF
+        /// replaces the selection, the caret ends after the inserted text.
         /// </summary>
-        static void EndWithEmptyLine(RichTextBox __instance)
+        static void EndWithEmptyLine(RichTextBox __instance, int[] __state)
         {
             object doc = document.GetValue(__instance);
             int lines = (int)lineCount.GetValue(doc, null);
             StringBuilder last = Text(getLine.Invoke(doc, new object[] { lines }));
-            if (last.Length == 0 || last[last.Length - 1] != '\n' && last[last.Length - 1] != '\r') return;
-            addLine.Invoke(doc, new object[] { lines + 1, "", __instance.Font, __instance.ForeColor, Enum.ToObject(lineEnding.FieldType, 1) });
-            if (__instance.IsHandleCreated) calculate.Invoke(__instance, null);
-            __instance.Select(__instance.TextLength, 0);
+            if (last.Length > 0 && (last[last.Length - 1] == '\n' || last[last.Length - 1] == '\r'))
+            {
+                addLine.Invoke(doc, new object[] { lines + 1, "", __instance.Font, __instance.ForeColor, Enum.ToObject(lineEnding.FieldType, 1) });
+                if (__instance.IsHandleCreated) calculate.Invoke(__instance, null);
+            }
+            __instance.Select(__state[0] + __instance.TextLength - __state[1], 0);
         }
 
-        /// <summary>Where RTF replaces the selection, the caret ends after the inserted text.</summary>
+        /// <summary>The selection's start and the length of the text outside it, before RTF replaces it.</summary>
         static void InsertionStart(RichTextBox __instance, out int[] __state)
         {
             __state = new[] { __instance.SelectionStart, __instance.TextLength - __instance.SelectionLength };
-        }
-
-        static void CaretAfterInsertion(RichTextBox __instance, int[] __state)
-        {
-            __instance.Select(__state[0] + __instance.TextLength - __state[1], 0);
         }
 
         /// <summary>Mono adds every line end inside the selection twice; each line's text already holds its end.</summary>
