@@ -198,7 +198,7 @@ namespace WriterApp
             // The version text is set only when the item is shown, so a missing update never
             // reaches UpdateDownloadText.
             downloadUpdateItem.Visible = availableUpdate != null && availableUpdate.HasUpdate;
-            if (downloadUpdateItem.Visible) downloadUpdateItem.Text = UpdateDownloadText(availableUpdate.Version);
+            if (downloadUpdateItem.Available) downloadUpdateItem.Text = UpdateDownloadText(availableUpdate.Version);
             help.DropDownItems.Add(downloadUpdateItem);
             help.DropDownItems.Add(new ToolStripSeparator());
             ToolStripMenuItem languageMenu = MenuItem(L.T("&Jezik", "&Jezik", "&Language"));

@@ -80,6 +80,9 @@ namespace Writer.Tests
                     WriterForm form = WindowWithServer(folder, out server);
                     string message = CheckForUpdates(form, dialog => dialog.CancelButton);
                     Assert.StartsWith("Writepad 3.5 is available.", message);
+                    // The rebuilt Help menu still names the version, in the new language.
+                    Ui.Click(form, null, "Help", "Language", "Srpski");
+                    Assert.True(Ui.Menu(form, "Pomoć", "Preuzmi i instaliraj ažuriranje 3.5").Available);
                 }
                 finally { Stop(server); }
             });
