@@ -468,8 +468,8 @@ namespace WriterApp {
       Announce(L.T("Fusnota je spremljena.", "Fusnota je sačuvana.", "Footnote saved."));
     }
     /// <summary>
-    /// Sets the paragraph alignment through RichTextFormatting. Any value other than "right" or
-    /// "justify" is announced as left alignment.
+    /// Sets the paragraph alignment through RichTextFormatting. Any value other than "right",
+    /// "center" or "justify" is announced as left alignment.
     /// </summary>
     private void AlignText(string alignment) {
       RichTextFormatting.SetParagraphAlignment(editor, alignment);
@@ -477,6 +477,8 @@ namespace WriterApp {
       UpdateTitle();
       string spoken = alignment == "right"
         ? L.T("Tekst je poravnat desno.", "Tekst je poravnat desno.", "Text aligned right.")
+        : alignment == "center"
+          ? L.T("Tekst je poravnat po sredini.", "Tekst je poravnat po sredini.", "Text centered.")
         : alignment == "justify"
           ? L.T("Tekst je poravnat obostrano.", "Tekst je poravnat obostrano.", "Text justified.")
           : L.T("Tekst je poravnat lijevo.", "Tekst je poravnat levo.", "Text aligned left.");

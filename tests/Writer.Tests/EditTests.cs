@@ -301,6 +301,7 @@ namespace Writer.Tests
                 editor.Select(2, 0);
                 Context(form, null, "Formatting", "Alignment", "Center");
                 Assert.Equal(HorizontalAlignment.Center, editor.SelectionAlignment);
+                Assert.Equal("Text centered.", Spoken(form));
                 Assert.StartsWith("*", form.Text);
                 editor.Select(8, 0);
                 Assert.Equal(HorizontalAlignment.Left, editor.SelectionAlignment);
