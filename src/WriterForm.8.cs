@@ -398,6 +398,9 @@ internal sealed partial class WriterForm : AccessibleForm
         // No net change, for example a character replaced by the same one, leaves all metadata
         // untouched.
         if (removed == 0 && added == 0) return;
+        // Text inserted at the end of a heading, word style or chapter joins it unless it holds a
+        // line break, which starts the next paragraph; a note's marker never takes text typed after it.
+        var endGrows = removed == 0 && newText.IndexOf('\n', start, added) < 0;
         foreach (var note in meta.comments.Concat(meta.footnotes).ToList())
         {
             var annotationStart = note.start;
@@ -406,7 +409,7 @@ internal sealed partial class WriterForm : AccessibleForm
             var annotationLength = Math.Max(1, note.length);
             // When characters are removed, any comment or footnote overlapping the deletion is
             // dropped from both lists.
-            if (!TransformRange(ref annotationStart, ref annotationLength, start, oldEnd, added, delta, removed > 0)) { meta.comments.Remove(note); meta.footnotes.Remove(note); continue; }
+            if (!TransformRange(ref annotationStart, ref annotationLength, start, oldEnd, added, delta, removed > 0, false)) { meta.comments.Remove(note); meta.footnotes.Remove(note); continue; }
             note.start = annotationStart;
             note.length = Math.Max(1, annotationLength);
         }
@@ -416,7 +419,7 @@ internal sealed partial class WriterForm : AccessibleForm
             var markerLength = heading.length;
             // Headings and word styles are never dropped for overlap; they are dropped only when
             // their length reaches zero.
-            if (!TransformRange(ref markerStart, ref markerLength, start, oldEnd, added, delta, false) || markerLength <= 0) meta.headings.Remove(heading);
+            if (!TransformRange(ref markerStart, ref markerLength, start, oldEnd, added, delta, false, endGrows) || markerLength <= 0) meta.headings.Remove(heading);
             else { heading.start = markerStart; heading.length = markerLength; }
         }
         if (meta.wordStyles == null) meta.wordStyles = new List<WordStyleSpan>();
@@ -424,7 +427,7 @@ internal sealed partial class WriterForm : AccessibleForm
         {
             var spanStart = span.start;
             var spanLength = span.length;
-            if (!TransformRange(ref spanStart, ref spanLength, start, oldEnd, added, delta, false) || spanLength <= 0) meta.wordStyles.Remove(span);
+            if (!TransformRange(ref spanStart, ref spanLength, start, oldEnd, added, delta, false, endGrows) || spanLength <= 0) meta.wordStyles.Remove(span);
             else { span.start = spanStart; span.length = spanLength; }
         }
         foreach (var chapter in meta.chapters.ToList())
@@ -432,7 +435,7 @@ internal sealed partial class WriterForm : AccessibleForm
             var chapterStart = chapter.start;
             var chapterLength = chapter.length;
             // Chapters, like notes, are dropped when a deletion overlaps them.
-            if (!TransformRange(ref chapterStart, ref chapterLength, start, oldEnd, added, delta, removed > 0) || chapterLength <= 0) meta.chapters.Remove(chapter);
+            if (!TransformRange(ref chapterStart, ref chapterLength, start, oldEnd, added, delta, removed > 0, endGrows) || chapterLength <= 0) meta.chapters.Remove(chapter);
             else { chapter.start = chapterStart; chapter.length = chapterLength; }
         }
         foreach (var table in meta.tables.ToList())
@@ -522,19 +525,20 @@ internal sealed partial class WriterForm : AccessibleForm
 
     /// <summary>
     /// Moves one range through an edit. A range starting at or after the edit's old end shifts by
-    /// delta. A range that contains the edit start, including its own start or end position, grows
-    /// or shrinks by delta. A range wholly before the edit is unchanged. For a range at 10 with
-    /// length 5: inserting 3 characters at 12 gives length 8; inserting at 10 moves the start to
-    /// 13. Returns false when the length is no longer positive, or when a removing edit overlaps
+    /// delta. A range that contains the edit start, including its own start position, and its end
+    /// position where growAtEnd is set, grows or shrinks by delta. A range wholly before the edit
+    /// is unchanged. For a range at 10 with length 5: inserting 3 characters at 12 gives length 8;
+    /// inserting at 10 moves the start to 13; inserting at 15 gives length 8 only with growAtEnd.
+    /// Returns false when the length is no longer positive, or when a removing edit overlaps
     /// the range and removeOnOverlap is set.
     /// </summary>
-    private static bool TransformRange(ref int start, ref int length, int editStart, int oldEnd, int inserted, int delta, bool removeOnOverlap)
+    private static bool TransformRange(ref int start, ref int length, int editStart, int oldEnd, int inserted, int delta, bool removeOnOverlap, bool growAtEnd)
     {
         var oldAnnotationEnd = start + Math.Max(1, length);
         var overlapsEdit = oldEnd > editStart && editStart < oldAnnotationEnd && oldEnd > start;
         if (overlapsEdit && removeOnOverlap) return false;
         if (start >= oldEnd) start = Math.Max(0, start + delta);
-        else if (editStart >= start && editStart <= oldAnnotationEnd) length = Math.Max(0, length + delta);
+        else if (editStart >= start && (editStart < oldAnnotationEnd || growAtEnd && editStart == oldAnnotationEnd)) length = Math.Max(0, length + delta);
         return length > 0;
     }
 

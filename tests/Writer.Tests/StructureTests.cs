@@ -105,6 +105,29 @@ namespace Writer.Tests
         }
 
         [Fact]
+        public void TextTypedAtAHeadingsEndJoinsItOnItsLineOnlyAndNeverJoinsAFootnoteMarker()
+        {
+            Ui.Run(folder =>
+            {
+                WriterForm form = Window("Naslov");
+                RichTextBox editor = Editor(form);
+                Key(form, Keys.Control | Keys.D1);
+                editor.Select(6, 0);
+                editor.SelectedText = "a";
+                editor.SelectedText = "\nTekst ispod naslova.";
+                Key(form, Keys.Control | Keys.D7);
+                HeadingInfo heading = Meta(form).headings.Single();
+                Assert.Equal(new[] { 0, 7, 1 }, new[] { heading.start, heading.length, heading.level });
+
+                editor.Select(editor.TextLength, 0);
+                Context(form, Answer("Izvor."), "Insert", "Footnote");
+                editor.SelectedText = " Dalje.";
+                NoteInfo note = Meta(form).footnotes.Single();
+                Assert.Equal(new[] { 28, 1 }, new[] { note.start, note.length });
+            });
+        }
+
+        [Fact]
         public void CommentsAreAddedAnsweredReadAndDeletedFromTheCommentsMenu()
         {
             Ui.Run(folder =>
