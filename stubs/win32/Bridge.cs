@@ -8,7 +8,7 @@
  * msftedit.dll), so that happens before any RTF passes through a box.
  * The low-level keyboard hook is fed from a message filter that sees this process's key messages;
  * the same filter turns the Menu key (on release) and Shift+F10 into WM_CONTEXTMENU for the focused
- * control, as Windows does.
+ * control, as Windows does; Mono's keyboard map gets VK_APPS for the Menu key, which it lacks.
  */
 using System;
 using System.Collections.Generic;
@@ -33,6 +33,7 @@ namespace StandIn
         public static IntPtr Start()
         {
             Application.AddMessageFilter(new KeyFilter());
+            MenuKey();
             try { MonoFixes.Apply(); }
             catch (Exception ex) { Console.Error.WriteLine("win32 stand-in: rich-edit fixes not applied: " + ex); }
             return Marshal.GetFunctionPointerForDelegate(handler);
@@ -80,6 +81,17 @@ namespace StandIn
                 Console.Error.WriteLine("win32 stand-in: " + ex);
             }
             return IntPtr.Zero;
+        }
+
+        /// <summary>Mono reads the Menu key (keysym XK_Menu) as no key at all; Windows gives it VK_APPS.</summary>
+        static void MenuKey()
+        {
+            const BindingFlags Static = BindingFlags.Static | BindingFlags.NonPublic;
+            Type x11 = xplat.Assembly.GetType("System.Windows.Forms.XplatUIX11"), keyboard = xplat.Assembly.GetType("System.Windows.Forms.X11Keyboard");
+            object instance = x11.GetField("Keyboard", Static).GetValue(null);
+            var code = (int)keyboard.GetMethod("XKeysymToKeycode", Static, null, new[] { typeof(IntPtr), typeof(int) }, null)
+                .Invoke(null, new[] { x11.GetField("DisplayHandle", Static).GetValue(null), 0xFF67 });
+            if (instance != null && code > 0) ((int[])keyboard.GetField("keyc2vkey", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(instance))[code] = 0x5D;
         }
 
         static bool Post(IntPtr hwnd, int msg, IntPtr w, IntPtr l)
