@@ -13,6 +13,8 @@
  * - A line break set, inserted or appended as "\r\n" or "\r" is kept as one "\n", so that
  *   positions count it once, as the rich-edit control does (Mono keeps "\r\n" as two).
  * - SelectionLength counts a line break inside the selection once, as SelectedText does.
+ * - Text inserted or typed at the end of the text takes the format of its last character (Mono
+ *   takes the one before it, so a run of one character there lost its format).
  * - SelectionFont answers from the selection's runs also while the selection changes (Mono
  *   throws on an empty last line or loops past the selection's end).
  * - Undo of an insertion removes the inserted text and nothing more, and replacing the selection
@@ -85,6 +87,7 @@ namespace StandIn
             harmony.Patch(AccessTools.Method(typeof(TextBoxBase), "AppendText"), own("OneBreak"));
             harmony.Patch(AccessTools.Method(docType, "SelectionLength"), own("SelectionLength"));
             harmony.Patch(AccessTools.PropertyGetter(typeof(RichTextBox), "SelectionFont"), own("SelectionFont"));
+            harmony.Patch(findTag, transpiler: own("LastCharacter"));
             harmony.Patch(AccessTools.Method(docType, "ReplaceSelection"), own("StartBefore"), own("CaretAfter"));
             Type undo = docType.Assembly.GetType("System.Windows.Forms.UndoManager");
             harmony.Patch(AccessTools.Method(undo, "Undo"), transpiler: own("UndoInsertion"));
@@ -255,6 +258,25 @@ namespace StandIn
         }
 
         static StringBuilder Text(object line) { return (StringBuilder)lineText.GetValue(line); }
+
+        /// <summary>
+        /// At the end of a line the run found is the one holding its last character: Mono looks
+        /// one character further back, so text appended after a run of one character took the
+        /// format of the run before it and moved that run's end over the character.
+        /// </summary>
+        static IEnumerable<CodeInstruction> LastCharacter(IEnumerable<CodeInstruction> instructions)
+        {
+            var code = new List<CodeInstruction>(instructions);
+            for (int i = 0; i + 2 < code.Count; i++)
+                if (code[i].Calls(AccessTools.PropertyGetter(typeof(StringBuilder), "Length")) && code[i + 1].opcode == OpCodes.Ldc_I4_1
+                    && code[i + 2].opcode == OpCodes.Sub)
+                {
+                    code[i + 1].opcode = OpCodes.Nop;
+                    code[i + 2].opcode = OpCodes.Nop;
+                    break;
+                }
+            return code;
+        }
 
         /// <summary>Undoing an inserted string deletes its length, not one character more.</summary>
         static IEnumerable<CodeInstruction> UndoInsertion(IEnumerable<CodeInstruction> instructions)

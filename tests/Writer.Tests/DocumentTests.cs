@@ -4,6 +4,7 @@
  * open and save dialogs as forms; they are answered by typing full paths in the file name box.
  */
 using System;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -95,6 +96,12 @@ namespace Writer.Tests
                         editor.Select(0, 0);
                     }
                 }
+                // A .docx made by Pandoc has a run for each word and space; each opens with its own style (1 bold, 2 italic).
+                string made = Path.Combine(folder, "made.docx"), source = Path.Combine(folder, "made.md");
+                File.WriteAllText(source, "A **bb** c *ff* g.");
+                Process.Start(new ProcessStartInfo("pandoc", "-o \"" + made + "\" \"" + source + "\"") { UseShellExecute = false }).WaitForExit();
+                Ui.Click(form, dialog => Choose(dialog, made), "File", "Open document");
+                Assert.Equal("001100022000", string.Concat(Enumerable.Range(0, editor.TextLength).Select(i => { editor.Select(i, 1); return (int)editor.SelectionFont.Style; })));
             });
         }
 
