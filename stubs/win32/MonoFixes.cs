@@ -5,6 +5,8 @@
  * window is made, before any RTF passes through them).
  * - RTF written: letters past Latin-1 as \uN with an ANSI fallback, not Mono's invalid \'17E;
  *   characters of code page 1252 as \'hh of that code page; a form feed as \page.
+ * - RTF written gives each paragraph its alignment (\ql, \qr, \qc, \qj), and RTF read keeps \qj
+ *   as justified (Mono centres it).
  * - RTF read: \page gives a form feed and \cell a tab, and the last \par of a whole document
  *   closes the final paragraph instead of adding an empty one, so a document keeps its text
  *   through Rtf and an RTF file through LoadFile; RTF inserted at the end leaves an empty last line after its final paragraph
@@ -40,14 +42,16 @@ namespace StandIn
     internal static class MonoFixes
     {
         const BindingFlags All = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
-        const int MinorPage = 0x7a, MinorCell = 0x76;
+        const int MinorPage = 0x7a, MinorCell = 0x76, MinorJustify = 0x150;
+        /// <summary>An alignment Mono does not know, marking lines read from \qj until Justified turns them left.</summary>
+        const HorizontalAlignment Justify = (HorizontalAlignment)3;
         static readonly Type docType = typeof(TextBoxBase).Assembly.GetType("System.Windows.Forms.Document");
         static readonly Type lineType = docType.Assembly.GetType("System.Windows.Forms.Line");
         static readonly FieldInfo document = typeof(TextBoxBase).GetField("document", All);
         static readonly FieldInfo viewport = docType.GetField("viewport_width", All), wraps = docType.GetField("wrap", All),
             leftMargin = docType.GetField("left_margin", All), topMargin = docType.GetField("top_margin", All),
             rightMargin = docType.GetField("right_margin", All), lineText = lineType.GetField("text", All), lineNo = lineType.GetField("line_no", All),
-            lineEnding = lineType.GetField("ending", All);
+            lineEnding = lineType.GetField("ending", All), lineAlign = lineType.GetField("alignment", All), alignShift = lineType.GetField("align_shift", All);
         static readonly FieldInfo selectionStart = docType.GetField("selection_start", All), selectionEnd = docType.GetField("selection_end", All),
             owner = docType.GetField("owner", All);
         static readonly Type markerType = selectionStart.FieldType;
@@ -58,7 +62,8 @@ namespace StandIn
             positionCaret = docType.GetMethod("PositionCaret", All, null, new[] { lineType, typeof(int) }, null),
             addLine = docType.GetMethod("Add", All, null, new[] { typeof(int), typeof(string), typeof(Font), typeof(Color), lineEnding.FieldType }, null),
             toCaret = docType.GetMethod("SetSelectionToCaret", All), charIndex = docType.GetMethod("LineTagToCharIndex", All),
-            updateMargins = docType.GetMethod("UpdateMargins", All), calculate = typeof(TextBoxBase).GetMethod("CalculateDocument", All);
+            updateMargins = docType.GetMethod("UpdateMargins", All), calculate = typeof(TextBoxBase).GetMethod("CalculateDocument", All),
+            flushText = typeof(RichTextBox).GetMethod("FlushText", All);
         static readonly PropertyInfo lineCount = docType.GetProperty("Lines", All);
         static readonly Type tagType = docType.Assembly.GetType("System.Windows.Forms.LineTag");
         static readonly FieldInfo lineTags = lineType.GetField("tags", All), tagLine = tagType.GetField("line", All);
@@ -79,6 +84,10 @@ namespace StandIn
             harmony.Patch(AccessTools.Method(typeof(RichTextBox), "EmitRTFText"), own("WriteText"));
             harmony.Patch(AccessTools.Method(typeof(RichTextBox), "SpecialChar"), own("ReadSpecial"));
             harmony.Patch(AccessTools.Method(typeof(RichTextBox), "FlushText"), own("BreakInsideLine"));
+            harmony.Patch(AccessTools.Method(typeof(RichTextBox), "HandleControl"), own("ReadJustify"));
+            harmony.Patch(AccessTools.Method(typeof(RichTextBox), "InsertRTFFromStream", new[] { typeof(System.IO.Stream), typeof(int), typeof(int),
+                typeof(int).MakeByRefType(), typeof(int).MakeByRefType(), typeof(int).MakeByRefType() }), postfix: own("Justified"));
+            harmony.Patch(AccessTools.Method(typeof(RichTextBox), "GenerateRTF"), transpiler: own("WriteAlignment"));
             harmony.Patch(AccessTools.PropertySetter(typeof(RichTextBox), "Rtf"), postfix: own("CloseLastParagraph"));
             harmony.Patch(AccessTools.Method(typeof(RichTextBox), "LoadFile", new[] { typeof(System.IO.Stream), typeof(RichTextBoxStreamType) }), postfix: own("LoadedRtf"));
             harmony.Patch(AccessTools.PropertySetter(typeof(RichTextBox), "SelectedRtf"), own("InsertionStart"), own("EndWithEmptyLine"));
@@ -143,6 +152,74 @@ namespace StandIn
             if (code != MinorPage && code != MinorCell) return true;
             ___rtf_line.Append(code == MinorPage ? '\f' : '\t');
             return false;
+        }
+
+        /// <summary>
+        /// RTF written: the first \pard and each \par go through FirstParagraph and NextParagraph,
+        /// which add the paragraph alignment (Mono writes none).
+        /// </summary>
+        static IEnumerable<CodeInstruction> WriteAlignment(IEnumerable<CodeInstruction> instructions)
+        {
+            foreach (CodeInstruction c in instructions)
+            {
+                yield return c;
+                if (c.opcode != OpCodes.Ldstr || (string)c.operand != "\\pard" && (string)c.operand != "\\par") continue;
+                bool first = (string)c.operand == "\\pard";
+                if (first) foreach (OpCode load in new[] { OpCodes.Ldarg_0, OpCodes.Ldarg_1, OpCodes.Ldarg_2 }) yield return new CodeInstruction(load);
+                yield return new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(MonoFixes), first ? "FirstParagraph" : "NextParagraph"));
+            }
+        }
+
+        /// <summary>While RTF is written: the box's paragraph table, the paragraph reached and the alignment written last.</summary>
+        static BoxState written;
+        static int writtenParagraph;
+        static short writtenAlign;
+
+        /// <summary>RTF written from line and pos starts with the alignment of the paragraph there, unless left.</summary>
+        static string FirstParagraph(string pard, RichTextBox box, object line, int pos)
+        {
+            written = BoxState.Of(box);
+            writtenParagraph = written.ParagraphAt((int)charIndex.Invoke(document.GetValue(box), new[] { line, pos })) - 1;
+            writtenAlign = 1;
+            return NextParagraph(pard);
+        }
+
+        /// <summary>A paragraph mark is followed by \ql, \qr, \qc or \qj where the next paragraph's alignment differs, as the control writes it.</summary>
+        static string NextParagraph(string par)
+        {
+            if (++writtenParagraph >= written.Starts.Count) return par;
+            short align = written.Paragraph(written.Starts[writtenParagraph]).Align;
+            if (align == writtenAlign) return par;
+            writtenAlign = align;
+            return par + "\\q" + "lrcj"[align - 1];
+        }
+
+        /// <summary>\qj read: Mono has no justified lines and centres them; the paragraph is marked Justify instead.</summary>
+        static bool ReadJustify(RichTextBox __instance, object rtf, object ___rtf_style)
+        {
+            if (minor == null) minor = rtf.GetType().GetProperty("Minor", All);
+            if ((int)minor.GetValue(rtf, null) != MinorJustify) return true;
+            flushText.Invoke(__instance, new[] { rtf, false });
+            ___rtf_style.GetType().GetField("rtf_rtfalign", All).SetValue(___rtf_style, Justify);
+            return false;
+        }
+
+        /// <summary>Lines read as justified show left aligned, and their paragraphs are justified in the paragraph table.</summary>
+        static void Justified(RichTextBox __instance)
+        {
+            object doc = document.GetValue(__instance);
+            int lines = (int)lineCount.GetValue(doc, null);
+            for (int n = 1, at = 0; n <= lines; n++)
+            {
+                object line = getLine.Invoke(doc, new object[] { n });
+                if ((HorizontalAlignment)lineAlign.GetValue(line) == Justify)
+                {
+                    lineAlign.SetValue(line, HorizontalAlignment.Left);
+                    alignShift.SetValue(line, 0);
+                    BoxState.Of(__instance).SetParagraphs(at, at, para => { para.Align = 4; return para; });
+                }
+                at += Text(line).Length;
+            }
         }
 
         /// <summary>

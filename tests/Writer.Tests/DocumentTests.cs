@@ -71,6 +71,7 @@ namespace Writer.Tests
                 editor.Select(editor.Text.IndexOf("bold"), 4);
                 editor.SelectionFont = new Font(editor.Font, FontStyle.Bold);
                 editor.Select(0, 0);
+                RichTextFormatting.SetParagraphAlignment(editor, "center");
                 string text = editor.Text;
                 // Markdown last: saving as .md switches the document to Markdown writing.
                 string[] extensions = { ".rtf", ".docx", ".html", ".txt", ".md" };
@@ -93,7 +94,8 @@ namespace Writer.Tests
                     {
                         editor.Select(text.IndexOf("bold") + 1, 0);
                         Assert.True(editor.SelectionFont.Bold, extension + " lost the bold word.");
-                        editor.Select(0, 0);
+                        editor.Select(1, 0);
+                        Assert.True(editor.SelectionAlignment == HorizontalAlignment.Center, extension + " lost the centred line.");
                     }
                 }
                 // A .docx made by Pandoc has a run for each word and space; each opens with its own style (1 bold, 2 italic).
