@@ -16,7 +16,8 @@
  * - SelectionFont answers from the selection's runs also while the selection changes (Mono
  *   throws on an empty last line or loops past the selection's end).
  * - Undo of an insertion removes the inserted text and nothing more, and replacing the selection
- *   leaves the caret after the new text also where the new text made its line wrap.
+ *   leaves the caret after the new text also where the new text made its line wrap, and does not
+ *   fail where new lines shorten the caret's line.
  * - Lines wrap after a form feed, at the right edge of the formatting rectangle (EM_SETRECT) and
  *   at the line width of the target device (EM_SETTARGETDEVICE).
  * - A TextBox (the Windows edit control) numbers its lines from 0 in GetLineFromCharIndex, as the
@@ -47,7 +48,7 @@ namespace StandIn
             rightMargin = docType.GetField("right_margin", All), lineText = lineType.GetField("text", All), lineNo = lineType.GetField("line_no", All),
             lineEnding = lineType.GetField("ending", All);
         static readonly FieldInfo selectionStart = docType.GetField("selection_start", All), selectionEnd = docType.GetField("selection_end", All),
-            owner = docType.GetField("owner", All);
+            caretMarker = docType.GetField("caret", All), owner = docType.GetField("owner", All);
         static readonly Type markerType = selectionStart.FieldType;
         static readonly FieldInfo markerLine = markerType.GetField("line", All), markerPos = markerType.GetField("pos", All);
         static readonly MethodInfo getLine = docType.GetMethod("GetLine", All, null, new[] { typeof(int) }, null),
@@ -235,10 +236,14 @@ namespace StandIn
             return findTag.Invoke(line, new object[] { pos }) ?? lineTags.GetValue(line);
         }
 
-        /// <summary>Where the selection starts before it is replaced.</summary>
+        /// <summary>
+        /// Where the selection starts before it is replaced. The caret moves there first: Mono leaves
+        /// it past the deleted text, and placing it on the shortened line then fails.
+        /// </summary>
         static void StartBefore(object __instance, out int __state)
         {
             object start = selectionStart.GetValue(__instance);
+            caretMarker.SetValue(__instance, start);
             __state = (int)charIndex.Invoke(__instance, new[] { markerLine.GetValue(start), markerPos.GetValue(start) });
         }
 

@@ -92,6 +92,10 @@ namespace Writer.Tests
                 Assert.Equal("###### Uvod\n\nTekst", editor.Text);
                 Key(form, Keys.Control | Keys.D7);
                 Assert.Equal("Uvod\n\nTekst", editor.Text);
+                editor.Text = "Uvod\nTekst\nKraj";
+                editor.Select(10, 0);
+                Key(form, Keys.Control | Keys.D3);
+                Assert.Equal("Uvod\n\n### Tekst\n\nKraj", editor.Text);
             });
         }
 
