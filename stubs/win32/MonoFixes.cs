@@ -21,7 +21,8 @@
  * - Lines wrap after a form feed, at the right edge of the formatting rectangle (EM_SETRECT) and
  *   at the line width of the target device (EM_SETTARGETDEVICE).
  * - A TextBox (the Windows edit control) numbers its lines from 0 in GetLineFromCharIndex, as the
- *   RichTextBox does (Mono's counts from 1).
+ *   RichTextBox does (Mono's counts from 1), and keeps the height its layout gave it when its font
+ *   changes.
  */
 using System;
 using System.Collections.Generic;
@@ -92,6 +93,7 @@ namespace StandIn
             harmony.Patch(AccessTools.Method(undo, "Insert", new[] { lineType, typeof(int), lineType, typeof(bool) }), transpiler: own("UndoDeletion"));
             harmony.Patch(AccessTools.Method(lineType, "RecalculateLine", new[] { typeof(Graphics), docType, typeof(bool) }), transpiler: own("WrapWidth"));
             harmony.Patch(AccessTools.Method(typeof(TextBoxBase), "GetLineFromCharIndex"), postfix: own("LineFromZero"));
+            harmony.Patch(AccessTools.Method(typeof(TextBoxBase), "SetBoundsCore"), own("KeepHeight"));
         }
 
         /// <summary>Text given to a RichTextBox keeps each line break as one "\n".</summary>
@@ -104,6 +106,16 @@ namespace StandIn
         static void LineFromZero(ref int __result)
         {
             __result--;
+        }
+
+        /// <summary>
+        /// A text box keeps the height its parent's layout gave it, as the edit control does: Mono
+        /// keeps only a height set by hand, and a new font (the program restyles each window as
+        /// it is shown) shrinks a docked multiline box back to one line.
+        /// </summary>
+        static void KeepHeight(int height, ref int ___requested_height)
+        {
+            ___requested_height = height;
         }
 
         /// <summary>Writes a run of text into RTF as the rich-edit control does.</summary>

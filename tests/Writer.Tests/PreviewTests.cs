@@ -16,7 +16,7 @@ namespace Writer.Tests
         /// <summary>What the preview showed before the test's key closed it.</summary>
         sealed class Seen
         {
-            public bool complete, closedByKey;
+            public bool complete, closedByKey, fills;
             public string page = "", warnings;
             public double zoomIn, zoomOut, zoomReset;
         }
@@ -35,6 +35,7 @@ namespace Writer.Tests
                 seen.complete = Ui.Until(() => preview.PreviewComplete);
                 PreviewWebView browser = Ui.Field<PreviewWebView>(preview, "browser");
                 seen.page = browser.Controls[0].Text;
+                seen.fills = browser.Controls[0].Height > preview.ClientSize.Height / 2;
                 seen.warnings = preview.Controls.OfType<TextBox>().FirstOrDefault()?.Text;
                 Ui.Call(preview, "ProcessCmdKey", new Message(), Keys.Control | Keys.Oemplus);
                 seen.zoomIn = browser.ZoomFactor;
@@ -103,6 +104,7 @@ namespace Writer.Tests
                 Assert.Contains("A\tB", seen.page);
                 Assert.Contains("C\tD", seen.page);
                 Assert.Null(seen.warnings);
+                Assert.True(seen.fills, "The page does not fill the preview.");
                 Assert.Equal(1.25, seen.zoomIn);
                 Assert.Equal(0.75, seen.zoomOut);
                 Assert.Equal(1.0, seen.zoomReset);

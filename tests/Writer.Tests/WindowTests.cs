@@ -170,15 +170,18 @@ namespace Writer.Tests
                 Ui.Click(form, dialog => { All<TextBox>(dialog).Single().Text = "Say more."; ((Button)dialog.AcceptButton).PerformClick(); }, "Text tools", "Comments", "New comment");
 
                 string[] lines = null;
+                bool fills = false;
                 editor.Select(0, 0);
                 Ui.Click(form, dialog =>
                 {
                     TextBox entries = All<TextBox>(dialog).Single();
                     lines = entries.Lines;
+                    fills = entries.Height > dialog.ClientSize.Height / 2;
                     entries.Select(entries.GetFirstCharIndexFromLine(0), 0);
                     Key(dialog, Keys.Enter);
                 }, "File", "Accessibility", "Formatted text window");
                 Assert.Equal(2, lines.Length);
+                Assert.True(fills, "The list does not fill the window below its label.");
                 Assert.StartsWith("msg b: bold words (bold, page 1", lines[0]);
                 Assert.StartsWith("msg cmn: remark (comment: Say more.", lines[1]);
                 Assert.Equal(20, editor.SelectionStart);
