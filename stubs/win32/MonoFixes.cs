@@ -20,11 +20,13 @@
  * - SelectionFont answers from the selection's runs also while the selection changes (Mono
  *   throws on an empty last line or loops past the selection's end).
  * - Undo of an insertion removes the inserted text and nothing more, and replacing the selection
- *   leaves the caret after the new text also where the new text made its line wrap.
+ *   leaves the caret after the new text also where the new text made its line wrap, and does not
+ *   fail where new lines shorten the caret's line.
  * - Lines wrap after a form feed, at the right edge of the formatting rectangle (EM_SETRECT) and
  *   at the line width of the target device (EM_SETTARGETDEVICE).
  * - A TextBox (the Windows edit control) numbers its lines from 0 in GetLineFromCharIndex, as the
- *   RichTextBox does (Mono's counts from 1).
+ *   RichTextBox does (Mono's counts from 1), and keeps the height its layout gave it when its font
+ *   changes.
  */
 using System;
 using System.Collections.Generic;
@@ -53,7 +55,7 @@ namespace StandIn
             rightMargin = docType.GetField("right_margin", All), lineText = lineType.GetField("text", All), lineNo = lineType.GetField("line_no", All),
             lineEnding = lineType.GetField("ending", All), lineAlign = lineType.GetField("alignment", All), alignShift = lineType.GetField("align_shift", All);
         static readonly FieldInfo selectionStart = docType.GetField("selection_start", All), selectionEnd = docType.GetField("selection_end", All),
-            owner = docType.GetField("owner", All);
+            caretMarker = docType.GetField("caret", All), owner = docType.GetField("owner", All);
         static readonly Type markerType = selectionStart.FieldType;
         static readonly FieldInfo markerLine = markerType.GetField("line", All), markerPos = markerType.GetField("pos", All);
         static readonly MethodInfo getLine = docType.GetMethod("GetLine", All, null, new[] { typeof(int) }, null),
@@ -103,6 +105,7 @@ namespace StandIn
             harmony.Patch(AccessTools.Method(undo, "Insert", new[] { lineType, typeof(int), lineType, typeof(bool) }), transpiler: own("UndoDeletion"));
             harmony.Patch(AccessTools.Method(lineType, "RecalculateLine", new[] { typeof(Graphics), docType, typeof(bool) }), transpiler: own("WrapWidth"));
             harmony.Patch(AccessTools.Method(typeof(TextBoxBase), "GetLineFromCharIndex"), postfix: own("LineFromZero"));
+            harmony.Patch(AccessTools.Method(typeof(TextBoxBase), "SetBoundsCore"), own("KeepHeight"));
         }
 
         /// <summary>Text given to a RichTextBox keeps each line break as one "\n".</summary>
@@ -115,6 +118,16 @@ namespace StandIn
         static void LineFromZero(ref int __result)
         {
             __result--;
+        }
+
+        /// <summary>
+        /// A text box keeps the height its parent's layout gave it, as the edit control does: Mono
+        /// keeps only a height set by hand, and a new font (the program restyles each window as
+        /// it is shown) shrinks a docked multiline box back to one line.
+        /// </summary>
+        static void KeepHeight(int height, ref int ___requested_height)
+        {
+            ___requested_height = height;
         }
 
         /// <summary>Writes a run of text into RTF as the rich-edit control does.</summary>
@@ -315,10 +328,14 @@ namespace StandIn
             return findTag.Invoke(line, new object[] { pos }) ?? lineTags.GetValue(line);
         }
 
-        /// <summary>Where the selection starts before it is replaced.</summary>
+        /// <summary>
+        /// Where the selection starts before it is replaced. The caret moves there first: Mono leaves
+        /// it past the deleted text, and placing it on the shortened line then fails.
+        /// </summary>
         static void StartBefore(object __instance, out int __state)
         {
             object start = selectionStart.GetValue(__instance);
+            caretMarker.SetValue(__instance, start);
             __state = (int)charIndex.Invoke(__instance, new[] { markerLine.GetValue(start), markerPos.GetValue(start) });
         }
 
