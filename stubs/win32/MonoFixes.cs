@@ -13,6 +13,8 @@
  * - A line break set, inserted or appended as "\r\n" or "\r" is kept as one "\n", so that
  *   positions count it once, as the rich-edit control does (Mono keeps "\r\n" as two).
  * - SelectionLength counts a line break inside the selection once, as SelectedText does.
+ * - Each run keeps its font and colour when the window is made (Mono then gives all the text the
+ *   control's Font and ForeColor), so RTF given to a box before its window keeps its formatting.
  * - SelectionFont answers from the selection's runs also while the selection changes (Mono
  *   throws on an empty last line or loops past the selection's end).
  * - Undo of an insertion removes the inserted text and nothing more, and replacing the selection
@@ -80,6 +82,7 @@ namespace StandIn
             harmony.Patch(AccessTools.PropertySetter(typeof(RichTextBox), "Rtf"), postfix: own("CloseLastParagraph"));
             harmony.Patch(AccessTools.Method(typeof(RichTextBox), "LoadFile", new[] { typeof(System.IO.Stream), typeof(RichTextBoxStreamType) }), postfix: own("LoadedRtf"));
             harmony.Patch(AccessTools.PropertySetter(typeof(RichTextBox), "SelectedRtf"), own("InsertionStart"), own("EndWithEmptyLine"));
+            harmony.Patch(AccessTools.Method(typeof(TextBoxBase), "OnHandleCreated"), own("KeepRuns"));
             harmony.Patch(AccessTools.PropertySetter(typeof(RichTextBox), "Text"), own("OneBreak"));
             harmony.Patch(AccessTools.PropertySetter(typeof(RichTextBox), "SelectedText"), own("OneBreak"));
             harmony.Patch(AccessTools.Method(typeof(TextBoxBase), "AppendText"), own("OneBreak"));
@@ -97,6 +100,17 @@ namespace StandIn
         static void OneBreak(object __instance, ref string __0)
         {
             if (__instance is RichTextBox && __0 != null) __0 = __0.Replace("\r\n", "\n").Replace('\r', '\n');
+        }
+
+        /// <summary>
+        /// A RichTextBox keeps each run's font and colour when its window is made, as the control
+        /// does: Mono then gives all its text the control's Font and ForeColor if either changed
+        /// before, as RichTextBox's constructor always does, so a copy given RTF first (to print)
+        /// lost its fonts. A Font set later still reaches all the text through RichTextBox's setter.
+        /// </summary>
+        static void KeepRuns(TextBoxBase __instance, ref bool ___delayed_font_or_color_change)
+        {
+            if (__instance is RichTextBox) ___delayed_font_or_color_change = false;
         }
 
         /// <summary>TextBoxBase answers Line.LineNo, which starts at 1; RichTextBox overrides it with LineNo - 1.</summary>
