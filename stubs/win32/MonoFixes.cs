@@ -23,10 +23,14 @@
  *   at the line width of the target device (EM_SETTARGETDEVICE).
  * - A TextBox (the Windows edit control) numbers its lines from 0 in GetLineFromCharIndex, as the
  *   RichTextBox does (Mono's counts from 1).
+ * - PrinterSettings.PrinterName takes the name of a printer CUPS does not have, and IsValid then
+ *   says false, as on Windows (Mono throws NullReferenceException).
  */
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Drawing.Printing;
 using System.Reflection;
 using System.Reflection.Emit;
 using System.Runtime.CompilerServices;
@@ -94,6 +98,7 @@ namespace StandIn
             harmony.Patch(AccessTools.Method(undo, "Insert", new[] { lineType, typeof(int), lineType, typeof(bool) }), transpiler: own("UndoDeletion"));
             harmony.Patch(AccessTools.Method(lineType, "RecalculateLine", new[] { typeof(Graphics), docType, typeof(bool) }), transpiler: own("WrapWidth"));
             harmony.Patch(AccessTools.Method(typeof(TextBoxBase), "GetLineFromCharIndex"), postfix: own("LineFromZero"));
+            harmony.Patch(AccessTools.Method(typeof(PrinterSettings).Assembly.GetType("System.Drawing.Printing.PrintingServicesUnix"), "LoadPrinterSettings"), own("KnownPrinter"));
         }
 
         /// <summary>Text given to a RichTextBox keeps each line break as one "\n".</summary>
@@ -117,6 +122,17 @@ namespace StandIn
         static void LineFromZero(ref int __result)
         {
             __result--;
+        }
+
+        /// <summary>
+        /// Settings are read only for a printer CUPS has: Mono looks any other name up and throws on
+        /// the missing entry, where Windows takes the name and answers IsValid with false.
+        /// </summary>
+        static bool KnownPrinter(string printer, Hashtable ___installed_printers)
+        {
+            // Listing the installed printers fills Mono's table of them the first time.
+            return !string.IsNullOrEmpty(printer) && (___installed_printers.Count > 0 || PrinterSettings.InstalledPrinters.Count > 0)
+                && ___installed_printers.ContainsKey(printer);
         }
 
         /// <summary>Writes a run of text into RTF as the rich-edit control does.</summary>

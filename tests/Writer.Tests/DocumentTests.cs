@@ -71,6 +71,10 @@ namespace Writer.Tests
                 editor.SelectionFont = new Font(editor.Font, FontStyle.Bold);
                 editor.Select(0, 0);
                 string text = editor.Text;
+                // A PDF needs the Windows printer "Microsoft Print to PDF"; without it the program says so.
+                string alert = null;
+                Ui.Click(form, dialog => { OnAlert(shown => alert = shown.Text + ": " + shown.AccessibleDescription); Choose(dialog, Path.Combine(folder, "plan.pdf")); }, "File", "Save document as");
+                Assert.Equal("Save error: The Microsoft Print to PDF printer is unavailable.", alert);
                 // Markdown last: saving as .md switches the document to Markdown writing.
                 string[] extensions = { ".rtf", ".docx", ".html", ".txt", ".md" };
                 foreach (string extension in extensions)
@@ -264,12 +268,12 @@ namespace Writer.Tests
         }
 
         /// <summary>Presses OK on the next alert, passing over the progress window that has no buttons.</summary>
-        private static void OnAlert(Action<string> seen)
+        private static void OnAlert(Action<Form> seen)
         {
             Ui.OnDialog(form =>
             {
                 if (!Descendants(form).OfType<Button>().Any()) { OnAlert(seen); return; }
-                seen(form.Text);
+                seen(form);
                 Press(form, "OK");
             });
         }
@@ -284,13 +288,13 @@ namespace Writer.Tests
                 File.WriteAllText(broken, "not a Word file");
                 WriterForm form = Ui.Window(kept);
                 string alert = null;
-                Ui.Click(form, dialog => { OnAlert(title => alert = title); Choose(dialog, broken); }, "File", "Open document");
+                Ui.Click(form, dialog => { OnAlert(shown => alert = shown.Text); Choose(dialog, broken); }, "File", "Open document");
                 Assert.Equal("Open error", alert);
                 Assert.Equal("Kept text", Editor(form).Text);
                 Assert.Equal(kept, Ui.Field<string>(form, "currentPath"));
 
                 alert = null;
-                Ui.Click(form, dialog => { OnAlert(title => alert = title); Choose(dialog, kept, broken); }, "File", "Merge files");
+                Ui.Click(form, dialog => { OnAlert(shown => alert = shown.Text); Choose(dialog, kept, broken); }, "File", "Merge files");
                 Assert.True(Ui.Until(() => alert != null), "No merge error was shown.");
                 Assert.Equal("Merge error", alert);
                 Assert.Equal("Kept text", Editor(form).Text);
