@@ -17,6 +17,8 @@
  * - SelectionLength counts a line break inside the selection once, as SelectedText does.
  * - Text inserted or typed at the end of the text takes the format of its last character (Mono
  *   takes the one before it, so a run of one character there lost its format).
+ * - Each run keeps its font and colour when the window is made (Mono then gives all the text the
+ *   control's Font and ForeColor), so RTF given to a box before its window keeps its formatting.
  * - SelectionFont answers from the selection's runs also while the selection changes (Mono
  *   throws on an empty last line or loops past the selection's end).
  * - Undo of an insertion removes the inserted text and nothing more, and replacing the selection
@@ -27,10 +29,14 @@
  * - A TextBox (the Windows edit control) numbers its lines from 0 in GetLineFromCharIndex, as the
  *   RichTextBox does (Mono's counts from 1), and keeps the height its layout gave it when its font
  *   changes.
+ * - PrinterSettings.PrinterName takes the name of a printer CUPS does not have, and IsValid then
+ *   says false, as on Windows (Mono throws NullReferenceException).
  */
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Drawing.Printing;
 using System.Reflection;
 using System.Reflection.Emit;
 using System.Runtime.CompilerServices;
@@ -93,6 +99,7 @@ namespace StandIn
             harmony.Patch(AccessTools.PropertySetter(typeof(RichTextBox), "Rtf"), postfix: own("CloseLastParagraph"));
             harmony.Patch(AccessTools.Method(typeof(RichTextBox), "LoadFile", new[] { typeof(System.IO.Stream), typeof(RichTextBoxStreamType) }), postfix: own("LoadedRtf"));
             harmony.Patch(AccessTools.PropertySetter(typeof(RichTextBox), "SelectedRtf"), own("InsertionStart"), own("EndWithEmptyLine"));
+            harmony.Patch(AccessTools.Method(typeof(TextBoxBase), "OnHandleCreated"), own("KeepRuns"));
             harmony.Patch(AccessTools.PropertySetter(typeof(RichTextBox), "Text"), own("OneBreak"));
             harmony.Patch(AccessTools.PropertySetter(typeof(RichTextBox), "SelectedText"), own("OneBreak"));
             harmony.Patch(AccessTools.Method(typeof(TextBoxBase), "AppendText"), own("OneBreak"));
@@ -106,12 +113,24 @@ namespace StandIn
             harmony.Patch(AccessTools.Method(lineType, "RecalculateLine", new[] { typeof(Graphics), docType, typeof(bool) }), transpiler: own("WrapWidth"));
             harmony.Patch(AccessTools.Method(typeof(TextBoxBase), "GetLineFromCharIndex"), postfix: own("LineFromZero"));
             harmony.Patch(AccessTools.Method(typeof(TextBoxBase), "SetBoundsCore"), own("KeepHeight"));
+            harmony.Patch(AccessTools.Method(typeof(PrinterSettings).Assembly.GetType("System.Drawing.Printing.PrintingServicesUnix"), "LoadPrinterSettings"), own("KnownPrinter"));
         }
 
         /// <summary>Text given to a RichTextBox keeps each line break as one "\n".</summary>
         static void OneBreak(object __instance, ref string __0)
         {
             if (__instance is RichTextBox && __0 != null) __0 = __0.Replace("\r\n", "\n").Replace('\r', '\n');
+        }
+
+        /// <summary>
+        /// A RichTextBox keeps each run's font and colour when its window is made, as the control
+        /// does: Mono then gives all its text the control's Font and ForeColor if either changed
+        /// before, as RichTextBox's constructor always does, so a copy given RTF first (to print)
+        /// lost its fonts. A Font set later still reaches all the text through RichTextBox's setter.
+        /// </summary>
+        static void KeepRuns(TextBoxBase __instance, ref bool ___delayed_font_or_color_change)
+        {
+            if (__instance is RichTextBox) ___delayed_font_or_color_change = false;
         }
 
         /// <summary>TextBoxBase answers Line.LineNo, which starts at 1; RichTextBox overrides it with LineNo - 1.</summary>
@@ -128,6 +147,17 @@ namespace StandIn
         static void KeepHeight(int height, ref int ___requested_height)
         {
             ___requested_height = height;
+        }
+
+        /// <summary>
+        /// Settings are read only for a printer CUPS has: Mono looks any other name up and throws on
+        /// the missing entry, where Windows takes the name and answers IsValid with false.
+        /// </summary>
+        static bool KnownPrinter(string printer, Hashtable ___installed_printers)
+        {
+            // Listing the installed printers fills Mono's table of them the first time.
+            return !string.IsNullOrEmpty(printer) && (___installed_printers.Count > 0 || PrinterSettings.InstalledPrinters.Count > 0)
+                && ___installed_printers.ContainsKey(printer);
         }
 
         /// <summary>Writes a run of text into RTF as the rich-edit control does.</summary>
