@@ -277,12 +277,12 @@ namespace WriterApp {
 
         /// <summary>
         /// Marking these keys as input keys delivers them to KeyDown instead of letting the
-        /// drop-down consume them first.
+        /// drop-down consume them first, but only while HandleMenuNavigationKey owns them.
         /// </summary>
         void MenuDropDownPreviewKeyDown(object sender, PreviewKeyDownEventArgs e) {
-            if (e.KeyCode == Keys.Up || e.KeyCode == Keys.Down || e.KeyCode == Keys.Left ||
+            if (activeTopMenu != null && (e.KeyCode == Keys.Up || e.KeyCode == Keys.Down || e.KeyCode == Keys.Left ||
                 e.KeyCode == Keys.Right || e.KeyCode == Keys.Home || e.KeyCode == Keys.End ||
-                e.KeyCode == Keys.Enter || e.KeyCode == Keys.Escape) e.IsInputKey = true;
+                e.KeyCode == Keys.Enter || e.KeyCode == Keys.Escape)) e.IsInputKey = true;
         }
 
         void MenuDropDownKeyDown(object sender, KeyEventArgs e) {
