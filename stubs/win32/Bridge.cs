@@ -3,12 +3,14 @@
  * managed side. libwin32standin.so loads this assembly and calls Bridge.Start once; every entry
  * point of the native library then lands in Dispatch with its id and raw arguments. This file
  * answers the window, keyboard and module calls; RichEdit.cs, Layout.cs and Sound.cs the rest.
- * Start also patches Mono's RichTextBox where it behaves otherwise than the rich-edit control
- * (MonoFixes.cs); the program's first rich-edit window loads the bridge (LoadLibrary of
- * msftedit.dll), so that happens before any RTF passes through a box.
+ * Start also patches Mono's RichTextBox where it behaves otherwise than the rich-edit control,
+ * and its menus where they behave otherwise than on Windows (MonoFixes.cs); the program's first
+ * rich-edit window loads the bridge (LoadLibrary of msftedit.dll), so that happens before any RTF
+ * passes through a box.
  * The low-level keyboard hook is fed from a message filter that sees this process's key messages;
  * the same filter turns the Menu key (on release) and Shift+F10 into WM_CONTEXTMENU for the focused
- * control, as Windows does.
+ * control, and Alt pressed and released alone and F10 into the system-menu request for its
+ * window, as Windows does.
  */
 using System;
 using System.Collections.Generic;
@@ -27,6 +29,7 @@ namespace StandIn
         static readonly List<KeyValuePair<IntPtr, HookProc>> hooks = new List<KeyValuePair<IntPtr, HookProc>>();
         static readonly bool[] down = new bool[256];
         static int lastHook;
+        static bool altAlone;
         static readonly Type xplat = typeof(Control).Assembly.GetType("System.Windows.Forms.XplatUI");
 
         /// <summary>Called once by the native library; returns the dispatcher's function pointer.</summary>
@@ -133,7 +136,8 @@ namespace StandIn
 
         /// <summary>
         /// Hands each key message to the low-level keyboard hooks as a KBDLLHOOKSTRUCT (a non-zero
-        /// answer swallows the key), then posts WM_CONTEXTMENU for the Menu key and Shift+F10.
+        /// answer swallows the key), then posts WM_CONTEXTMENU for the Menu key and Shift+F10; Alt
+        /// alone (on release) and F10 post WM_SYSCOMMAND SC_KEYMENU to the top-level window first.
         /// </summary>
         sealed class KeyFilter : IMessageFilter
         {
@@ -143,6 +147,10 @@ namespace StandIn
                 int key = (int)(long)m.WParam & 255;
                 bool up = m.Msg == 0x101 || m.Msg == 0x105;
                 down[key] = !up;
+                bool keyMenu = up && key == 18 && altAlone || !up && key == 0x79 && !KeyDown(16) && !KeyDown(17) && !KeyDown(18);
+                if (!up) altAlone = key == 18;
+                Control target = Control.FromHandle(m.HWnd);
+                if (keyMenu && target != null) Post((target.TopLevelControl ?? target).Handle, 0x112, new IntPtr(0xF100), IntPtr.Zero);
                 if (hooks.Count > 0 && Hook(m, key, up)) return true;
                 if (up && key == 0x5D || !up && key == 0x79 && KeyDown(16))
                 {

@@ -1,8 +1,9 @@
 /*
  * Stand-in for the Windows rich-edit control (RICHEDIT50W in msftedit.dll) where Mono's managed
- * RichTextBox, which the program gets in its place, behaves otherwise: patched at run time with
- * Harmony as soon as the bridge loads (the main editor and every hidden box load it when their
- * window is made, before any RTF passes through them).
+ * RichTextBox, which the program gets in its place, behaves otherwise, and for Windows's menu mode
+ * where Mono's menus do: patched at run time with Harmony as soon as the bridge loads (the main
+ * editor and every hidden box load it when their window is made, before any RTF passes through
+ * them).
  * - RTF written: letters past Latin-1 as \uN with an ANSI fallback, not Mono's invalid \'17E;
  *   characters of code page 1252 as \'hh of that code page; a form feed as \page.
  * - RTF read: \page gives a form feed and \cell a tab, and the last \par of a whole document
@@ -21,6 +22,9 @@
  *   at the line width of the target device (EM_SETTARGETDEVICE).
  * - A TextBox (the Windows edit control) numbers its lines from 0 in GetLineFromCharIndex, as the
  *   RichTextBox does (Mono's counts from 1).
+ * - Menus: a key that an open menu takes as input reaches its window, a menu bar given the focus
+ *   answers the arrow keys, Enter and Escape, a drop-down that closes stops taking the keys, and a
+ *   menu that closes with the focus gives it back to the control it came from.
  */
 using System;
 using System.Collections.Generic;
@@ -64,6 +68,13 @@ namespace StandIn
         static readonly MethodInfo findTag = lineType.GetMethod("FindTag", All, null, new[] { typeof(int) }, null), nextTag = docType.GetMethod("NextTag", All);
         static PropertyInfo minor;
         static readonly Encoding ansi = Encoding.GetEncoding(1252, EncoderFallback.ExceptionFallback, DecoderFallback.ExceptionFallback);
+        static readonly PropertyInfo keyboardCapture = typeof(Application).GetProperty("KeyboardCapture", All);
+        static readonly MethodInfo sendMessage = docType.Assembly.GetType("System.Windows.Forms.XplatUI")
+                .GetMethod("SendMessage", All, null, new[] { typeof(Message).MakeByRefType() }, null),
+            setActive = typeof(ToolStripManager).GetMethod("SetActiveToolStrip", All), topLevel = typeof(ToolStrip).GetMethod("GetTopLevelToolStrip", All),
+            dismiss = typeof(ToolStrip).GetMethod("Dismiss", All, null, new[] { typeof(ToolStripDropDownCloseReason) }, null);
+        /// <summary>The control that had the focus before a menu took it.</summary>
+        static Control beforeMenu;
 
         /// <summary>The format rectangle and target line width a box was given; Line 0 wraps to the window.</summary>
         sealed class Wrap { public int Left, Right, Line; }
@@ -91,6 +102,55 @@ namespace StandIn
             harmony.Patch(AccessTools.Method(undo, "Insert", new[] { lineType, typeof(int), lineType, typeof(bool) }), transpiler: own("UndoDeletion"));
             harmony.Patch(AccessTools.Method(lineType, "RecalculateLine", new[] { typeof(Graphics), docType, typeof(bool) }), transpiler: own("WrapWidth"));
             harmony.Patch(AccessTools.Method(typeof(TextBoxBase), "GetLineFromCharIndex"), postfix: own("LineFromZero"));
+            harmony.Patch(AccessTools.Method(typeof(Control), "PreProcessControlMessageInternal"), postfix: own("KeyToMenu"));
+            harmony.Patch(AccessTools.Method(typeof(Control), "WmSetFocus"), postfix: own("MenuTakesFocus"));
+            harmony.Patch(dismiss, postfix: own("MenuDismissed"));
+            harmony.Patch(AccessTools.Method(typeof(ToolStripDropDown), "Close", new[] { typeof(ToolStripDropDownCloseReason) }), postfix: own("DropDownClosed"));
+        }
+
+        /// <summary>
+        /// A key that the open menu takes as input reaches the menu's window, as Windows dispatches
+        /// it (Mono's message loop drops it), so the menu's KeyDown handlers see it.
+        /// </summary>
+        static void KeyToMenu(Control __instance, ref Message msg, ref PreProcessControlState __result)
+        {
+            if (__result != PreProcessControlState.MessageNeeded || msg.Msg != 0x100 && msg.Msg != 0x104
+                || __instance != keyboardCapture.GetValue(null, null)) return;
+            sendMessage.Invoke(null, new object[] { msg });
+            __result = PreProcessControlState.MessageProcessed;
+        }
+
+        /// <summary>
+        /// A menu that takes the focus remembers the control it came from, and a menu bar that
+        /// takes it answers the menu keys, as on Windows (Mono's only in its keyboard mode).
+        /// </summary>
+        static void MenuTakesFocus(Control __instance, ref Message m)
+        {
+            if (!(__instance is ToolStrip)) return;
+            Control from = Control.FromHandle(m.WParam);
+            if (from != null && !(from is ToolStrip)) beforeMenu = from;
+            if (__instance is MenuStrip) setActive.Invoke(null, new object[] { __instance, true });
+        }
+
+        /// <summary>A menu that closes while it holds the focus gives it back to the control it came from, as on Windows.</summary>
+        static void MenuDismissed(ToolStrip __instance)
+        {
+            if (__instance.Focused && beforeMenu != null && beforeMenu.CanFocus) beforeMenu.Focus();
+        }
+
+        /// <summary>
+        /// A drop-down closed while it takes the keys ends the menus, unless another menu took them
+        /// meanwhile: Windows leaves menu mode there, Mono keeps sending the keys to the hidden menu.
+        /// </summary>
+        static void DropDownClosed(ToolStripDropDown __instance)
+        {
+            if (__instance.Visible || __instance != keyboardCapture.GetValue(null, null)) return;
+            __instance.BeginInvoke((Action)delegate
+            {
+                if (__instance == keyboardCapture.GetValue(null, null))
+                    foreach (object menu in new[] { __instance, topLevel.Invoke(__instance, null) })
+                        dismiss.Invoke(menu, new object[] { ToolStripDropDownCloseReason.CloseCalled });
+            });
         }
 
         /// <summary>Text given to a RichTextBox keeps each line break as one "\n".</summary>

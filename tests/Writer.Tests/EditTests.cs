@@ -2,8 +2,8 @@
  * The editing jobs of the main window, each reached as a user reaches it: the Edit menu and the
  * editor context menu (clipboard, start/end selection, date and time, page break, find and
  * replace, bold/italic/underline, matching and choosing the font, alignment, go to line and page),
- * the Review menu (word wrap, heading list and heading steps) and the keyboard route into the
- * menu bar through the low-level keyboard hook.
+ * the Review menu (word wrap, heading list and heading steps) and the keyboard route through the
+ * menus with real key events (Alt alone, Alt and a letter, the arrows, Enter and Escape).
  */
 using System;
 using System.Collections.Generic;
@@ -11,6 +11,7 @@ using System.Drawing;
 using System.Globalization;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using WriterApp;
 using static Writer.Tests.Ui;
@@ -20,7 +21,7 @@ namespace Writer.Tests
 {
     public class EditTests
     {
-        const int WmKeyDown = 0x100, WmChar = 0x102, WmSysKeyDown = 0x104, WmSysKeyUp = 0x105;
+        const int WmKeyDown = 0x100, WmChar = 0x102;
 
 
 
@@ -38,6 +39,40 @@ namespace Writer.Tests
             typeof(WriterForm).GetMethod("PostMessage", BindingFlags.Static | BindingFlags.NonPublic)
                 .Invoke(null, new object[] { target.Handle, message, (IntPtr)wParam, (IntPtr)1 });
             Ui.Until(() => false, 150);
+        }
+
+        [DllImport("libX11.so.6")] static extern IntPtr XOpenDisplay(IntPtr name);
+        [DllImport("libX11.so.6")] static extern byte XKeysymToKeycode(IntPtr display, IntPtr keysym);
+        [DllImport("libX11.so.6")] static extern int XFlush(IntPtr display);
+        [DllImport("libXtst.so.6")] static extern int XTestFakeMotionEvent(IntPtr display, int screen, int x, int y, IntPtr delay);
+        [DllImport("libXtst.so.6")] static extern int XTestFakeKeyEvent(IntPtr display, uint keycode, int press, IntPtr delay);
+        static readonly IntPtr display = XOpenDisplay(IntPtr.Zero);
+
+        /// <summary>
+        /// Keys pressed as a user presses them, each held while the next goes down: X key events
+        /// from the X server (the window under the pointer takes them, as no window manager gives
+        /// the focus), each handed on by the message loop the program runs: Mono's keyboard driver,
+        /// the stand-in's key filter, then Mono's key preprocessing, which DoEvents leaves out.
+        /// </summary>
+        static void PressKeys(WriterForm form, params Keys[] keys)
+        {
+            Point middle = form.PointToScreen(new Point(form.ClientSize.Width / 2, form.ClientSize.Height / 2));
+            XTestFakeMotionEvent(display, -1, middle.X, middle.Y, IntPtr.Zero);
+            foreach (int press in new[] { 1, 0 })
+                foreach (Keys key in press == 1 ? keys : Enumerable.Reverse(keys))
+                {
+                    int keysym = key >= Keys.A && key <= Keys.Z ? (int)key + 32 : key == Keys.Menu ? 0xFFE9 : key == Keys.Escape ? 0xFF1B
+                        : key == Keys.Return ? 0xFF0D : 0xFF51 + key - Keys.Left;
+                    XTestFakeKeyEvent(display, XKeysymToKeycode(display, (IntPtr)keysym), press, IntPtr.Zero);
+                    XFlush(display);
+                    var loop = new ApplicationContext();
+                    var timer = new Timer { Interval = 100 };
+                    timer.Tick += delegate { timer.Dispose(); loop.ExitThread(); };
+                    var context = System.Threading.SynchronizationContext.Current;
+                    timer.Start();
+                    Application.Run(loop);
+                    System.Threading.SynchronizationContext.SetSynchronizationContext(context);
+                }
         }
 
         static void Type(WriterForm form, string text)
@@ -396,28 +431,33 @@ namespace Writer.Tests
                 WriterForm form = Open("cut me");
                 RichTextBox editor = Editor(form);
                 MenuStrip menu = Ui.Field<MenuStrip>(form, "menu");
-                Post(editor, WmSysKeyDown, (int)Keys.Menu);
-                Post(editor, WmSysKeyUp, (int)Keys.Menu);
-                Assert.True(menu.Items[0].Selected, "Alt alone did not activate the menu bar.");
-                editor.Focus();
-                Application.DoEvents();
-
-                Post(editor, WmSysKeyDown, (int)Keys.Menu);
-                Post(editor, WmSysKeyDown, (int)Keys.E);
                 Func<ToolStripMenuItem> open = () => menu.Items.OfType<ToolStripMenuItem>().SingleOrDefault(i => i.DropDown.Visible);
+                Func<string> selected = () => open().DropDownItems.Cast<ToolStripItem>().Single(i => i.Selected).Text;
+                PressKeys(form, Keys.Menu, Keys.E);
                 Assert.True(Ui.Until(() => open() != null), "Alt+E opened no menu.");
                 Assert.Equal("&Edit", open().Text);
-                Func<string> selected = () => open().DropDownItems.Cast<ToolStripItem>().Single(i => i.Selected).Text;
                 Assert.StartsWith("&Undo", selected());
-                Post(open().DropDown, WmKeyDown, (int)Keys.Right);
+                PressKeys(form, Keys.Right);
                 Assert.Equal("&Writing", open().Text);
-                Post(open().DropDown, WmKeyDown, (int)Keys.Left);
-                Post(open().DropDown, WmKeyDown, (int)Keys.Down);
+                PressKeys(form, Keys.Left);
+                PressKeys(form, Keys.Down);
                 Assert.StartsWith("Cu&t", selected());
                 editor.SelectAll();
-                Post(open().DropDown, WmKeyDown, (int)Keys.Return);
+                PressKeys(form, Keys.Return);
                 Assert.True(Ui.Until(() => editor.Text == ""), "Enter did not run Cut.");
                 Assert.Equal("cut me", Clipboard.GetText());
+                PressKeys(form, Keys.X);
+                PressKeys(form, Keys.Menu, Keys.E);
+                PressKeys(form, Keys.Escape);
+                PressKeys(form, Keys.Y);
+                Assert.Equal("xy", editor.Text);
+
+                PressKeys(form, Keys.Menu);
+                Assert.True(menu.Items[0].Selected, "Alt alone did not activate the menu bar.");
+                PressKeys(form, Keys.Right);
+                PressKeys(form, Keys.Down);
+                PressKeys(form, Keys.Down);
+                Assert.StartsWith("Cu&t", selected());
             });
         }
     }
