@@ -2,8 +2,8 @@
  * The editing jobs of the main window, each reached as a user reaches it: the Edit menu and the
  * editor context menu (clipboard, start/end selection, date and time, page break, find and
  * replace, bold/italic/underline, matching and choosing the font, alignment, go to line and page),
- * the Review menu (word wrap, heading list and heading steps) and the keyboard route into the
- * menu bar through the low-level keyboard hook.
+ * the Review menu (word wrap, heading list and heading steps) and the keyboard route through the
+ * menus with real key events (Alt alone, Alt and a letter, the arrows, Enter and Escape).
  */
 using System;
 using System.Collections.Generic;
@@ -20,7 +20,7 @@ namespace Writer.Tests
 {
     public class EditTests
     {
-        const int WmKeyDown = 0x100, WmChar = 0x102, WmSysKeyDown = 0x104, WmSysKeyUp = 0x105;
+        const int WmKeyDown = 0x100, WmChar = 0x102;
 
 
 
@@ -396,28 +396,33 @@ namespace Writer.Tests
                 WriterForm form = Open("cut me");
                 RichTextBox editor = Editor(form);
                 MenuStrip menu = Ui.Field<MenuStrip>(form, "menu");
-                Post(editor, WmSysKeyDown, (int)Keys.Menu);
-                Post(editor, WmSysKeyUp, (int)Keys.Menu);
-                Assert.True(menu.Items[0].Selected, "Alt alone did not activate the menu bar.");
-                editor.Focus();
-                Application.DoEvents();
-
-                Post(editor, WmSysKeyDown, (int)Keys.Menu);
-                Post(editor, WmSysKeyDown, (int)Keys.E);
                 Func<ToolStripMenuItem> open = () => menu.Items.OfType<ToolStripMenuItem>().SingleOrDefault(i => i.DropDown.Visible);
+                Func<string> selected = () => open().DropDownItems.Cast<ToolStripItem>().Single(i => i.Selected).Text;
+                PressKeys(form, Keys.Menu, Keys.E);
                 Assert.True(Ui.Until(() => open() != null), "Alt+E opened no menu.");
                 Assert.Equal("&Edit", open().Text);
-                Func<string> selected = () => open().DropDownItems.Cast<ToolStripItem>().Single(i => i.Selected).Text;
                 Assert.StartsWith("&Undo", selected());
-                Post(open().DropDown, WmKeyDown, (int)Keys.Right);
+                PressKeys(form, Keys.Right);
                 Assert.Equal("&Writing", open().Text);
-                Post(open().DropDown, WmKeyDown, (int)Keys.Left);
-                Post(open().DropDown, WmKeyDown, (int)Keys.Down);
+                PressKeys(form, Keys.Left);
+                PressKeys(form, Keys.Down);
                 Assert.StartsWith("Cu&t", selected());
                 editor.SelectAll();
-                Post(open().DropDown, WmKeyDown, (int)Keys.Return);
+                PressKeys(form, Keys.Return);
                 Assert.True(Ui.Until(() => editor.Text == ""), "Enter did not run Cut.");
                 Assert.Equal("cut me", Clipboard.GetText());
+                PressKeys(form, Keys.X);
+                PressKeys(form, Keys.Menu, Keys.E);
+                PressKeys(form, Keys.Escape);
+                PressKeys(form, Keys.Y);
+                Assert.Equal("xy", editor.Text);
+
+                PressKeys(form, Keys.Menu);
+                Assert.True(menu.Items[0].Selected, "Alt alone did not activate the menu bar.");
+                PressKeys(form, Keys.Right);
+                PressKeys(form, Keys.Down);
+                PressKeys(form, Keys.Down);
+                Assert.StartsWith("Cu&t", selected());
             });
         }
     }

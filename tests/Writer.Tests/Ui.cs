@@ -5,9 +5,11 @@
  */
 using System;
 using System.Collections.Concurrent;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 using WriterApp;
@@ -163,6 +165,41 @@ namespace Writer.Tests
                 if (dialog != null) answer(dialog);
             };
             timer.Start();
+        }
+
+        [DllImport("libX11.so.6")] private static extern IntPtr XOpenDisplay(IntPtr name);
+        [DllImport("libX11.so.6")] private static extern byte XKeysymToKeycode(IntPtr display, IntPtr keysym);
+        [DllImport("libX11.so.6")] private static extern int XFlush(IntPtr display);
+        [DllImport("libXtst.so.6")] private static extern int XTestFakeMotionEvent(IntPtr display, int screen, int x, int y, IntPtr delay);
+        [DllImport("libXtst.so.6")] private static extern int XTestFakeKeyEvent(IntPtr display, uint keycode, int press, IntPtr delay);
+        private static readonly IntPtr display = XOpenDisplay(IntPtr.Zero);
+
+        /// <summary>
+        /// Keys pressed as a user presses them, each held while the next goes down: X key events
+        /// from the X server (the window under the pointer takes them, as no window manager gives
+        /// the focus), each handed on by the message loop the program runs: Mono's keyboard driver,
+        /// the stand-in's key filter, then Mono's key preprocessing, which DoEvents leaves out.
+        /// </summary>
+        internal static void PressKeys(Form form, params Keys[] keys)
+        {
+            Point middle = form.PointToScreen(new Point(form.ClientSize.Width / 2, form.ClientSize.Height / 2));
+            XTestFakeMotionEvent(display, -1, middle.X, middle.Y, IntPtr.Zero);
+            foreach (int press in new[] { 1, 0 })
+                foreach (Keys key in press == 1 ? keys : Enumerable.Reverse(keys))
+                {
+                    int keysym = key >= Keys.A && key <= Keys.Z ? (int)key + 32 : key == Keys.Menu ? 0xFFE9 : key == Keys.Escape ? 0xFF1B
+                        : key == Keys.Return ? 0xFF0D : key == Keys.Apps ? 0xFF67 : key == Keys.ShiftKey ? 0xFFE1 : key == Keys.F10 ? 0xFFC7
+                        : 0xFF51 + key - Keys.Left;
+                    XTestFakeKeyEvent(display, XKeysymToKeycode(display, (IntPtr)keysym), press, IntPtr.Zero);
+                    XFlush(display);
+                    var loop = new ApplicationContext();
+                    var timer = new System.Windows.Forms.Timer { Interval = 100 };
+                    timer.Tick += delegate { timer.Dispose(); loop.ExitThread(); };
+                    var context = SynchronizationContext.Current;
+                    timer.Start();
+                    Application.Run(loop);
+                    SynchronizationContext.SetSynchronizationContext(context);
+                }
         }
 
         /// <summary>Waits, pumping messages, until done returns true or the time runs out.</summary>

@@ -42,14 +42,6 @@ namespace Writer.Tests
             All(dialog).OfType<Button>().First(b => b.Text.Replace("&", "") == "Open").PerformClick();
         }
 
-        /// <summary>A key going down (or up) as the window's message loop hands it on.</summary>
-        static void Press(Keys key, bool up = false)
-        {
-            bool system = (Control.ModifierKeys & Keys.Alt) != 0 || key == Keys.Menu;
-            Message message = Message.Create(IntPtr.Zero, (up ? 0x101 : 0x100) + (system ? 4 : 0), new IntPtr((int)key), IntPtr.Zero);
-            Application.FilterMessage(ref message);
-        }
-
         [Fact]
         public void CtrlShift1MakesTheSelectionBoldAndShiftF3ReadsItBack()
         {
@@ -249,17 +241,9 @@ namespace Writer.Tests
                 MenuStrip menu = Ui.Field<MenuStrip>(form, "menu");
                 var file = (ToolStripMenuItem)menu.Items[0];
                 var edit = (ToolStripMenuItem)menu.Items[1];
-                Press(Keys.Menu);
-                Press(Keys.F);
-                Press(Keys.F, true);
-                Press(Keys.Menu, true);
+                PressKeys(form, Keys.Menu, Keys.F);
                 Assert.True(Ui.Until(() => file.DropDown.Visible), "Alt+F did not open the File menu.");
-                file.DropDown.Focus();
-                Application.DoEvents();
-                Press(Keys.Menu);
-                Press(Keys.E);
-                Press(Keys.E, true);
-                Press(Keys.Menu, true);
+                PressKeys(form, Keys.Menu, Keys.E);
                 Assert.True(Ui.Until(() => edit.DropDown.Visible && !file.DropDown.Visible), "Alt+E did not move from the File menu to the Edit menu.");
             });
         }
@@ -337,16 +321,12 @@ namespace Writer.Tests
                 RichTextBox editor = Ui.Field<RichTextBox>(form, "editor");
                 ContextMenuStrip context = Ui.Field<ContextMenuStrip>(form, "editorContext");
                 editor.Focus();
-                Press(Keys.Apps);
-                Press(Keys.Apps, true);
+                PressKeys(form, Keys.Apps);
                 Assert.True(Ui.Until(() => context.Visible), "The Menu key did not open the context menu.");
                 context.Close();
                 editor.Focus();
                 Application.DoEvents();
-                Press(Keys.ShiftKey);
-                Press(Keys.F10);
-                Press(Keys.F10, true);
-                Press(Keys.ShiftKey, true);
+                PressKeys(form, Keys.ShiftKey, Keys.F10);
                 Assert.True(Ui.Until(() => context.Visible), "Shift+F10 did not open the context menu.");
                 context.Close();
             });
