@@ -21,6 +21,9 @@
  *   at the line width of the target device (EM_SETTARGETDEVICE).
  * - A TextBox (the Windows edit control) numbers its lines from 0 in GetLineFromCharIndex, as the
  *   RichTextBox does (Mono's counts from 1).
+ * - A box scrolled on a worker thread (a hidden box filled there) does not wait for the message
+ *   loop of the UI thread, as on Windows: the X server's answer to the scroll is awaited under
+ *   the Xlib lock that loop reads events under, so the loop cannot take it and drop it.
  */
 using System;
 using System.Collections.Generic;
@@ -30,6 +33,7 @@ using System.Reflection.Emit;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Threading;
 using System.Windows.Forms;
 using HarmonyLib;
 
@@ -62,6 +66,8 @@ namespace StandIn
         static readonly FieldInfo lineTags = lineType.GetField("tags", All), tagLine = tagType.GetField("line", All);
         static readonly PropertyInfo tagFont = tagType.GetProperty("Font", All);
         static readonly MethodInfo findTag = lineType.GetMethod("FindTag", All, null, new[] { typeof(int) }, null), nextTag = docType.GetMethod("NextTag", All);
+        static readonly Type x11 = docType.Assembly.GetType("System.Windows.Forms.XplatUIX11");
+        static readonly FieldInfo xlibLock = x11.GetField("XlibLock", All);
         static PropertyInfo minor;
         static readonly Encoding ansi = Encoding.GetEncoding(1252, EncoderFallback.ExceptionFallback, DecoderFallback.ExceptionFallback);
 
@@ -91,6 +97,24 @@ namespace StandIn
             harmony.Patch(AccessTools.Method(undo, "Insert", new[] { lineType, typeof(int), lineType, typeof(bool) }), transpiler: own("UndoDeletion"));
             harmony.Patch(AccessTools.Method(lineType, "RecalculateLine", new[] { typeof(Graphics), docType, typeof(bool) }), transpiler: own("WrapWidth"));
             harmony.Patch(AccessTools.Method(typeof(TextBoxBase), "GetLineFromCharIndex"), postfix: own("LineFromZero"));
+            harmony.Patch(AccessTools.Method(x11, "ScrollWindow", new[] { typeof(IntPtr), typeof(Rectangle), typeof(int), typeof(int), typeof(bool) }),
+                own("LockXlib"), finalizer: own("UnlockXlib"));
+        }
+
+        /// <summary>
+        /// ScrollWindow copies the window's pixels, then waits for the X server's GraphicsExpose or
+        /// NoExpose event. Another thread's message loop reads events under this lock and drops
+        /// those, so off that thread the wait could last for good; under the lock it cannot.
+        /// </summary>
+        static void LockXlib()
+        {
+            Monitor.Enter(xlibLock.GetValue(null));
+        }
+
+        /// <summary>Releases the lock LockXlib took, also when ScrollWindow throws.</summary>
+        static void UnlockXlib()
+        {
+            Monitor.Exit(xlibLock.GetValue(null));
         }
 
         /// <summary>Text given to a RichTextBox keeps each line break as one "\n".</summary>

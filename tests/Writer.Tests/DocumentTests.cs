@@ -160,12 +160,14 @@ namespace Writer.Tests
                 string a = Path.Combine(folder, "a.txt"), b = Path.Combine(folder, "b.md"), c = Path.Combine(folder, "c.docx");
                 File.WriteAllText(a, "Alpha");
                 File.WriteAllText(b, "Beta\n");
-                using (var box = new WordTextBox { Text = "Gamma" })
+                // Lines wider than the box the worker reads them into make that box scroll off the UI thread.
+                string gamma = string.Join("\n", Enumerable.Repeat("Gamma, a paragraph long enough to scroll the box it is read into.", 20));
+                using (var box = new WordTextBox { Text = gamma })
                     DocumentFormats.Save(box, c, new DocumentMeta());
                 WriterForm form = Ui.Window();
                 Ui.Click(form, dialog => Choose(dialog, a, b, c), "File", "Merge files");
                 Assert.True(Ui.Until(() => Editor(form).TextLength > 0), "Nothing was merged.");
-                Assert.Equal("Alpha\nBeta\nGamma", Editor(form).Text);
+                Assert.Equal("Alpha\nBeta\n" + gamma, Editor(form).Text);
                 Assert.True(Ui.Field<bool>(form, "modified"));
                 Assert.Null(Ui.Field<string>(form, "currentPath"));
                 Assert.False(Ui.Field<DocumentMeta>(form, "meta").markdown);
