@@ -35,6 +35,9 @@
  * - Menus: a key that an open menu takes as input reaches its window, a menu bar given the focus
  *   answers the arrow keys, Enter and Escape, a drop-down that closes stops taking the keys, and a
  *   menu that closes with the focus gives it back to the control it came from.
+ * - A box scrolled on a worker thread (a hidden box filled there) does not wait for the message
+ *   loop of the UI thread, as on Windows: the X server's answer to the scroll is awaited under
+ *   the Xlib lock that loop reads events under, so the loop cannot take it and drop it.
  */
 using System;
 using System.Collections;
@@ -46,6 +49,7 @@ using System.Reflection.Emit;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Threading;
 using System.Windows.Forms;
 using HarmonyLib;
 
@@ -81,6 +85,8 @@ namespace StandIn
         static readonly FieldInfo lineTags = lineType.GetField("tags", All), tagLine = tagType.GetField("line", All);
         static readonly PropertyInfo tagFont = tagType.GetProperty("Font", All);
         static readonly MethodInfo findTag = lineType.GetMethod("FindTag", All, null, new[] { typeof(int) }, null), nextTag = docType.GetMethod("NextTag", All);
+        static readonly Type x11 = docType.Assembly.GetType("System.Windows.Forms.XplatUIX11");
+        static readonly FieldInfo xlibLock = x11.GetField("XlibLock", All);
         static PropertyInfo minor;
         static readonly Encoding ansi = Encoding.GetEncoding(1252, EncoderFallback.ExceptionFallback, DecoderFallback.ExceptionFallback);
         static readonly PropertyInfo keyboardCapture = typeof(Application).GetProperty("KeyboardCapture", All);
@@ -129,6 +135,8 @@ namespace StandIn
             harmony.Patch(AccessTools.Method(typeof(Control), "WmSetFocus"), postfix: own("MenuTakesFocus"));
             harmony.Patch(dismiss, postfix: own("MenuDismissed"));
             harmony.Patch(AccessTools.Method(typeof(ToolStripDropDown), "Close", new[] { typeof(ToolStripDropDownCloseReason) }), postfix: own("DropDownClosed"));
+            harmony.Patch(AccessTools.Method(x11, "ScrollWindow", new[] { typeof(IntPtr), typeof(Rectangle), typeof(int), typeof(int), typeof(bool) }),
+                own("LockXlib"), finalizer: own("UnlockXlib"));
         }
 
         /// <summary>
@@ -174,6 +182,22 @@ namespace StandIn
                     foreach (object menu in new[] { __instance, topLevel.Invoke(__instance, null) })
                         dismiss.Invoke(menu, new object[] { ToolStripDropDownCloseReason.CloseCalled });
             });
+        }
+
+        /// <summary>
+        /// ScrollWindow copies the window's pixels, then waits for the X server's GraphicsExpose or
+        /// NoExpose event. Another thread's message loop reads events under this lock and drops
+        /// those, so off that thread the wait could last for good; under the lock it cannot.
+        /// </summary>
+        static void LockXlib()
+        {
+            Monitor.Enter(xlibLock.GetValue(null));
+        }
+
+        /// <summary>Releases the lock LockXlib took, also when ScrollWindow throws.</summary>
+        static void UnlockXlib()
+        {
+            Monitor.Exit(xlibLock.GetValue(null));
         }
 
         /// <summary>Text given to a RichTextBox keeps each line break as one "\n".</summary>
