@@ -274,11 +274,17 @@ namespace StandIn
         /// <summary>\page becomes a form feed in the text (Mono starts a paragraph), \cell a tab (Mono drops it).</summary>
         static bool ReadSpecial(object rtf, StringBuilder ___rtf_line)
         {
-            if (minor == null) minor = rtf.GetType().GetProperty("Minor", All);
-            int code = (int)minor.GetValue(rtf, null);
+            int code = Minor(rtf);
             if (code != MinorPage && code != MinorCell) return true;
             ___rtf_line.Append(code == MinorPage ? '\f' : '\t');
             return false;
+        }
+
+        /// <summary>The minor code of the RTF control word being read.</summary>
+        static int Minor(object rtf)
+        {
+            if (minor == null) minor = rtf.GetType().GetProperty("Minor", All);
+            return (int)minor.GetValue(rtf, null);
         }
 
         /// <summary>
@@ -324,8 +330,7 @@ namespace StandIn
         /// <summary>\qj read: Mono has no justified lines and centres them; the paragraph is marked Justify instead.</summary>
         static bool ReadJustify(RichTextBox __instance, object rtf, object ___rtf_style)
         {
-            if (minor == null) minor = rtf.GetType().GetProperty("Minor", All);
-            if ((int)minor.GetValue(rtf, null) != MinorJustify) return true;
+            if (Minor(rtf) != MinorJustify) return true;
             flushText.Invoke(__instance, new[] { rtf, false });
             ___rtf_style.GetType().GetField("rtf_rtfalign", All).SetValue(___rtf_style, Justify);
             return false;
