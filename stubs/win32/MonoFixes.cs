@@ -332,13 +332,19 @@ namespace StandIn
         {
             if (Minor(rtf) != MinorJustify) return true;
             flushText.Invoke(__instance, new[] { rtf, false });
+            justifyRead = true;
             ___rtf_style.GetType().GetField("rtf_rtfalign", All).SetValue(___rtf_style, Justify);
             return false;
         }
 
+        /// <summary>Whether RTF read since the last Justified held \qj.</summary>
+        [ThreadStatic] static bool justifyRead;
+
         /// <summary>Lines read as justified show left aligned, and their paragraphs are justified in the paragraph table.</summary>
         static void Justified(RichTextBox __instance)
         {
+            if (!justifyRead) return;
+            justifyRead = false;
             object doc = document.GetValue(__instance);
             int lines = (int)lineCount.GetValue(doc, null);
             for (int n = 1, at = 0; n <= lines; n++)
