@@ -171,14 +171,15 @@ namespace StandIn
 
         /// <summary>
         /// A drop-down closed while it takes the keys ends the menus, unless another menu took them
-        /// meanwhile: Windows leaves menu mode there, Mono keeps sending the keys to the hidden menu.
+        /// or it opened again meanwhile (a click on its parent item closes it, then opens it again):
+        /// Windows leaves menu mode there, Mono keeps sending the keys to the hidden menu.
         /// </summary>
         static void DropDownClosed(ToolStripDropDown __instance)
         {
             if (__instance.Visible || __instance != keyboardCapture.GetValue(null, null)) return;
             __instance.BeginInvoke((Action)delegate
             {
-                if (__instance == keyboardCapture.GetValue(null, null))
+                if (!__instance.Visible && __instance == keyboardCapture.GetValue(null, null))
                     foreach (object menu in new[] { __instance, topLevel.Invoke(__instance, null) })
                         dismiss.Invoke(menu, new object[] { ToolStripDropDownCloseReason.CloseCalled });
             });

@@ -172,6 +172,7 @@ namespace Writer.Tests
         [DllImport("libX11.so.6")] private static extern int XFlush(IntPtr display);
         [DllImport("libXtst.so.6")] private static extern int XTestFakeMotionEvent(IntPtr display, int screen, int x, int y, IntPtr delay);
         [DllImport("libXtst.so.6")] private static extern int XTestFakeKeyEvent(IntPtr display, uint keycode, int press, IntPtr delay);
+        [DllImport("libXtst.so.6")] private static extern int XTestFakeButtonEvent(IntPtr display, uint button, int press, IntPtr delay);
         private static readonly IntPtr display = XOpenDisplay(IntPtr.Zero);
 
         /// <summary>
@@ -191,15 +192,37 @@ namespace Writer.Tests
                         : key == Keys.Return ? 0xFF0D : key == Keys.Apps ? 0xFF67 : key == Keys.ShiftKey ? 0xFFE1 : key == Keys.F10 ? 0xFFC7
                         : 0xFF51 + key - Keys.Left;
                     XTestFakeKeyEvent(display, XKeysymToKeycode(display, (IntPtr)keysym), press, IntPtr.Zero);
-                    XFlush(display);
-                    var loop = new ApplicationContext();
-                    var timer = new System.Windows.Forms.Timer { Interval = 100 };
-                    timer.Tick += delegate { timer.Dispose(); loop.ExitThread(); };
-                    var context = SynchronizationContext.Current;
-                    timer.Start();
-                    Application.Run(loop);
-                    SynchronizationContext.SetSynchronizationContext(context);
+                    RunLoop();
                 }
+        }
+
+        /// <summary>
+        /// Clicks an item with the left mouse button as a user does: the pointer moves onto it, then
+        /// the button goes down and up, each X event handed on by the message loop the program runs.
+        /// </summary>
+        internal static void ClickItem(ToolStripItem item)
+        {
+            Point middle = item.Owner.PointToScreen(new Point(item.Bounds.X + item.Bounds.Width / 2, item.Bounds.Y + item.Bounds.Height / 2));
+            XTestFakeMotionEvent(display, -1, middle.X, middle.Y, IntPtr.Zero);
+            RunLoop();
+            foreach (int press in new[] { 1, 0 })
+            {
+                XTestFakeButtonEvent(display, 1, press, IntPtr.Zero);
+                RunLoop();
+            }
+        }
+
+        /// <summary>Sends the X events made so far and runs the program's message loop for a tenth of a second.</summary>
+        private static void RunLoop()
+        {
+            XFlush(display);
+            var loop = new ApplicationContext();
+            var timer = new System.Windows.Forms.Timer { Interval = 100 };
+            timer.Tick += delegate { timer.Dispose(); loop.ExitThread(); };
+            var context = SynchronizationContext.Current;
+            timer.Start();
+            Application.Run(loop);
+            SynchronizationContext.SetSynchronizationContext(context);
         }
 
         /// <summary>Waits, pumping messages, until done returns true or the time runs out.</summary>

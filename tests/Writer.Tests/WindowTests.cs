@@ -194,7 +194,12 @@ namespace Writer.Tests
             Ui.Run(folder =>
             {
                 WriterForm form = Ui.Window();
-                Ui.Click(form, null, "Help", "Language", "Srpski");
+                var help = Ui.Field<MenuStrip>(form, "menu").Items.OfType<ToolStripMenuItem>().Single(i => i.Text == "&Help");
+                Ui.ClickItem(help);
+                var language = help.DropDownItems.OfType<ToolStripMenuItem>().Single(i => i.Text == "&Language");
+                Ui.ClickItem(language);
+                Assert.True(help.DropDown.Visible && language.DropDown.Visible, "A click on Language closed the menus.");
+                Ui.ClickItem(language.DropDownItems.OfType<ToolStripMenuItem>().Single(i => i.Text == "&Srpski"));
                 Func<WriterForm, string> bar = window => string.Join(" ", Ui.Field<MenuStrip>(window, "menu").Items.Cast<ToolStripItem>().Where(i => i.Available).Select(i => i.Text.Replace("&", "")));
                 Assert.True(Ui.Until(() => bar(form).StartsWith("Datoteka")), "The menus were not rebuilt.");
                 Assert.Equal("Datoteka Uređivanje Pisanje Brojači Pregled Alati teksta Pomoć", bar(form));
