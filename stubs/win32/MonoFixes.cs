@@ -176,10 +176,11 @@ namespace StandIn
         /// </summary>
         static void DropDownClosed(ToolStripDropDown __instance)
         {
-            if (__instance.Visible || __instance != keyboardCapture.GetValue(null, null)) return;
+            Func<bool> hiddenWithKeys = () => !__instance.Visible && __instance == keyboardCapture.GetValue(null, null);
+            if (!hiddenWithKeys()) return;
             __instance.BeginInvoke((Action)delegate
             {
-                if (!__instance.Visible && __instance == keyboardCapture.GetValue(null, null))
+                if (hiddenWithKeys())
                     foreach (object menu in new[] { __instance, topLevel.Invoke(__instance, null) })
                         dismiss.Invoke(menu, new object[] { ToolStripDropDownCloseReason.CloseCalled });
             });
