@@ -23,7 +23,7 @@ namespace WriterApp
             if (value == ' ') { box.SelectedText = "  "; return true; }
 
             string insert = value.ToString();
-            bool punctuation = char.IsPunctuation(value) || char.IsSymbol(value);
+            bool punctuation = char.IsPunctuation(value) || char.IsSymbol(value) || char.IsLowSurrogate(value);
             int position = box.SelectionStart;
             // A letter or digit typed right after a non-space character gets a space in front. For
             // example, "ab" with the caret at 2 plus 'c' gives "ab c". Punctuation and symbols
