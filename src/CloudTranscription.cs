@@ -346,8 +346,10 @@ namespace WriterApp
         {
             JavaScriptSerializer serializer = new JavaScriptSerializer();
             serializer.MaxJsonLength = int.MaxValue;
-            Dictionary<string, object> root = serializer.DeserializeObject(text ?? "")
-                as Dictionary<string, object>;
+            Dictionary<string, object> root = null;
+            try { root = serializer.DeserializeObject(text ?? "")
+                as Dictionary<string, object>; }
+            catch (ArgumentException) { }
             if (root == null)
                 throw new InvalidDataException(L.T("Servis je vratio neočekivan odgovor.",
                     "Servis je vratio neočekivan odgovor.",
