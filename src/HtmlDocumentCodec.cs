@@ -246,6 +246,7 @@ namespace WriterApp
             int bold = 0, italic = 0, underline = 0;
             int headingLevel = 0, headingStart = -1;
             bool inBlock = false;
+            int emptyLineAt = -1;
             string alignment = "left";
             // Each token is a comment, a tag, or a run of text between tags.
             foreach (Match token in Regex.Matches(source, "<!--[\\s\\S]*?-->|<[^>]+>|[^<]+", RegexOptions.Singleline))
@@ -273,9 +274,10 @@ namespace WriterApp
                     else if (tag == "u") underline = Math.Max(0, underline + (closing ? -1 : 1));
                     else if (!closing && tag == "br")
                     {
-                        // A <br> right after a newline is dropped, so <br><br> yields a single
-                        // line break.
+                        // A <br> right after a newline adds no character, so <br><br> yields a single
+                        // line break. It marks an empty line that the next opening block keeps.
                         if (!box.Text.EndsWith("\n")) AppendText(box, "\n", headingLevel, bold, italic, underline, alignment);
+                        else emptyLineAt = box.TextLength;
                     }
                     else
                     {
@@ -285,8 +287,9 @@ namespace WriterApp
                         {
                             // Closing block tags add nothing; blocks are separated when the next
                             // one opens. The first block adds no leading newline, and a newline or
-                            // form feed that is already there is not doubled.
-                            if (inBlock && !box.Text.EndsWith("\n") && !box.Text.EndsWith("\f"))
+                            // form feed that is already there is not doubled unless it ends an
+                            // empty line marked by a <br>.
+                            if (inBlock && (emptyLineAt == box.TextLength || !box.Text.EndsWith("\n")) && !box.Text.EndsWith("\f"))
                                 AppendText(box, "\n", 0, 0, 0, 0, "left");
                             inBlock = true;
                             // Alignment comes from the opening tag. It is reset to left only after
@@ -310,7 +313,7 @@ namespace WriterApp
                 // Whitespace that contains a line break, such as indentation between tags, is
                 // dropped. Whitespace without a break, such as a space between inline tags, is
                 // kept.
-                if (!string.IsNullOrWhiteSpace(decoded) || !decoded.Contains("\r") && !decoded.Contains("\n")) AppendText(box, decoded, headingLevel, bold, italic, underline, alignment);
+                if (!string.IsNullOrWhiteSpace(decoded) || !decoded.Contains("\r") && !decoded.Contains("\n")) AppendText(box, WebUtility.HtmlDecode(Regex.Replace(value, "[ \\t\\r\\n]*[\\r\\n][ \\t\\r\\n]*", " ")), headingLevel, bold, italic, underline, alignment);
             }
             // A heading still open at the end of input is recorded up to the end of the text.
             if (headingLevel > 0 && headingStart >= 0)
