@@ -94,8 +94,9 @@ namespace WriterApp
             AddMatches(text, @"(?<![\\*])(?<open>\*)(?!\*)(?<body>\S(?:[^*\r\n]*?\S)?)(?<close>\*)(?!\*)", FontStyle.Italic, code);
             AddMatches(text, @"(?<![\\\w_])(?<open>__)(?!_)(?<body>\S(?:[^\r\n]*?\S)?)(?<close>__)(?![\w_])", FontStyle.Bold, code);
             AddMatches(text, @"(?<![\\\w_])(?<open>_)(?!_)(?<body>\S(?:[^_\r\n]*?\S)?)(?<close>_)(?![\w_])", FontStyle.Italic, code);
-            // Matches [text]{.underline}; the lookbehind excludes a preceding "!".
-            AddMatches(text, @"(?<![\\!])(?<open>\[)(?<body>[^\r\n]*?)(?<close>\]\{\.underline\})", FontStyle.Underline, code);
+            // Matches [text]{.underline}; the lookbehind excludes a preceding "!". The body holds
+            // brackets only in balanced pairs, so an earlier bracketed note is not taken in.
+            AddMatches(text, @"(?<![\\!])(?<open>\[)(?<body>(?:[^\[\]\r\n]|\[[^\[\]\r\n]*\])*?)(?<close>\]\{\.underline\})", FontStyle.Underline, code);
         }
 
         private void AddMatches(string text, string pattern, FontStyle style, List<Tuple<int, int>> code)
