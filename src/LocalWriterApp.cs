@@ -512,6 +512,10 @@ namespace WriterApp
         /// </summary>
         private volatile bool recording;
         private volatile bool stopping;
+        /// <summary>
+        /// The slot of the oldest buffer not yet collected; used only on the capture thread.
+        /// </summary>
+        private int nextHeader;
 
         /// <summary>
         /// Sequential layout matches the native WAVEFORMATEX structure field for field, which
@@ -626,6 +630,7 @@ namespace WriterApp
             if (code != 0) { opened(code); return; }
             // Slots left at zero after an early break are skipped by Collect and by the cleanup.
             var headers = new IntPtr[BufferCount];
+            nextHeader = 0;
             try
             {
                 for (int index = 0; index < BufferCount; index++)
@@ -670,17 +675,20 @@ namespace WriterApp
         }
 
         /// <summary>
-        /// For each finished buffer, in array order, copies its recorded bytes into samples and
+        /// For each finished buffer, in capture order, copies its recorded bytes into samples and
         /// clears its byte count; with requeue it also clears the done flag and hands the buffer
         /// back to the driver.
         /// </summary>
         private void Collect(IntPtr device, IntPtr[] headers, bool requeue)
         {
-            foreach (IntPtr header in headers)
+            for (int step = 0; step < headers.Length; step++)
             {
+                int slot = (nextHeader + step) % headers.Length;
+                IntPtr header = headers[slot];
                 if (header == IntPtr.Zero) continue;
                 // Buffers that are still filling are left for the next pass.
-                if ((Marshal.ReadInt32(header, FlagsOffset) & (int)HeaderDone) == 0) continue;
+                if ((Marshal.ReadInt32(header, FlagsOffset) & (int)HeaderDone) == 0) break;
+                nextHeader = (slot + 1) % headers.Length;
                 int length = Marshal.ReadInt32(header, RecordedOffset);
                 if (length > 0)
                 {
@@ -756,7 +764,7 @@ namespace WriterApp
                                 int count = stream.Read(buffer, 0, (int)Math.Min(buffer.Length, end - stream.Position) & ~1);
                                 if (count <= 0) break;
                                 for (int index = 0; index + 1 < count; index += 2) {
-                                    int value = Math.Abs(BitConverter.ToInt16(buffer, index));
+                                    int value = Math.Abs((int)BitConverter.ToInt16(buffer, index));
                                     if (value > peak) peak = value;
                                 }
                             }
