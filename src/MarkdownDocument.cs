@@ -617,7 +617,9 @@ namespace WriterApp
             try
             {
                 // Formatting for the whole text is reset before headings and runs are applied.
-                box.Font = new Font("Arial", 12f);
+                Font arial = new Font("Arial", 12f);
+                if (arial.Equals(box.Font)) { arial.Dispose(); arial = box.Font; }
+                box.Font = arial;
                 box.Text = Text;
                 box.SelectAll();
                 RichTextFormatting.SetParagraph(box, 1.5f, "left");
