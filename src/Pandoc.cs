@@ -258,6 +258,8 @@ internal static class PandocEngine {
         var run = Ensure(document, style, "rPr", ns);
         SetFont(document, run, "Arial", halfPoints, ns);
         var paragraph = Ensure(document, style, "pPr", ns);
+        // Paragraph properties must precede run properties inside a style.
+        style.InsertBefore(paragraph, run);
         SetSpacing(document, paragraph, ns);
         // Clearing the attributes leaves keepNext without a val, which turns the property on and
         // keeps a heading with the following paragraph.
