@@ -158,9 +158,9 @@ namespace WriterApp
      string rule="+"+new string('-',width+2)+"+"+new string('-',15)+"+",header="+"+new string('=',width+2)+"+"+new string('=',15)+"+";
      var sb=new StringBuilder(rule+"\n| "+first.PadRight(width)+" | "+second.PadRight(13)+" |\n"+header+"\n");
      foreach(string x in lines)sb.Append("| ").Append(x.PadRight(width)).Append(" | ").Append("1".PadRight(13)).Append(" |\n");
-     // Every line before the first data row is width+20 long, so the search starts three
-     // characters before that row and never matches a header cell.
-     template=sb.Append(rule).ToString();offset=template.IndexOf(lines[0],header.Length+rule.Length+width+20,StringComparison.Ordinal);
+     // Every line before the first data row is width+20 long plus its newline, so the search starts
+     // at the first cell text of that row and never matches a header cell.
+     template=sb.Append(rule).ToString();offset=template.IndexOf(lines[0],header.Length+rule.Length+width+25,StringComparison.Ordinal);
     }
     else
     {
