@@ -28,11 +28,13 @@ namespace WriterApp
                     // appended text. Section titles are 2 points above the box font, e.g. 12 gives
                     // 14 pt bold.
                     copy.Select(copy.TextLength, 0);
-                    copy.SelectionFont = new Font(box.Font.FontFamily, box.Font.Size, FontStyle.Regular);
+                    using (Font regular = new Font(box.Font.FontFamily, box.Font.Size, FontStyle.Regular))
+                        copy.SelectionFont = regular;
                     copy.AppendText(Environment.NewLine + Environment.NewLine);
                     if (meta.comments.Count > 0)
                     {
-                        copy.SelectionFont = new Font(box.Font.FontFamily, box.Font.Size + 2, FontStyle.Bold);
+                        using (Font title = new Font(box.Font.FontFamily, box.Font.Size + 2, FontStyle.Bold))
+                            copy.SelectionFont = title;
                         copy.AppendText(L.T("Komentari", "Komentari", "Comments") + Environment.NewLine);
                         copy.SelectionFont = box.Font;
                         foreach (NoteInfo comment in meta.comments)
@@ -40,7 +42,8 @@ namespace WriterApp
                     }
                     if (meta.footnotes.Count > 0)
                     {
-                        copy.SelectionFont = new Font(box.Font.FontFamily, box.Font.Size + 2, FontStyle.Bold);
+                        using (Font title = new Font(box.Font.FontFamily, box.Font.Size + 2, FontStyle.Bold))
+                            copy.SelectionFont = title;
                         copy.AppendText(Environment.NewLine + L.T("Fusnote", "Fusnote", "Footnotes") + Environment.NewLine);
                         copy.SelectionFont = box.Font;
                         foreach (NoteInfo note in meta.footnotes)

@@ -21,7 +21,8 @@
  * - Each run keeps its font and colour when the window is made (Mono then gives all the text the
  *   control's Font and ForeColor), so RTF given to a box before its window keeps its formatting.
  * - SelectionFont answers from the selection's runs also while the selection changes (Mono
- *   throws on an empty last line or loops past the selection's end).
+ *   throws on an empty last line or loops past the selection's end), and a font set there is
+ *   copied, as the control copies the format, so the caller may dispose it (Mono keeps the object).
  * - Undo of an insertion removes the inserted text and nothing more, and replacing the selection
  *   leaves the caret after the new text also where the new text made its line wrap, and does not
  *   fail where new lines shorten the caret's line.
@@ -122,6 +123,7 @@ namespace StandIn
             harmony.Patch(AccessTools.Method(typeof(TextBoxBase), "AppendText"), own("OneBreak"));
             harmony.Patch(AccessTools.Method(docType, "SelectionLength"), own("SelectionLength"));
             harmony.Patch(AccessTools.PropertyGetter(typeof(RichTextBox), "SelectionFont"), own("SelectionFont"));
+            harmony.Patch(AccessTools.PropertySetter(typeof(RichTextBox), "SelectionFont"), own("CopyFont"));
             harmony.Patch(findTag, transpiler: own("LastCharacter"));
             harmony.Patch(AccessTools.Method(docType, "ReplaceSelection"), own("StartBefore"), own("CaretAfter"));
             Type undo = docType.Assembly.GetType("System.Windows.Forms.UndoManager");
@@ -427,6 +429,12 @@ namespace StandIn
             for (int n = (int)lineNo.GetValue(first); n < (int)lineNo.GetValue(last); n++) length += Text(getLine.Invoke(__instance, new object[] { n })).Length;
             __result = length;
             return false;
+        }
+
+        /// <summary>A font set for the selection is copied, so disposing the caller's font leaves the text's.</summary>
+        static void CopyFont(ref Font __0)
+        {
+            if (__0 != null) __0 = (Font)__0.Clone();
         }
 
         /// <summary>
