@@ -152,6 +152,7 @@ namespace WriterApp
             editor.Text = "Prvi\nTekst\nDrugi\nTreći";
             meta = new DocumentMeta { markdown = true };
             previousText = editor.Text;
+            previousLength = editor.TextLength;
             loading = false;
             Message writingShortcut = new Message();
             // Caret at offset 1 is inside "Prvi", so Ctrl+1 turns that whole paragraph into a
