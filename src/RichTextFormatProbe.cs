@@ -121,12 +121,13 @@ namespace WriterApp
 						int bold = Convert.ToInt32(Get(font, "Bold", System.Reflection.BindingFlags.GetProperty));
 						int italic = Convert.ToInt32(Get(font, "Italic", System.Reflection.BindingFlags.GetProperty));
 						int underline = Convert.ToInt32(Get(font, "Underline", System.Reflection.BindingFlags.GetProperty));
+						int strikeThrough = Convert.ToInt32(Get(font, "StrikeThrough", System.Reflection.BindingFlags.GetProperty));
 						string name = Get(font, "Name", System.Reflection.BindingFlags.GetProperty) as string;
 						float size = Convert.ToSingle(Get(font, "Size", System.Reflection.BindingFlags.GetProperty), CultureInfo.InvariantCulture);
 						// A multi-character run with an empty name, a non-positive size or an
 						// undefined style is rejected, and the same position is retried as a
 						// single character.
-						if (nextPosition > position + 1 && (string.IsNullOrEmpty(name) || size <= 0 || bold == TomUndefined || italic == TomUndefined || underline == TomUndefined))
+						if (nextPosition > position + 1 && (string.IsNullOrEmpty(name) || size <= 0 || bold == TomUndefined || italic == TomUndefined || underline == TomUndefined || strikeThrough == TomUndefined))
 						{
 							lastExpandedStart = position;
 							continue;
@@ -135,6 +136,7 @@ namespace WriterApp
 						if (bold == -1) style |= System.Drawing.FontStyle.Bold;
 						if (italic == -1) style |= System.Drawing.FontStyle.Italic;
 						if (underline != 0 && underline != TomUndefined) style |= System.Drawing.FontStyle.Underline;
+						if (strikeThrough == -1) style |= System.Drawing.FontStyle.Strikeout;
 						// Every character of the accepted run gets the same style, name and size.
 						for (int i = position; i < nextPosition; i++)
 						{
