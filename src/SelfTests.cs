@@ -180,6 +180,7 @@ namespace WriterApp
             DocumentFormats.Open(imported, docxPath);
             if (!imported.Text.Contains("Prva rečenica") || !imported.Text.Contains("\f"))
                 throw new InvalidDataException("DOCX import or page break test failed.");
+            imported.Dispose();
             TextStats stats = TextStats.Calculate(box.Text, box, meta);
             // One letter must count as one word and one character, with or without spaces. The
             // sample has spaces, so its with-spaces count must be larger.
@@ -262,6 +263,7 @@ namespace WriterApp
             // The audio file reported by Open is deleted once checked.
             File.Delete(opened.AudioPath);
             editor.Dispose();
+            box.Dispose();
             if (reloaded.cardTarget != 2 || string.IsNullOrEmpty(WriterProjectFormats.ReadDocumentRtf(projectPath)))
                 throw new InvalidDataException("Text-page-unit goal or merge notebook source did not persist.");
             RichTextBox reopenedHtmlEditor = new WordTextBox();
