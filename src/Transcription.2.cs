@@ -144,6 +144,7 @@ namespace WriterApp
                     // tell success apart through Cancelled and Failure.
                     BeginInvoke(new Action(delegate
                     {
+                        thread.Join();
                         string message = Failure == null && !cancelled && finished != null ? finished() : null;
                         if (message == null) { DialogResult = DialogResult.OK; Close(); }
                         else { ShowFinished(message); }
@@ -366,6 +367,7 @@ namespace WriterApp
                     int words = heard.Sum(delegate(TranscriptSegment s) { return TranscriptionEngine.CountWords(s.Text); });
                     return L.T("Transkripcija je dovršena: ", "Transkripcija je dovršena: ", "The transcription is finished: ") + words.ToString(L.Culture) + L.T(" riječi", " reči", " words") + (length > 0 ? L.T(" iz ", " iz ", " from ") + DictationForm.FormatTime(length) + L.T(" snimke", " snimka", " of recording") : "") + L.T(", za ", ", za ", " in ") + Took(clock.ElapsedMilliseconds) + L.T(". Pritisnite U redu i tekst će biti umetnut na mjesto kursora.", ". Pritisnite U redu i tekst će biti umetnut na mesto kursora.", ". Press OK and the text is inserted at the caret.");
                 });
+            task.Dispose();
             // An OperationCanceledException from the service counts as a cancel and raises no
             // alert.
             if (task.Cancelled || task.Failure is OperationCanceledException) { return null; }
