@@ -140,7 +140,7 @@ namespace WriterApp
                 if (removed == 0)
                 {
                     string restored = newText.Substring(start, Math.Min(added, newText.Length - start));
-                    RevisionInfo r = revisions.FirstOrDefault(delegate(RevisionInfo x) { return x.kind == "delete" && x.text == restored; });
+                    RevisionInfo r = revisions.FirstOrDefault(delegate(RevisionInfo x) { return x.kind == "delete" && x.text == restored && x.start == start + added; });
                     if (r != null) { revisions.Remove(r); HighlightRange(start, added, editor.BackColor); return; }
                 }
                 RevisionInfo insert = revisions.FirstOrDefault(delegate(RevisionInfo r) { return (r.kind == "insert" || r.kind == "format") && r.start <= start && start <= r.start + Math.Max(1, r.length); });
