@@ -34,7 +34,7 @@ namespace WriterApp
                     ToolStripMenuItem item = new ToolStripMenuItem((target.modified ? "* " : "") + target.DocumentDisplayName + (string.IsNullOrEmpty(target.currentPath) ? "" : " — " + Path.GetDirectoryName(target.currentPath))) { Checked = target == this };
                     // Restores a minimized target before activating it, then moves focus into its
                     // writing area so typing continues there.
-                    item.Click += delegate { target.WindowState = FormWindowState.Normal; target.Show(); target.Activate(); target.FocusWritingArea(); };
+                    item.Click += delegate { if (target.WindowState == FormWindowState.Minimized) target.WindowState = FormWindowState.Normal; target.Show(); target.Activate(); target.FocusWritingArea(); };
                     documentPicker.DropDownItems.Add(item);
                 }
             };
