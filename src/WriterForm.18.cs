@@ -188,8 +188,11 @@ internal sealed partial class WriterForm : AccessibleForm {
         }
         // Saves and then reloads the settings to prove they persist, and NewDocument(false) must
         // then pick up the saved font.
-        settings.defaultFont="Consolas"; settings.defaultSize=17; settings.Save(); AppSettings saved=AppSettings.Load();
-        WritingTests.Require(saved.defaultFont=="Consolas" && saved.defaultSize==17,"Default font did not persist."); NewDocument(false);
+        var oldDefaultFont=settings.defaultFont; var oldDefaultSize=settings.defaultSize;
+        try {
+            settings.defaultFont="Consolas"; settings.defaultSize=17; settings.Save(); AppSettings saved=AppSettings.Load();
+            WritingTests.Require(saved.defaultFont=="Consolas" && saved.defaultSize==17,"Default font did not persist."); NewDocument(false);
+        } finally { settings.defaultFont=oldDefaultFont; settings.defaultSize=oldDefaultSize; settings.Save(); }
         WritingTests.Require(editor.Font.Name=="Consolas" && editor.Font.Size==17,"New document ignored the default font.");
         WritingTests.Require(editor.EnableAutoDragDrop,"Text drag/drop is disabled.");
         File.WriteAllText(Path.Combine(folder,"v2-ok.txt"),"PASS: A4 pagination, stable zoom/resize, caret page status, separate sheet placement, explicit breaks, print range 2–2, formatting memory, moved files, external edits, and drag/drop enabled.");
