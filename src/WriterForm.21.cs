@@ -55,7 +55,7 @@ internal sealed partial class WriterForm : AccessibleForm {
         }
         // 40 and 38 are the down and up arrows, and each gets its own scan code folded into
         // lParam.
-        foreach(int key in new[]{40,38}) {int scan=key==40?0x50:0x48;PostMessage(editor.Handle,WmKeyDown,(IntPtr)key,(IntPtr)(unchecked((int)0x01000001)|(scan<<NvdaTonesFlag)));PostMessage(editor.Handle,WmKeyUp,(IntPtr)key,(IntPtr)(unchecked((int)0xC1000001)|(scan<<NvdaTonesFlag)));
+        foreach(int key in new[]{40,38}) {int scan=key==40?0x50:0x48;PostMessage(editor.Handle,WmKeyDown,(IntPtr)key,(IntPtr)(unchecked((int)0x01000001)|(scan<<16)));PostMessage(editor.Handle,WmKeyUp,(IntPtr)key,(IntPtr)(unchecked((int)0xC1000001)|(scan<<16)));
             for(int wait=0;wait<25;wait++) {Application.DoEvents();Thread.Sleep(20);}
             pieces.AppendLine("key="+(key==40?"Down":"Up")+" caret="+editor.SelectionStart+" speech="+EditorSpeech.Last);}
         return pieces.ToString();
