@@ -403,7 +403,7 @@ namespace WriterApp {
             string braille = null;
             string announcement = typingEditPending ? "" : PageEntryMarker(page, out braille);
             if (announcement.Length == 0) {
-                pendingPageMarker = null;
+                pendingPageMarker = pendingPageBraille = null;
                 UpdatePageStatus(true);
                 return;
             }
