@@ -62,7 +62,7 @@ namespace WriterApp {
                         // Plain text and Markdown are read as UTF-8 in the default font. Every
                         // paragraph then gets 1.5 line spacing and left alignment.
                         if (markdownFile || textFile) {
-                            loadedContent.Font = SafeFont(defaultFont, defaultSize, FontStyle.Regular);
+                            loadedContent.Font = loadedDefaultFont;
                             loadedContent.Text = File.ReadAllText(path, Encoding.UTF8);
                             loadedContent.SelectAll();
                             RichTextFormatting.SetParagraph(loadedContent, 1.5f, "left");
