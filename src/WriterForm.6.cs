@@ -224,7 +224,7 @@ namespace WriterApp {
       var style = heading == null
         ? original.Style
         : original.Style | FontStyle.Bold;
-      string text = Clipboard.GetText(TextDataFormat.UnicodeText);
+      string text = Clipboard.GetText(TextDataFormat.UnicodeText).Replace("\r\n", "\n").Replace('\r', '\n');
       editor.SelectedText = text;
       // The pasted range is reselected by offset because setting SelectedText leaves the caret
       // after the inserted text.
@@ -340,8 +340,8 @@ namespace WriterApp {
         return;
       }
       editor.Select(0, 0);
-      string afterAuthor = string.Concat(Enumerable.Repeat(Environment.NewLine, 7));
-      string afterTitle = string.Concat(Enumerable.Repeat(Environment.NewLine, 10));
+      string afterAuthor = string.Concat(Enumerable.Repeat("\n", 7));
+      string afterTitle = string.Concat(Enumerable.Repeat("\n", 10));
       string inserted = result.Author + afterAuthor + result.Title + afterTitle + result.PublicationPlaceAndYear + "\f";
       int insertAt = editor.SelectionStart;
       editor.SelectedText = inserted;
