@@ -94,7 +94,7 @@ private HeadingInfo InsertHeadingParagraph(int level, string text, string font, 
             int start=editor.SelectionStart;
             // As for body text, a newline is inserted first when the caret is mid-line, and start
             // moves to the new line.
-            if(start>0 && !editor.Text.Substring(0,start).EndsWith(Environment.NewLine) && editor.Text[start-1]!='\u000C')
+            if(start>0 && editor.Text[start-1]!='\r' && editor.Text[start-1]!='\n' && editor.Text[start-1]!='\u000C')
             {editor.SelectedText=Environment.NewLine;start=editor.SelectionStart;}
             // Clamps the level to 1..6, so 0 becomes 1 and 9 becomes 6. This is the same range
             // that stored formatting and the table of contents accept.
@@ -110,7 +110,7 @@ var h=new HeadingInfo{start=start,length=text.Length,level=level,font="Arial",si
 meta.headings.Add(h);
 // The caret moves past the heading's newline and is reset to body defaults so the next paragraph
 // is not a heading.
-editor.Select(start+text.Length+Environment.NewLine.Length,0);
+editor.Select(start+text.Length+1,0);
 editor.SelectionFont=SafeFont(settings.defaultFont,settings.defaultSize,FontStyle.Regular);
 RichTextFormatting.SetParagraph(editor,1.5f,"left");
 RichTextFormatting.SetHeadingLevel(editor,0);
