@@ -579,14 +579,13 @@ namespace WriterApp
                 return start;
             }
 
-            // From a line start, the whole run of line-end characters before it is skipped, so a
-            // \r\n pair counts as one boundary. The scan then goes back to the start of that line.
+            // From a line start, the single line end before it is skipped, and a \r\n pair counts
+            // as one boundary. The scan then goes back to the start of that line.
             // Example: in "ab\r\ncd", position 4 skips to 2 and returns 0.
             int previousLineEnd = start;
-            while (previousLineEnd > 0 &&
-                   (text[previousLineEnd - 1] == '\r' || text[previousLineEnd - 1] == '\n' || text[previousLineEnd - 1] == '\f'))
+            if (previousLineEnd > 0)
             {
-                previousLineEnd--;
+                previousLineEnd -= previousLineEnd > 1 && text[previousLineEnd - 1] == '\n' && text[previousLineEnd - 2] == '\r' ? 2 : 1;
             }
             int previousLineStart = previousLineEnd;
             while (previousLineStart > 0 &&
