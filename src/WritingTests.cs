@@ -190,6 +190,7 @@ namespace WriterApp {
      Require(result.Meta.markdown && result.Meta.proofLanguage == "hr" && result.Meta.cardCharacters == 1500 && result.Meta.journalEntries.Count == 1 && result.Meta.journalEntries[0].text == "Bilješka u projektu." && opened.Text == editor.Text, "Notebook, text-page-unit setting, and journal roundtrip failed.");
     }
     string recoveryFolder = Path.Combine(folder, "recovery-tests");
+    if (Directory.Exists(recoveryFolder)) Directory.Delete(recoveryFolder, true);
     string path;
     // While the session is open, Available must not list its file, because that window is still
     // active. After disposal the file is offered with caret 5 and no original path.
