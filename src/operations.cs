@@ -314,7 +314,7 @@ namespace WriterApp
         private const int EM_SETPARAFORMAT = 0x0447;
         private const int PFM_ALIGNMENT = 0x00000008;
         private const int PFM_LINESPACING = 0x00000100;
-        private const int PFM_OUTLINELEVEL = 0x00100000;
+        private const int PFM_OUTLINELEVEL = 0x02000000;
         private const int PFM_SPACEBEFORE = 0x00000040;
         private const int PFM_SPACEAFTER = 0x00000080;
         [DllImport("user32.dll", EntryPoint = "SendMessage", CharSet = CharSet.Auto)]
