@@ -137,6 +137,14 @@ namespace Writer.Tests
                 Assert.Equal(editor.TextLength, editor.SelectionLength);
                 Context(form, null, "Delete selected text");
                 Assert.Equal("", editor.Text);
+
+                // Lines copied from another program end in \r\n; the caret lands after the paste.
+                editor.Text = "alpha beta";
+                Clipboard.SetText("X\r\nY");
+                editor.Select(5, 0);
+                Ui.Click(form, null, "Edit", "Paste");
+                Assert.Equal("alphaX\nY beta", editor.Text);
+                Assert.Equal(8, editor.SelectionStart);
             });
         }
 
@@ -165,6 +173,13 @@ namespace Writer.Tests
                 Key(form, Keys.Shift | Keys.Up);
                 Key(form, Keys.Shift | Keys.Up);
                 Assert.Equal("one\nt", editor.SelectedText);
+
+                // Shift+Up takes in an empty line as Shift+Down does.
+                editor.Text = "one\n\nthree";
+                editor.Select(5, 0);
+                Key(form, Keys.Home);
+                Key(form, Keys.Shift | Keys.Up);
+                Assert.Equal("\n", editor.SelectedText);
             });
         }
 

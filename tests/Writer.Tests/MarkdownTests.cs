@@ -71,6 +71,13 @@ namespace Writer.Tests
                 Assert.True(Meta(form).markdown);
                 const string markers = "# Naslov\n**Važno** i [crta]{.underline}";
                 Assert.Equal(markers, editor.Text);
+                // A bracketed note before the underlined word stays out of its markers.
+                editor.Text = "";
+                editor.Text = "[napomena] i [crta]{.underline}";
+                editor.Select(14, 4);
+                Ui.Click(form, null, "Writing", "Emphasis", "Underline");
+                Assert.Equal("[napomena] i crta", editor.Text);
+                editor.Text = markers;
                 Ui.Click(form, null, "Writing", "Writing (plain text)");
                 Assert.False(Meta(form).markdown);
                 Assert.Equal(markers, editor.Text);
@@ -192,6 +199,17 @@ namespace Writer.Tests
                 // style that only Pandoc's Word writer gives.
                 string back = ReadWithPandoc(docx);
                 foreach (string part in new[] { "# Uvod", "## Podaci", "**važno**", "Život", "custom-style=\"First Paragraph\"" }) Assert.Contains(part, back);
+                // Word refuses a style whose run properties come before its paragraph properties.
+                using (var zip = new System.IO.Compression.ZipArchive(File.OpenRead(docx)))
+                {
+                    var styles = new System.Xml.XmlDocument();
+                    styles.Load(zip.GetEntry("word/styles.xml").Open());
+                    foreach (System.Xml.XmlElement style in styles.GetElementsByTagName("w:style"))
+                    {
+                        var names = style.ChildNodes.Cast<System.Xml.XmlNode>().Select(n => n.LocalName).ToList();
+                        if (names.Contains("pPr") && names.Contains("rPr")) Assert.True(names.IndexOf("pPr") < names.IndexOf("rPr"), style.GetAttribute("w:styleId"));
+                    }
+                }
             });
         }
 

@@ -357,6 +357,15 @@ namespace Writer.Tests
                 editor.Select(6, 3);
                 Assert.False(editor.SelectionFont.Bold);
                 Assert.Empty(Meta(form).revisions);
+                // The same words deleted in one place and typed in another are two changes.
+                editor.Select(0, 6);
+                editor.SelectedText = "";
+                editor.Select(editor.TextLength - 1, 0);
+                editor.SelectedText = "Jedan ";
+                Assert.Equal(new[] { "delete", "insert" }, Meta(form).revisions.Select(r => r.kind).OrderBy(k => k));
+                Ui.Click(form, dialog => Press(dialog, "Yes"), "Text tools", "Revisions", "Reject all changes");
+                Assert.Equal("Jedan dva četiri.", editor.Text);
+                Assert.Empty(Meta(form).revisions);
                 Ui.Click(form, null, "Text tools", "Revisions", "Track changes");
                 Assert.False(Meta(form).trackChanges);
                 editor.Select(0, 0);

@@ -122,7 +122,8 @@ namespace Writer.Tests
             using (new SpeechServer())
                 Ui.Run(folder =>
                 {
-                    Environment.SetEnvironmentVariable("WRITEPAD_STANDIN_MICROPHONE", WriteTwoSounds(folder));
+                    // The speech is loud enough to clip, as a close microphone records it.
+                    Environment.SetEnvironmentVariable("WRITEPAD_STANDIN_MICROPHONE", WriteTwoSounds(folder, 40000));
                     try
                     {
                         Prepare("groq", "groq", SpeechServer.Key);
@@ -174,9 +175,9 @@ namespace Writer.Tests
 
         /// <summary>
         /// A 16 kHz mono WAV of 4.6 s: a tone from 0.3 to 1.3 s and another from 3.5 to 4.3 s,
-        /// silence elsewhere.
+        /// silence elsewhere. A loudness past the 16-bit range is cut at its limits.
         /// </summary>
-        internal static string WriteTwoSounds(string folder)
+        internal static string WriteTwoSounds(string folder, double loudness = 12000)
         {
             const int rate = 16000;
             string path = Path.Combine(folder, "two sounds.wav");
@@ -192,7 +193,7 @@ namespace Writer.Tests
                 {
                     double t = (double)n / rate;
                     bool sound = (t >= 0.3 && t < 1.3) || (t >= 3.5 && t < 4.3);
-                    writer.Write((short)(sound ? 12000 * Math.Sin(2 * Math.PI * 440 * t) : 0));
+                    writer.Write((short)(sound ? Math.Max(short.MinValue, Math.Min(short.MaxValue, loudness * Math.Sin(2 * Math.PI * 440 * t))) : 0));
                 }
             }
             return path;
