@@ -169,15 +169,15 @@ namespace WriterApp
         }
 
         /// <summary>
-        /// Checks that meta.markdown, the two menu checkmarks and the accessibility State bits
-        /// selected by NvdaTonesFlag all agree, and that exactly one of the two mode items is
+        /// Checks that meta.markdown, the two menu checkmarks and the Checked bits of their
+        /// accessibility State all agree, and that exactly one of the two mode items is
         /// checked.
         /// </summary>
         private void RequireWritingMode(bool markdown, string message)
         {
             WritingTests.Require(meta.markdown == markdown && markdownItem.Checked == markdown && plainWritingItem.Checked != markdown, message);
-            var speechMarkdownChecked = ((int)markdownItem.AccessibilityObject.State & NvdaTonesFlag) != 0;
-            var speechPlainChecked = ((int)plainWritingItem.AccessibilityObject.State & NvdaTonesFlag) != 0;
+            var speechMarkdownChecked = (markdownItem.AccessibilityObject.State & AccessibleStates.Checked) != 0;
+            var speechPlainChecked = (plainWritingItem.AccessibilityObject.State & AccessibleStates.Checked) != 0;
             WritingTests.Require(speechMarkdownChecked == markdown && speechPlainChecked != markdown,
                 "Accessible mode checkmarks disagree: " + message);
         }

@@ -102,10 +102,10 @@ namespace WriterApp {
                     if (!editor.ReadOnly && AccessibleDialog.Ask(f, rejectAll.Text, L.T("Želite li odbaciti sve promjene?", "Želite li da odbacite sve promene?", "Do you want to reject all changes?"), MessageBoxButtons.YesNo) == DialogResult.Yes) { ResolveAll(false); f.Close(); }
                 };
                 list.KeyDown += (s, e) => {
-                    // The first key goes to the selected change through the go button, Delete
+                    // Enter goes to the selected change through the go button, Delete
                     // rejects and Space accepts. Each one is marked handled, so the list box does
                     // not also act on the key.
-                    if (e.KeyCode == (Keys)WhKeyboardLl) { go.PerformClick(); e.Handled = e.SuppressKeyPress = true; return; }
+                    if (e.KeyCode == Keys.Enter) { go.PerformClick(); e.Handled = e.SuppressKeyPress = true; return; }
                     if (e.KeyCode == Keys.Delete) { resolve(false); e.Handled = e.SuppressKeyPress = true; return; }
                     if (e.KeyCode == Keys.Space) { resolve(true); e.Handled = e.SuppressKeyPress = true; }
                 };
@@ -382,7 +382,7 @@ namespace WriterApp {
                     if (items.Count == 0) f.Close(); else list.Focus();
                 };
                 list.KeyDown += (s, e) => {
-                    if (e.KeyCode == (Keys)WhKeyboardLl) { go.PerformClick(); e.Handled = e.SuppressKeyPress = true; return; }
+                    if (e.KeyCode == Keys.Enter) { go.PerformClick(); e.Handled = e.SuppressKeyPress = true; return; }
                     if (e.KeyCode == Keys.Delete) { delete.PerformClick(); e.Handled = e.SuppressKeyPress = true; }
                 };
                 f.Controls.AddRange(new Control[] { instructions, list, detail, feedback, go, reply, delete, close });

@@ -677,7 +677,7 @@ internal sealed partial class WriterForm : AccessibleForm
         if (!e.Shift || (e.KeyCode != Keys.Up && e.KeyCode != Keys.Down)) ResetLineSelectionTracking();
         // shiftSoundDown keeps auto-repeat from replaying the shift sound while the key is held;
         // EditorKeyUp clears it.
-        if (e.KeyCode == (Keys)NvdaTonesFlag || e.KeyCode == Keys.LShiftKey || e.KeyCode == Keys.RShiftKey)
+        if (e.KeyCode == Keys.ShiftKey || e.KeyCode == Keys.LShiftKey || e.KeyCode == Keys.RShiftKey)
         {
             if (settings.typewriterSoundEnabled && !shiftSoundDown)
             {
@@ -711,7 +711,7 @@ internal sealed partial class WriterForm : AccessibleForm
         typingEditPending = false;
         simpleEditPending = false;
         pendingCaretUnit = CaretUnit.Character;
-        if (e.KeyCode == (Keys)NvdaTonesFlag || e.KeyCode == Keys.LShiftKey || e.KeyCode == Keys.RShiftKey)
+        if (e.KeyCode == Keys.ShiftKey || e.KeyCode == Keys.LShiftKey || e.KeyCode == Keys.RShiftKey)
         {
             if (settings.typewriterSoundEnabled && shiftSoundDown) typingSoundPlayer.PlayShift(false);
             shiftSoundDown = false;
