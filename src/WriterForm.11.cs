@@ -21,28 +21,6 @@ using System.Text;
 using System.Security.Cryptography;
 using Microsoft.Win32;
 using System.Windows.Forms;
-using WinBool = global::System.Boolean;
-using WinByte = global::System.Byte;
-using WinChar = global::System.Char;
-using WinColor = global::System.Drawing.Color;
-using WinControl = global::System.Windows.Forms.Control;
-using WinDisposable = global::System.IDisposable;
-using WinDouble = global::System.Double;
-using WinException = global::System.Exception;
-using WinFont = global::System.Drawing.Font;
-using WinForm = global::System.Windows.Forms.Form;
-using WinInt = global::System.Int32;
-using WinPoint = global::System.Drawing.Point;
-using WinProcess = global::System.Diagnostics.Process;
-using WinRegistry = global::Microsoft.Win32.Registry;
-using WinRichTextBox = global::System.Windows.Forms.RichTextBox;
-using WinSize = global::System.Drawing.Size;
-using WinString = global::System.String;
-using WinStringBuilder = global::System.Text.StringBuilder;
-using WinType = global::System.Type;
-using WinUInt16 = global::System.UInt16;
-using WinUInt32 = global::System.UInt32;
-using WinUInt64 = global::System.UInt64;
 
 namespace WriterApp
 {
