@@ -485,9 +485,9 @@ namespace WriterApp {
             StringBuilder result = new StringBuilder();
             foreach (FontStyle style in CueStyles) {
                 if ((after & style) == 0 && (before & style) != 0)
-                    result.Append('\u0001').Append(StyleCueFrequency(style) * 3 / 4).Append(":50").Append('\u0002');
+                    result.Append(CueStart).Append(StyleCueFrequency(style) * 3 / 4).Append(":50").Append(CueEnd);
                 else if ((after & style) != 0 && (before & style) == 0)
-                    result.Append('\u0001').Append(StyleCueFrequency(style)).Append(":90").Append('\u0002');
+                    result.Append(CueStart).Append(StyleCueFrequency(style)).Append(":90").Append(CueEnd);
             }
             return result.ToString();
         }

@@ -29,7 +29,7 @@ namespace WriterApp
         /// <summary>Removes internal audio-cue markers before text is shown or sent to a screen reader.</summary>
         internal static string StripCues(string text)
         {
-            if (string.IsNullOrEmpty(text) || text.IndexOf('\u0001') < 0)
+            if (string.IsNullOrEmpty(text) || text.IndexOf(CueStart) < 0)
             {
                 return text ?? "";
             }
@@ -37,11 +37,11 @@ namespace WriterApp
             bool inCue = false;
             foreach (char c in text)
             {
-                if (c == '\u0001')
+                if (c == CueStart)
                 {
                     inCue = true;
                 }
-                else if (c == '\u0002')
+                else if (c == CueEnd)
                 {
                     inCue = false;
                 }
@@ -62,9 +62,9 @@ namespace WriterApp
             {
                 return result;
             }
-            for (int start = text.IndexOf('\u0001'); start >= 0; start = text.IndexOf('\u0001', start + 1))
+            for (int start = text.IndexOf(CueStart); start >= 0; start = text.IndexOf(CueStart, start + 1))
             {
-                int end = text.IndexOf('\u0002', start);
+                int end = text.IndexOf(CueEnd, start);
                 if (end < 0)
                 {
                     break;
@@ -369,7 +369,7 @@ namespace WriterApp
             {
                 // Only bold, italic and underline are compared, so strikeout and other flags never
                 // trigger a style announcement.
-                style &= FontStyle.Bold | FontStyle.Italic | FontStyle.Underline;
+                style &= AnnouncedStyles;
                 string fontDescription = !meta.markdown && !string.IsNullOrEmpty(fontName) && fontSize > 0
                     ? FontDescription(fontName, fontSize) : null;
                 // With no remembered style, Regular is the baseline, so the first bold character
@@ -462,8 +462,8 @@ namespace WriterApp
             while (index < text.Length)
             {
                 char c = text[index];
-                if (c == '\u0001') embeddedCue = true;
-                else if (c == '\u0002') embeddedCue = false;
+                if (c == CueStart) embeddedCue = true;
+                else if (c == CueEnd) embeddedCue = false;
                 else if (!embeddedCue && c != ' ') break;
                 index++;
             }
@@ -563,7 +563,7 @@ namespace WriterApp
                 {
                     bool inHeading = InHeading(start + i);
                     if (inHeading || !wantStyle) styles[i] = FontStyle.Regular;
-                    else styles[i] &= FontStyle.Bold | FontStyle.Italic | FontStyle.Underline;
+                    else styles[i] &= AnnouncedStyles;
                     if (inHeading || !wantFont) fonts[i] = null;
                 }
             }

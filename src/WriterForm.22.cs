@@ -326,7 +326,7 @@ namespace WriterApp
             WritingTests.Require(StripCues(toneLine) == "Bold on Marko Bold off živi sam."
                                  && ParseCues(toneLine).Count == 2, "With words and tones on, both are not announced: " + StripCues(toneLine));
             settings.formattingSignals = false;         // tones alone: no spoken markers
-            Func<string, string> disguised = value => (value ?? "").Replace('\u0001', '[').Replace('\u0002', ']');
+            Func<string, string> disguised = value => (value ?? "").Replace(CueStart, '[').Replace(CueEnd, ']');
             string soundOnlyLine = UnitAnnouncement(CaretUnit.Paragraph, 0);
             string soundOnlyBraille = CaretBraille;
             WritingTests.Require(disguised(soundOnlyLine) == "[220:90] Marko [165:50] živi sam."

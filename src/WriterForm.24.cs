@@ -36,12 +36,12 @@ namespace WriterApp {
                 if (meta.markdown) {
                     MarkdownDocument doc = Markdown();
                     for (int i = 0; i < n; i++)
-                        styles[i] = doc.StyleAt(i) & (FontStyle.Bold | FontStyle.Italic | FontStyle.Underline);
+                        styles[i] = doc.StyleAt(i) & AnnouncedStyles;
                 } else {
                     FontStyle[] styles2; string[] fonts1; float[] sizes1;
                     if (RichTextFormatProbe.TryReadRange(editor, 0, n, out styles2, out fonts1, out sizes1))
                         for (int i = 0; i < n; i++)
-                            styles[i] = styles2[i] & (FontStyle.Bold | FontStyle.Italic | FontStyle.Underline);
+                            styles[i] = styles2[i] & AnnouncedStyles;
                 }
 
                 // Scans the text for maximal runs of one non-regular style. Line breaks and
