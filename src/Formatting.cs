@@ -47,7 +47,7 @@ namespace WriterApp
         /// EM_GETCHARFORMAT returns all of them, those attributes are the same across the whole
         /// selection.
         /// </summary>
-        private const int Uniform = unchecked((int)0xE0000007);
+        private const int Uniform = CFM_SIZE | CFM_COLOR | CFM_FACE | CFM_BOLD | CFM_ITALIC | CFM_UNDERLINE;
 
         /// <summary>
         /// Laid out to match the native CHARFORMAT2W; cbSize must be set from Marshal.SizeOf before
