@@ -162,7 +162,7 @@ namespace WriterApp {
         }
 
         /// <summary>
-        /// Tracks whether one of the key codes 18 or 164 is down and swallows a plain letter
+        /// Tracks whether Alt (Menu or LMenu) is down and swallows a plain letter
         /// pressed while it is held. The letter is then turned into a menu mnemonic on the UI
         /// thread. Negative codes, other foreground windows, and a disposed form or one without a
         /// handle are always passed on unchanged.
@@ -174,12 +174,12 @@ namespace WriterApp {
             int message = wParam.ToInt32();
             // The first field of the low-level keyboard data is the virtual-key code.
             int key = Marshal.ReadInt32(lParam);
-            if ((message == WmKeyDown || message == WmSysKeyDown) && (key == 18 || key == 164)) {
+            if ((message == WmKeyDown || message == WmSysKeyDown) && (key == (int)Keys.Menu || key == (int)Keys.LMenu)) {
                 menuAltDown = true; return CallNextHookEx(menuKeyboardHook, code, wParam, lParam);
             }
             if (menuAltDown && (message == WmKeyDown || message == WmSysKeyDown)) {
-                // Key code 9 ends the Alt sequence and is passed through untouched.
-                if (key == 9) { menuAltDown = false; return CallNextHookEx(menuKeyboardHook, code, wParam, lParam); }
+                // Tab ends the Alt sequence and is passed through untouched.
+                if (key == (int)Keys.Tab) { menuAltDown = false; return CallNextHookEx(menuKeyboardHook, code, wParam, lParam); }
                 // Clears a stale flag when the async state shows Alt is no longer held, for
                 // example because its key-up was never seen.
                 if ((GetAsyncKeyState(Keys.Menu) & 0x8000) == 0) {
@@ -189,14 +189,14 @@ namespace WriterApp {
                 bool control = (GetAsyncKeyState(Keys.ControlKey) & 0x8000) != 0;
                 if (IsMenuMnemonic(key, shift, control)) {
                     // This yields the key code as a character; key code 70 gives 'F'.
-                    char mnemonic = (char)('A' + key - 'A');
+                    char mnemonic = (char)key;
                     BeginInvoke((MethodInvoker)delegate { ActivateMenuMnemonic(mnemonic); });
                     // A non-zero return stops the key from reaching the focused window. The menu
                     // is opened later through BeginInvoke, outside the hook callback.
                     return new IntPtr(1);
                 }
             }
-            if ((message == WmKeyUp || message == WmSysKeyUp) && (key == 18 || key == 164)) {
+            if ((message == WmKeyUp || message == WmSysKeyUp) && (key == (int)Keys.Menu || key == (int)Keys.LMenu)) {
                 menuAltDown = false; return CallNextHookEx(menuKeyboardHook, code, wParam, lParam);
             }
             return CallNextHookEx(menuKeyboardHook, code, wParam, lParam);
