@@ -68,8 +68,8 @@ namespace WriterApp
         internal static Form Create(bool useForTextFiles, out CheckBox useText, out Button setDefault)
         {
             CheckBox useDocx;
-            Button setTextDefault;
-            return Create(useForTextFiles, false, out useText, out useDocx, out setDefault, out setTextDefault);
+            Button setDocxDefault;
+            return Create(useForTextFiles, false, out useText, out useDocx, out setDefault, out setDocxDefault);
         }
 
         public static ApplicationSettingsResult Show(IWin32Window owner, bool useForTextFiles, bool useForDocxFiles, string fontName, float fontSize)

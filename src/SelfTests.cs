@@ -187,18 +187,18 @@ namespace WriterApp
             TextStats one = TextStats.Calculate("E", null, meta);
             // Cards are expected as length over cardCharacters: 1800/1800 = 1.0, 1500/1500 = 1.0
             // and 1800/1500 = 1.2.
-            string exactlyThousand = new string('A', 1800);
+            string eighteenHundred = new string('A', 1800);
             DocumentMeta cardMeta = new DocumentMeta();
             cardMeta.cardCharacters = 1800;
-            var card = TextStats.Calculate(exactlyThousand, null, cardMeta);
+            var card = TextStats.Calculate(eighteenHundred, null, cardMeta);
             string fifteenHundred = new string('A', 1500);
             DocumentMeta fifteenMeta = new DocumentMeta();
             fifteenMeta.cardCharacters = 1500;
             var fifteen = TextStats.Calculate(fifteenHundred, null, fifteenMeta);
-            string oneEighty = new string('A', 1800);
+            string eighteenHundredByFifteen = new string('A', 1800);
             DocumentMeta eighteenMeta = new DocumentMeta();
             eighteenMeta.cardCharacters = 1500;
-            var eighteen = TextStats.Calculate(oneEighty, null, eighteenMeta);
+            var eighteen = TextStats.Calculate(eighteenHundredByFifteen, null, eighteenMeta);
             if (stats.Words < 5 || stats.CharactersWithSpaces <= stats.Characters
                 || one.Words != 1 || one.Characters != 1 || one.CharactersWithSpaces != 1
                 || Math.Abs(card.Cards - 1.0) > 0.001 || Math.Abs(fifteen.Cards - 1.0) > 0.001

@@ -54,7 +54,7 @@ namespace WriterApp
             return spaced.Replace(" .", ".").Replace(" ,", ",").Trim(' ', ',');
         }
 
-        /// <summary>Extracts embedded audio-cue identities from text.</summary>
+        /// <summary>Extracts the embedded audio cues of a text as their tone frequency and length in milliseconds.</summary>
         internal static System.Collections.Generic.List<int[]> ParseCues(string text)
         {
             var result = new System.Collections.Generic.List<int[]>();
@@ -72,11 +72,11 @@ namespace WriterApp
                 var parts = text.Substring(start + 1, end - start - 1).Split(':');
                 if (parts.Length == 2 &&
                     int.TryParse(parts[0], System.Globalization.NumberStyles.Integer,
-                        System.Globalization.CultureInfo.InvariantCulture, out int cue) &&
+                        System.Globalization.CultureInfo.InvariantCulture, out int frequency) &&
                     int.TryParse(parts[1], System.Globalization.NumberStyles.Integer,
-                        System.Globalization.CultureInfo.InvariantCulture, out int identity))
+                        System.Globalization.CultureInfo.InvariantCulture, out int milliseconds))
                 {
-                    result.Add(new[] { cue, identity });
+                    result.Add(new[] { frequency, milliseconds });
                 }
             }
             return result;

@@ -173,11 +173,11 @@ void OnClosing(object sender, FormClosingEventArgs e)
                     dialog.AccessibleRole == AccessibleRole.Dialog && dialog.KeySignalSequence == 1 &&
                     readOnlyTextBox != null && readOnlyTextBox.ReadOnly && !string.IsNullOrEmpty(readOnlyTextBox.AccessibleName);
             }
-            CheckBox gotoTypingDismiss;
-            Button cancelButton;
+            CheckBox useText;
+            Button setDefault;
             bool settingsDialogAccessible;
-            using (var dialog = ApplicationSettingsDialog.Create(false, out gotoTypingDismiss, out cancelButton))
-                settingsDialogAccessible = dialog.CancelButton != null && !string.IsNullOrEmpty(gotoTypingDismiss.AccessibleName) && !string.IsNullOrEmpty(cancelButton.AccessibleDescription);
+            using (var dialog = ApplicationSettingsDialog.Create(false, out useText, out setDefault))
+                settingsDialogAccessible = dialog.CancelButton != null && !string.IsNullOrEmpty(useText.AccessibleName) && !string.IsNullOrEmpty(setDefault.AccessibleDescription);
             // The card size is restored to 1800 characters before the bookmark step.
             meta.cardCharacters = 1800;
             editor.Select(editor.TextLength, 0);

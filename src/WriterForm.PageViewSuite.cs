@@ -172,14 +172,14 @@ internal sealed partial class WriterForm : AccessibleForm {
                 int dark=0; for(int y=90;y<1000;y++) for(int x=90;x<700;x++) if(pageOne.GetPixel(x,y).GetBrightness()<.5f) dark++;
                 WritingTests.Require(dark>100,"Page preview has no visible text.");
                 using (Bitmap zoomedPage=new Bitmap(1588,2246,System.Drawing.Imaging.PixelFormat.Format24bppRgb)) {
-                    zoomedPage.SetResolution(96,96); int left=0,top=0;
+                    zoomedPage.SetResolution(96,96); int rightmost=0,lowest=0;
                     using (Graphics graphics=Graphics.FromImage(zoomedPage)) { graphics.Clear(Color.White); PageLayout.Next(remote,meta,graphics,0,false,2); RichTextPrinter.FormatRangeDone(remote); }
                     // Samples every second pixel and records the largest x and the largest y of
                     // any dark pixel. At scale 2 the bitmap is twice as large in each direction,
                     // so text must reach past 750 and 1400.
-                    for(int y=0;y<zoomedPage.Height;y+=2) for(int x=0;x<zoomedPage.Width;x+=2) if(zoomedPage.GetPixel(x,y).GetBrightness()<.5f) { left=Math.Max(left,x); top=Math.Max(top,y); }
+                    for(int y=0;y<zoomedPage.Height;y+=2) for(int x=0;x<zoomedPage.Width;x+=2) if(zoomedPage.GetPixel(x,y).GetBrightness()<.5f) { rightmost=Math.Max(rightmost,x); lowest=Math.Max(lowest,y); }
                     zoomedPage.Save(Path.Combine(folder,"rendered-page-2x.png"));
-                    WritingTests.Require(left>750 && top>1400,"Enlarged pages are not rendered at full resolution: "+left+","+top);
+                    WritingTests.Require(rightmost>750 && lowest>1400,"Enlarged pages are not rendered at full resolution: "+rightmost+","+lowest);
                 }
                 // Equal margins mean the left margin equals the top one, and the right and bottom
                 // gaps to Paper match them.

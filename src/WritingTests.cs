@@ -228,8 +228,8 @@ namespace WriterApp {
    }
    // The out parameters hand back the inner controls so their accessible names and descriptions
    // can be checked.
-   using (Form settings = ApplicationSettingsDialog.Create(false, false, out CheckBox roundSeconds, out CheckBox messageSounds, out Button docx, out Button openDocx))
-    Require(settings.CancelButton != null && !string.IsNullOrEmpty(roundSeconds.AccessibleName) && !string.IsNullOrEmpty(messageSounds.AccessibleName) && !string.IsNullOrEmpty(docx.AccessibleDescription) && !string.IsNullOrEmpty(openDocx.AccessibleDescription), "Application settings dialog or DOCX default-editor controls are not accessible.");
+   using (Form settings = ApplicationSettingsDialog.Create(false, false, out CheckBox useText, out CheckBox useDocx, out Button setTextDefault, out Button setDocxDefault))
+    Require(settings.CancelButton != null && !string.IsNullOrEmpty(useText.AccessibleName) && !string.IsNullOrEmpty(useDocx.AccessibleName) && !string.IsNullOrEmpty(setTextDefault.AccessibleDescription) && !string.IsNullOrEmpty(setDocxDefault.AccessibleDescription), "Application settings dialog or DOCX default-editor controls are not accessible.");
    // PlayBlockedKeySignal is called once before showing, so KeySignalSequence must equal 1.
    // BeginInvoke inside Shown queues the probe until the modal loop runs. The default action must
    // close the dialog, which ends ShowDialog.
