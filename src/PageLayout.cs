@@ -48,7 +48,7 @@ namespace WriterApp
         {
             // Scale values of zero or less, or within 0.0001 of 1, give the unscaled width.
             // Otherwise it divides and rounds: 9086 / 1.25 = 7268.8 → 7269.
-            if (textScale > 0f && Math.Abs(textScale - 1f) >= .0001f) return (int)Math.Round((double)(LineWidthTwips(meta) / textScale));
+            if (textScale > 0f && Math.Abs(textScale - 1f) >= .0001f) return (int)Math.Round(LineWidthTwips(meta) / textScale);
             return LineWidthTwips(meta);
         }
 
