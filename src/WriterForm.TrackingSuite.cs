@@ -300,18 +300,18 @@ namespace WriterApp
                 "Font changes are not announced before the text they belong to: " + userFontLine);
             report.AppendLine("UserExamples=" + userMarkedLine + " | " + userFontLine);
             int spokenUpToNow = EditorSpeech.Sequence;
-            int ariahCaretKeyUsed = editor.NvdaCaretKey.Invoke(4);
+            int paragraphRequest = editor.NvdaCaretKey.Invoke(4);
             moveAt(editor.Text.IndexOf("Uvod"));
             FlushFormatSpeech();
-            string ariahReading = editor.CaretReading;
-            WritingTests.Require(ariahCaretKeyUsed > 0
-                                 && ariahReading == ariahCaretKeyUsed + "\t\t\t" + userFontLine
-                                 && editor.AccessibilityObject.Help == ariahReading && EditorSpeech.Sequence == spokenUpToNow,
-                "The line reading was not published for NVDA: " + ariahReading);
-            int markerKeyUsed = editor.NvdaCaretKey.Invoke(1);
+            string paragraphReading = editor.CaretReading;
+            WritingTests.Require(paragraphRequest > 0
+                                 && paragraphReading == paragraphRequest + "\t\t\t" + userFontLine
+                                 && editor.AccessibilityObject.Help == paragraphReading && EditorSpeech.Sequence == spokenUpToNow,
+                "The line reading was not published for NVDA: " + paragraphReading);
+            int characterRequest = editor.NvdaCaretKey.Invoke(1);
             moveAt(0);
             FlushFormatSpeech();
-            WritingTests.Require(editor.CaretReading == markerKeyUsed + "\tBold on.\t\t"
+            WritingTests.Require(editor.CaretReading == characterRequest + "\tBold on.\t\t"
                                  && EditorSpeech.Sequence == spokenUpToNow,
                 "The letter markers were not published for NVDA: " + editor.CaretReading.Replace('\t', '|'));
             moveAt(2);                          // without markers: nothing is spoken
@@ -326,11 +326,11 @@ namespace WriterApp
             WritingTests.Require(StripCues(toneLine) == "Bold on Marko Bold off živi sam."
                                  && ParseCues(toneLine).Count == 2, "With words and tones on, both are not announced: " + StripCues(toneLine));
             settings.formattingSignals = false;         // tones alone: no spoken markers
-            Func<string, string> disguised = value => (value ?? "").Replace(CueStart, '[').Replace(CueEnd, ']');
+            Func<string, string> showCues = value => (value ?? "").Replace(CueStart, '[').Replace(CueEnd, ']');
             string soundOnlyLine = UnitAnnouncement(CaretUnit.Paragraph, 0);
             string soundOnlyBraille = CaretBraille;
-            WritingTests.Require(disguised(soundOnlyLine) == "[220:90] Marko [165:50] živi sam."
-                                 && !caretHasWords, "Bold tones are not placed around the word: " + disguised(soundOnlyLine));
+            WritingTests.Require(showCues(soundOnlyLine) == "[220:90] Marko [165:50] živi sam."
+                                 && !caretHasWords, "Bold tones are not placed around the word: " + showCues(soundOnlyLine));
             WritingTests.Require(soundOnlyBraille == "msg b Marko živi sam.",
                 "The braille message for bold is wrong: " + soundOnlyBraille);
             WritingTests.Require(StripCues(soundOnlyLine) == "Marko živi sam." && ParseCues(soundOnlyLine).Count == 2,
@@ -345,25 +345,25 @@ namespace WriterApp
             // Moving onto a bold line plays its tones without reading it again; entering
             // bold letter by letter plays the bold tone.
             moveAt(editor.Text.IndexOf("Uvod")); FlushFormatSpeech();
-            int cueSequence = formattingCues.StyleSequence, swellSequence = EditorSpeech.Sequence;
+            int cueSequence = formattingCues.StyleSequence, speechSequence = EditorSpeech.Sequence;
             pendingCaretUnit = CaretUnit.Line; moveAt(0); FlushFormatSpeech();
             WritingTests.Require(formattingCues.StyleSequence == cueSequence + 1
                                  && formattingCues.LastStyleCues == "220:90 165:50"
-                                 && EditorSpeech.Sequence == swellSequence, "Line tones were not played or the line was read again: " + formattingCues.LastStyleCues);
+                                 && EditorSpeech.Sequence == speechSequence, "Line tones were not played or the line was read again: " + formattingCues.LastStyleCues);
             moveAt(editor.Text.IndexOf("I dalje"));
             lastFormatStyle = FontStyle.Regular;
             moveAt(2); FlushFormatSpeech();
-            WritingTests.Require(formattingCues.LastStyleCues == "220:90" && EditorSpeech.Sequence == swellSequence && CaretBraille == "msg b r",
+            WritingTests.Require(formattingCues.LastStyleCues == "220:90" && EditorSpeech.Sequence == speechSequence && CaretBraille == "msg b r",
                 "Entering bold letter by letter did not play the bold tone: " + formattingCues.LastStyleCues + " " + CaretBraille);
             // The NVDA reading carries the tones and the braille line.
             moveAt(editor.Text.IndexOf("Uvod"));
-            int tonesOn = editor.NvdaCaretKey.Invoke(20);
+            int tonesOn = editor.NvdaCaretKey.Invoke(NvdaTonesFlag | 4);
             moveAt(0); FlushFormatSpeech();
             string tonedReading = editor.CaretReading;
             WritingTests.Require(tonedReading == tonesOn + "\t\t\t" + soundOnlyLine + "\tmsg b Marko živi sam."
-                                 && EditorSpeech.Sequence == swellSequence,
-                "Tones and braille were not published for NVDA: " + disguised(editor.CaretReading).Replace('\t', '|'));
-            report.AppendLine("ToneLine=" + disguised(soundOnlyLine) + " | Braille=" + soundOnlyBraille);
+                                 && EditorSpeech.Sequence == speechSequence,
+                "Tones and braille were not published for NVDA: " + showCues(editor.CaretReading).Replace('\t', '|'));
+            report.AppendLine("ToneLine=" + showCues(soundOnlyLine) + " | Braille=" + soundOnlyBraille);
             // The formatted text window lists the text with its formatting and comments.
             List<MarkedTextEntry> marked = CollectMarkedText();
             WritingTests.Require(marked.Count == 1
