@@ -46,10 +46,10 @@ namespace WriterApp {
 				if(f.ShowDialog(owner)!=DialogResult.OK) return false;
 				// Items 0, 1, 2 and 5 all become Multiple, using the value the presets wrote.
 				var rule=kind.SelectedIndex==3?LineSpacingRule.AtLeast:(kind.SelectedIndex==4?LineSpacingRule.Exact:LineSpacingRule.Multiple);
-				float v2=(float)value.Value;
+				float spacingValue=(float)value.Value;
 				// A typed multiple is capped at 6, so 10 is stored as 6.
-				if(rule==LineSpacingRule.Multiple) v2=Math.Min(6f,v2);
-				result=new LineSpacingInfo{Rule=rule,Value=v2,Before=(float)before.Value,After=(float)after.Value};
+				if(rule==LineSpacingRule.Multiple) spacingValue=Math.Min(6f,spacingValue);
+				result=new LineSpacingInfo{Rule=rule,Value=spacingValue,Before=(float)before.Value,After=(float)after.Value};
 				return true;
 			}
 		}

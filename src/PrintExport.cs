@@ -211,7 +211,7 @@ namespace WriterApp {
             PageMap map = new PageMap(); map.Starts.Add(0); if (editor == null || editor.TextLength == 0) return map;
             // The bitmap returned through out must outlive the graphics, so it is disposed in the
             // outer finally after the using block has released the graphics.
-            Bitmap doubleBuffer; using (Graphics graphics = PageLayout.CreateLayoutGraphics(out doubleBuffer)) {
+            Bitmap fallbackImage; using (Graphics graphics = PageLayout.CreateLayoutGraphics(out fallbackImage)) {
                 try {
                     try {
                         // A missing meta is replaced with default settings so layout always has
@@ -224,7 +224,7 @@ namespace WriterApp {
                         // even if layout throws.
                         while (pos < length) { pos = PageLayout.Next(editor, text, source, graphics, pos, true, 1.0f, textScale); if (pos < length || text[text.Length - 1] == '\f') map.Starts.Add(pos); }
                     } finally { RichTextPrinter.FormatRangeDone(editor); }
-                } finally { if (doubleBuffer != null) doubleBuffer.Dispose(); }
+                } finally { if (fallbackImage != null) fallbackImage.Dispose(); }
             } return map;
         }
     }

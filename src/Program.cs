@@ -265,29 +265,29 @@ namespace WriterApp
             // In this text "redak" first occurs at 5, so the start is 7, inside the first line.
             // "Drugi" begins at 12 and "Treći" at 30. Shift+Down from 7 must stop at 12, a second
             // press at 30, and Shift+Up must return to 12.
-            int secondLineStart = editor.Text.IndexOf("redak", StringComparison.Ordinal) + 2;
-            int secondLineEnd = editor.Text.IndexOf("Drugi", StringComparison.Ordinal);
-            int thirdLineEnd = editor.Text.IndexOf("Treći", StringComparison.Ordinal);
-            editor.Select(secondLineStart, 0);
+            int caretInFirstLine = editor.Text.IndexOf("redak", StringComparison.Ordinal) + 2;
+            int secondLineStart = editor.Text.IndexOf("Drugi", StringComparison.Ordinal);
+            int thirdLineStart = editor.Text.IndexOf("Treći", StringComparison.Ordinal);
+            editor.Select(caretInFirstLine, 0);
             // Calls the exact-line handler directly with the key data, as the key handler would.
             HandleExactLineSelection(Keys.Down | Keys.Shift);
-            WritingTests.Require(editor.SelectionStart == secondLineStart
-                && editor.SelectionStart + editor.SelectionLength == secondLineEnd,
+            WritingTests.Require(editor.SelectionStart == caretInFirstLine
+                && editor.SelectionStart + editor.SelectionLength == secondLineStart,
                 "Shift+Down selected part of the following line instead of ending at its boundary.");
             HandleExactLineSelection(Keys.Down | Keys.Shift);
-            WritingTests.Require(editor.SelectionStart + editor.SelectionLength == thirdLineEnd,
+            WritingTests.Require(editor.SelectionStart + editor.SelectionLength == thirdLineStart,
                 "Repeated Shift+Down did not extend by exactly one logical line.");
             HandleExactLineSelection(Keys.Up | Keys.Shift);
-            WritingTests.Require(editor.SelectionStart + editor.SelectionLength == secondLineEnd,
+            WritingTests.Require(editor.SelectionStart + editor.SelectionLength == secondLineStart,
                 "Shift+Up did not reduce the exact-line selection by one logical line.");
             // With Ctrl+M selection mode on, a plain Down arrow must extend the selection to the
             // same logical-line boundary as Shift+Down.
-            editor.Select(secondLineStart, 0);
+            editor.Select(caretInFirstLine, 0);
             ProcessCmdKey(ref writingShortcut, Keys.Control | Keys.M);
             HandleExactLineSelection(Keys.Down);
             ProcessCmdKey(ref writingShortcut, Keys.Control | Keys.M);
-            WritingTests.Require(editor.SelectionStart == secondLineStart
-                && editor.SelectionStart + editor.SelectionLength == secondLineEnd,
+            WritingTests.Require(editor.SelectionStart == caretInFirstLine
+                && editor.SelectionStart + editor.SelectionLength == secondLineStart,
                 "Ctrl+M arrow selection included part of the following line.");
 
             // Find and Replace must operate from the editor's own caret.

@@ -112,7 +112,7 @@ namespace WriterApp
         void TrackRevisionEdit(string oldText, string newText)
         {
             var revisions = Revisions; int start = lastEditStart, removed = lastEditRemoved, added = lastEditAdded, oldEnd = start + removed;
-            bool fastTyping = revisionTypingPrepared;
+            bool typingPrepared = revisionTypingPrepared;
             revisionTypingPrepared = false;
             if (removed == 0 && added == 0) return;
             bool create = meta.trackChanges && !applyingRevision;
@@ -151,7 +151,7 @@ namespace WriterApp
                     else revisions.Add(new RevisionInfo { id = NextRevisionId(), kind = "insert", start = start, length = added, author = RevisionAuthor, createdAt = stamp });
                 }
                 else insert.createdAt = stamp;
-                if (!fastTyping || added != 1) HighlightRange(start, added, RevisionInsertColor);
+                if (!typingPrepared || added != 1) HighlightRange(start, added, RevisionInsertColor);
             }
         }
 
