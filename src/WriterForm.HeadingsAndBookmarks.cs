@@ -94,7 +94,7 @@ private HeadingInfo InsertHeadingParagraph(int level, string text, string font, 
             int start=editor.SelectionStart;
             // As for body text, a newline is inserted first when the caret is mid-line, and start
             // moves to the new line.
-            if(start>0 && editor.Text[start-1]!='\r' && editor.Text[start-1]!='\n' && editor.Text[start-1]!='\u000C')
+            if(start>0 && "\r\n\u000C".IndexOf(editor.Text[start-1])<0)
             {editor.SelectedText=Environment.NewLine;start=editor.SelectionStart;}
             // Clamps the level to 1..6, so 0 becomes 1 and 9 becomes 6. This is the same range
             // that stored formatting and the table of contents accept.
