@@ -502,13 +502,15 @@ internal sealed partial class WriterForm : AccessibleForm
             }
         }
         // Footnotes are removed from the highest start down, so each deletion leaves the positions
-        // of those still to be removed unchanged.
+        // of those still to be removed unchanged. Each deletion moves the stored ranges after it.
         foreach (var note in footnotes.OrderByDescending(n => n.start))
         {
             if (note.start >= 0 && note.start < editor.TextLength)
             {
+                var before = editor.Text;
                 editor.Select(note.start, Math.Min(note.length, editor.TextLength - note.start));
                 editor.SelectedText = "";
+                UpdateMetadataForEdit(before, editor.Text);
             }
         }
         // The caret returns to its previous offset, clamped to the shortened text.

@@ -108,6 +108,19 @@ namespace Writer.Tests
                 Process.Start(new ProcessStartInfo("pandoc", "-o \"" + made + "\" \"" + source + "\"") { UseShellExecute = false }).WaitForExit();
                 Ui.Click(form, dialog => Choose(dialog, made), "File", "Open document");
                 Assert.Equal("001100022000", string.Concat(Enumerable.Range(0, editor.TextLength).Select(i => { editor.Select(i, 1); return (int)editor.SelectionFont.Style; })));
+                // A Word file whose first chapter's own paragraph ends the section on a new page, and whose footer holds
+                // the page number as a simple field with its last shown digit inside.
+                string chapters = Path.Combine(folder, "chapters.docx"), w = "xmlns:w=\"http://schemas.openxmlformats.org/wordprocessingml/2006/main\"";
+                using (var zip = new System.IO.Compression.ZipArchive(File.Create(chapters), System.IO.Compression.ZipArchiveMode.Create))
+                    foreach (string[] part in new[] {
+                        new[] { "word/document.xml", "<w:document " + w + " xmlns:r=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships\"><w:body><w:p><w:pPr><w:sectPr><w:type w:val=\"nextPage\"/></w:sectPr></w:pPr><w:r><w:t>First chapter.</w:t></w:r></w:p><w:p><w:r><w:t>Second chapter.</w:t></w:r></w:p><w:sectPr><w:footerReference w:type=\"default\" r:id=\"f\"/></w:sectPr></w:body></w:document>" },
+                        new[] { "word/_rels/document.xml.rels", "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"f\" Target=\"footer1.xml\"/></Relationships>" },
+                        new[] { "word/footer1.xml", "<w:ftr " + w + "><w:p><w:pPr><w:jc w:val=\"center\"/></w:pPr><w:fldSimple w:instr=\" PAGE \"><w:r><w:t>7</w:t></w:r></w:fldSimple></w:p></w:ftr>" } })
+                        using (var writer = new StreamWriter(zip.CreateEntry(part[0]).Open())) writer.Write(part[1]);
+                Ui.Click(form, dialog => Choose(dialog, chapters), "File", "Open document");
+                Assert.Equal("First chapter.\fSecond chapter.", editor.Text);
+                PageNumberSettings numbers = Ui.Field<DocumentMeta>(form, "meta").pageNumbers;
+                Assert.Equal("True bottom center", numbers.enabled + " " + numbers.vertical + " " + numbers.horizontal);
             });
         }
 

@@ -209,6 +209,17 @@ namespace Writer.Tests
                 Context(form, dialog => Press(dialog, "Yes"), "Delete footnote");
                 Assert.Empty(Meta(form).footnotes);
                 Assert.Equal("Ovo je rečenica.", editor.Text);
+
+                // Rewriting the sentence takes away its footnote's number, and a comment on the next line moves back with the text.
+                editor.Select(editor.TextLength, 0);
+                Context(form, Answer("Izvor."), "Insert", "Footnote");
+                editor.SelectedText = "\nDruga rečenica.";
+                editor.Select(editor.Text.IndexOf("Druga") + 2, 0);
+                Ui.Click(form, Answer("Provjeri."), "Text tools", "Comments", "New comment");
+                editor.Select(0, 3);
+                editor.SelectedText = "Taj";
+                Assert.True(Ui.Until(() => editor.Text == "Taj je rečenica.\nDruga rečenica."), editor.Text);
+                Assert.Equal(17, Meta(form).comments.Single().start);
             });
         }
 
